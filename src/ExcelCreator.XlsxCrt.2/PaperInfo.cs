@@ -1,0 +1,10 @@
+namespace XlsxCrt
+{
+	public struct PaperInfo
+	{
+		public int Kind;
+		public string PaperName;
+		public int Width;
+		public int Height;
+	}
+}

@@ -1,0 +1,3499 @@
+namespace XlsxCrt
+{
+    using System;
+    using System.Drawing;
+    using System.IO;
+    using System.Reflection;
+    using System.Resources;
+    using System.Runtime.InteropServices;
+    using System.Threading;
+
+    public partial class XlsxCrt : IDisposable
+    {
+        protected unsafe CFileIO* m_pFile;
+
+        protected string m_strCell;
+
+        protected xlErrorNo m_nErrorNo;
+
+        protected unsafe tagBOOKINFO* m_pBookInfo;
+
+        protected unsafe tagBOOKINFO* m_pWorkBook;
+
+        protected uint m_dwTimeout;
+        protected static Mutex m_Mutex;
+        protected unsafe HENHMETAFILE__* m_hEnhMetaFile;
+        protected FileStream m_ImageFile;
+
+        protected string m_strImageFile;
+
+        protected unsafe byte* m_pDevMode;
+
+        protected unsafe char* m_pszCell;
+
+        protected unsafe char* m_pszKeyWord;
+        protected string m_strPassword;
+        protected string m_strTempPath;
+
+        protected unsafe uint* m_pPalettes;
+        protected int m_pDefColWidth;
+        protected int m_pDefCharWidth;
+
+        private unsafe void ReleaseResources()
+        {
+            if (this.m_pWorkBook != null)
+            {
+                Module1.CoUninitialize();
+                if (this.m_pWorkBook->hBackUp != -1)
+                {
+                    this._CloseBook(false, this.m_pWorkBook);
+                }
+                this.TermBookInfo(this.m_pWorkBook);
+                this.m_pWorkBook = null;
+            }
+            if (this.m_pszCell != null)
+            {
+                Module1.aia((void*)this.m_pszCell);
+            }
+            if (this.m_pszKeyWord != null)
+            {
+                Module1.aia((void*)this.m_pszKeyWord);
+            }
+            if (this.m_hEnhMetaFile != null)
+            {
+                Module1.DeleteEnhMetaFile(this.m_hEnhMetaFile);
+            }
+            if (this.m_pDevMode != null)
+            {
+                Module1.aia((void*)this.m_pDevMode);
+            }
+            if (this.m_pFile != null)
+            {
+                Module1.adr(this.m_pFile, 1u);
+            }
+            if (this.m_pPalettes != null)
+            {
+                Module1.aia((void*)this.m_pPalettes);
+            }
+            this.m_hEnhMetaFile = null;
+            this.m_pDevMode = null;
+            this.m_pFile = null;
+            this.m_pszCell = null;
+            this.m_pszKeyWord = null;
+            this.m_pPalettes = null;
+        }
+
+        public unsafe int CreateBook(int sheetmax, xlVersion version)
+        {
+            tagBOOKINFO* pWorkBook;
+            int num;
+            string strFileName = null;
+            if (this.m_pWorkBook->hBook != 0)
+            {
+                this.SetError(xlErrorNo.errDoubleOpen);
+                num = -1;
+            }
+            else
+            {
+                strFileName = this.GetWorkFile();
+                this.InitBookInfo(this.m_pWorkBook, true);
+                pWorkBook = this.m_pWorkBook;
+                num = this._CreateBook(strFileName, sheetmax, version, pWorkBook);
+                this.m_pBookInfo = this.m_pWorkBook;
+                this.m_pBookInfo->bReadMode = 1;
+            }
+            return num;
+        }
+
+        public unsafe int CreateBook(string strFileName, int sheetmax, xlVersion version)
+        {
+            tagBOOKINFO* pWorkBook;
+            int num;
+            if (this.m_pWorkBook->hBook != 0)
+            {
+                this.SetError(xlErrorNo.errDoubleOpen);
+                num = -1;
+            }
+            else
+            {
+                this.InitBookInfo(this.m_pWorkBook, true);
+                pWorkBook = this.m_pWorkBook;
+                num = this._CreateBook(strFileName, sheetmax, version, pWorkBook);
+                this.m_pBookInfo = this.m_pWorkBook;
+            }
+            return num;
+        }
+
+        public unsafe int ReadBook(string strFileName)
+        {
+            tagBOOKINFO* pWorkBook;
+            int num;
+            if (this.m_pWorkBook->hBook != 0)
+            {
+                this.SetError(xlErrorNo.errDoubleOpen);
+                num = -1;
+            }
+            else
+            {
+                this.InitBookInfo(this.m_pWorkBook, true);
+                pWorkBook = this.m_pWorkBook;
+                num = this._ReadBook(strFileName, pWorkBook);
+                this.m_pBookInfo = this.m_pWorkBook;
+            }
+            return num;
+        }
+
+        public unsafe int OpenBook(string strOverlay)
+        {
+            tagBOOKINFO* pWorkBook;
+            int num;
+            string strFileName = null;
+            if (this.m_pWorkBook->hBook != 0)
+            {
+                this.SetError(xlErrorNo.errDoubleOpen);
+                num = -1;
+            }
+            else
+            {
+                strFileName = this.GetWorkFile();
+                this.InitBookInfo(this.m_pWorkBook, true);
+                pWorkBook = this.m_pWorkBook;
+                num = this._OpenBook(strFileName, strOverlay, pWorkBook, false);
+                this.m_pBookInfo = this.m_pWorkBook;
+                this.m_pBookInfo->bReadMode = 1;
+            }
+            return num;
+        }
+
+        public unsafe int OpenBook(string strFileName, string strOverlay, string strPassword)
+        {
+            tagBOOKINFO* pWorkBook;
+            int num;
+            if (this.m_pWorkBook->hBook != 0)
+            {
+                this.SetError(xlErrorNo.errDoubleOpen);
+                num = -1;
+            }
+            else
+            {
+                this.InitBookInfo(this.m_pWorkBook, true);
+                pWorkBook = this.m_pWorkBook;
+                num = this._OpenBook(strFileName, strOverlay, pWorkBook, false, strPassword);
+                this.m_pBookInfo = this.m_pWorkBook;
+            }
+            return num;
+        }
+
+        public unsafe int OpenBook(string strFileName, string strOverlay)
+        {
+            tagBOOKINFO* pWorkBook;
+            int num;
+            if (this.m_pWorkBook->hBook != 0)
+            {
+                this.SetError(xlErrorNo.errDoubleOpen);
+                num = -1;
+            }
+            else
+            {
+                this.InitBookInfo(this.m_pWorkBook, true);
+                pWorkBook = this.m_pWorkBook;
+                num = this._OpenBook(strFileName, strOverlay, pWorkBook, false);
+                this.m_pBookInfo = this.m_pWorkBook;
+            }
+            return num;
+        }
+
+        public unsafe int OpenBookEmbed(Stream stream)
+        {
+            FileStream stream2;
+            tagBOOKINFO* pWorkBook;
+            int num;
+            string strFileName = null;
+            byte[] buffer = null;
+            stream2 = null;
+            string overlayName = null;
+            if (this.m_pWorkBook->hBook != 0)
+            {
+                this.SetError(xlErrorNo.errDoubleOpen);
+                num = -1;
+            }
+            else if (stream == null)
+            {
+                this.SetError(xlErrorNo.errEmbedFile);
+                num = -1;
+            }
+            else
+            {
+                strFileName = this.GetWorkFile();
+                buffer = new byte[(int)stream.Length];
+                stream.Read(buffer, 0, (int)stream.Length);
+                try
+                {
+                    stream2 = new FileStream(strFileName, FileMode.Create);
+                    stream2.Write(buffer, 0, buffer.Length);
+                    stream2.Close();
+                }
+                catch (Exception)
+                {
+                    this.SetError(xlErrorNo.errCreate);
+                    return (int)this.m_nErrorNo;
+                }
+                overlayName = this.GetWorkFile();
+                this.InitBookInfo(this.m_pWorkBook, true);
+                pWorkBook = this.m_pWorkBook;
+                num = this._OpenBook(overlayName, strFileName, pWorkBook, true);
+                this.m_pBookInfo = this.m_pWorkBook;
+                this.m_pBookInfo->bReadMode = 1;
+            }
+            return num;
+        }
+
+        public unsafe int OpenBookEmbed(byte[] bytes)
+        {
+            FileStream stream;
+            tagBOOKINFO* pWorkBook;
+            int num;
+            string strFileName = null;
+            stream = null;
+            string overlayName = null;
+            if (this.m_pWorkBook->hBook != 0)
+            {
+                this.SetError(xlErrorNo.errDoubleOpen);
+                num = -1;
+            }
+            else if (bytes == null)
+            {
+                this.SetError(xlErrorNo.errEmbedFile);
+                num = -1;
+            }
+            else
+            {
+                strFileName = this.GetWorkFile();
+                try
+                {
+                    stream = new FileStream(strFileName, FileMode.Create);
+                    stream.Write(bytes, 0, bytes.Length);
+                    stream.Close();
+                }
+                catch (Exception)
+                {
+                    this.SetError(xlErrorNo.errCreate);
+                    return (int)this.m_nErrorNo;
+                }
+                overlayName = this.GetWorkFile();
+                this.InitBookInfo(this.m_pWorkBook, true);
+                pWorkBook = this.m_pWorkBook;
+                num = this._OpenBook(overlayName, strFileName, pWorkBook, true);
+                this.m_pBookInfo = this.m_pWorkBook;
+                this.m_pBookInfo->bReadMode = 1;
+            }
+            return num;
+        }
+
+        public unsafe int OpenBookEmbed(string strFileName, Stream stream)
+        {
+            FileStream stream2;
+            tagBOOKINFO* pWorkBook;
+            int num;
+            string overlayName = null;
+            byte[] buffer = null;
+            stream2 = null;
+            if (this.m_pWorkBook->hBook != 0)
+            {
+                this.SetError(xlErrorNo.errDoubleOpen);
+                num = -1;
+            }
+            else if (stream == null)
+            {
+                this.SetError(xlErrorNo.errEmbedFile);
+                num = -1;
+            }
+            else
+            {
+                overlayName = this.GetWorkFile();
+                uint position = (uint)stream.Position;
+                buffer = new byte[(int)stream.Length];
+                stream.Read(buffer, 0, (int)stream.Length);
+                stream.Seek((long)position, SeekOrigin.Begin);
+                try
+                {
+                    stream2 = new FileStream(overlayName, FileMode.Create);
+                    stream2.Write(buffer, 0, buffer.Length);
+                    stream2.Close();
+                }
+                catch (Exception)
+                {
+                    this.SetError(xlErrorNo.errCreate);
+                    return (int)this.m_nErrorNo;
+                }
+                this.InitBookInfo(this.m_pWorkBook, true);
+                pWorkBook = this.m_pWorkBook;
+                num = this._OpenBook(strFileName, overlayName, pWorkBook, true);
+                this.m_pBookInfo = this.m_pWorkBook;
+            }
+            return num;
+        }
+
+        public unsafe int OpenBookEmbed(string strFileName, byte[] bytes)
+        {
+            FileStream stream;
+            tagBOOKINFO* pWorkBook;
+            int num;
+            string overlayName = null;
+            stream = null;
+            if (this.m_pWorkBook->hBook != 0)
+            {
+                this.SetError(xlErrorNo.errDoubleOpen);
+                num = -1;
+            }
+            else if (bytes == null)
+            {
+                this.SetError(xlErrorNo.errEmbedFile);
+                num = -1;
+            }
+            else
+            {
+                overlayName = this.GetWorkFile();
+                try
+                {
+                    stream = new FileStream(overlayName, FileMode.Create);
+                    stream.Write(bytes, 0, bytes.Length);
+                    stream.Close();
+                }
+                catch (Exception)
+                {
+                    this.SetError(xlErrorNo.errCreate);
+                    return (int)this.m_nErrorNo;
+                }
+                this.InitBookInfo(this.m_pWorkBook, true);
+                pWorkBook = this.m_pWorkBook;
+                num = this._OpenBook(strFileName, overlayName, pWorkBook, true);
+                this.m_pBookInfo = this.m_pWorkBook;
+            }
+            return num;
+        }
+
+        public unsafe void CloseBook([MarshalAs(UnmanagedType.U1)] bool mode, Stream stream)
+        {
+            this._CloseBook(mode, this.m_pWorkBook, stream);
+            this.InitBookInfo(this.m_pWorkBook, true);
+        }
+
+        public unsafe void CloseBook([MarshalAs(UnmanagedType.U1)] bool mode)
+        {
+            this._CloseBook(mode, this.m_pWorkBook);
+            this.InitBookInfo(this.m_pWorkBook, true);
+        }
+
+        public unsafe void CloseBookEx([MarshalAs(UnmanagedType.U1)] bool mode, uint uiID, Stream stream)
+        {
+            tagBOOKINFO* pBookInfo = (tagBOOKINFO*)uiID;
+            this._CloseBook(mode, pBookInfo, stream);
+            this.TermBookInfo(pBookInfo);
+        }
+
+        public unsafe void CloseBookEx([MarshalAs(UnmanagedType.U1)] bool mode, uint uiID)
+        {
+            tagBOOKINFO* pBookInfo = (tagBOOKINFO*)uiID;
+            this._CloseBook(mode, pBookInfo);
+            this.TermBookInfo(pBookInfo);
+        }
+
+        public unsafe void SelectBook(uint uiID)
+        {
+            if (uiID == 0)
+            {
+                if (this.m_pWorkBook == null)
+                {
+                    this.SetError(xlErrorNo.errFileHandle);
+                }
+                else
+                {
+                    this.m_pBookInfo = this.m_pWorkBook;
+                }
+            }
+            else
+            {
+                this.m_pBookInfo = (tagBOOKINFO*)uiID;
+            }
+        }
+
+        public unsafe void PageMode(int pagemode, int scale, int orientation, int headermargin, int footermargin)
+        {
+            if (this.IsValid())
+            {
+                if (pagemode < 0)
+                {
+                    pagemode = 9;
+                }
+                if (scale < 0)
+                {
+                    scale = 100;
+                }
+                if (headermargin < 0)
+                {
+                    headermargin = 13;
+                }
+                if (footermargin < 0)
+                {
+                    footermargin = 13;
+                }
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else
+                {
+                    int num = Module1.acj(this.m_pBookInfo->pSheetDef, pagemode, scale, orientation, 0);
+                    if (num == 0)
+                    {
+                        this.SetError(xlErrorNo.errWrite);
+                    }
+                    else
+                    {
+                        num = Module1.ach(this.m_pBookInfo->pSheetDef, -1.0, -1.0, -1.0, -1.0, ((double)headermargin) / 25.4, ((double)footermargin) / 25.4);
+                        if (num == 0)
+                        {
+                            this.SetError(xlErrorNo.errWrite);
+                        }
+                    }
+                }
+            }
+        }
+
+        public unsafe void AddSheet(int count, int insertpos)
+        {
+            int num;
+            int num2 = 0;
+            if (this.IsValid())
+            {
+                if (count <= 0)
+                {
+                    this.SetError(xlErrorNo.errParam);
+                }
+                else
+                {
+                    if (insertpos < 0)
+                    {
+                        insertpos = -1;
+                    }
+                    if (Module1.amb(this.m_pBookInfo->hBook) < insertpos)
+                    {
+                        insertpos = Module1.amb(this.m_pBookInfo->hBook);
+                    }
+                    for (num = 0; num < count; num++)
+                    {
+                        int position = (insertpos == -1) ? insertpos : (insertpos + num);
+                        num2 = Module1.amk(this.m_pBookInfo->hBook, 0, position, 0);
+                        if (num2 == 0)
+                        {
+                            break;
+                        }
+                    }
+                    this.SetError((num2 == 0) ? xlErrorNo.errWrite : xlErrorNo.errNone);
+                }
+            }
+        }
+
+        public unsafe void DelSheet(int sheetno, int count)
+        {
+            xlErrorNo num3;
+            if (this.IsValid())
+            {
+                int num = Module1.amb(this.m_pBookInfo->hBook);
+                if ((sheetno < 0) || (sheetno >= num))
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else if ((num == count) || ((sheetno + count) > num))
+                {
+                    this.SetError(xlErrorNo.errParam);
+                }
+                else
+                {
+                    if (count <= 0)
+                    {
+                        count = 1;
+                    }
+                    int num2 = (num - sheetno) < count ? (num - sheetno) : count;
+                    num3 = xlErrorNo.errNone;
+                    for (int num4 = 0; num4 < num2; num4++)
+                    {
+                        CXlsxSheetData* pSheetData = Module1.ami(this.m_pBookInfo->hBook, sheetno);
+                        if (pSheetData == null)
+                        {
+                            sheetno++;
+                            continue;
+                        }
+                        if (Module1.akq(this.m_pBookInfo->hBook, sheetno, 1) == 0)
+                        {
+                            num3 = xlErrorNo.errParam;
+                            break;
+                        }
+                    }
+                    if (this.m_pBookInfo->hSheet >= (num - count))
+                    {
+                        this.m_pBookInfo->hSheet = (num - count) - 1;
+                        CXlsxSheetData* sheetDefAt = Module1.ami(this.m_pBookInfo->hBook, this.m_pBookInfo->hSheet);
+                        if (sheetDefAt == null)
+                        {
+                            this.m_pBookInfo->hSheet = 0;
+                            sheetDefAt = Module1.ami(this.m_pBookInfo->hBook, this.m_pBookInfo->hSheet);
+                        }
+                        this.m_pBookInfo->pSheetDef = sheetDefAt;
+                    }
+                    else
+                    {
+                        this.m_pBookInfo->pSheetDef = Module1.ami(this.m_pBookInfo->hBook, this.m_pBookInfo->hSheet);
+                    }
+                    this.SetError(num3);
+                }
+            }
+        }
+
+        public unsafe void SetMargin(int left, int right, int top, int bottom)
+        {
+            if (this.IsValid())
+            {
+                if (left < 0)
+                {
+                    left = 20;
+                }
+                if (right < 0)
+                {
+                    right = 20;
+                }
+                if (top < 0)
+                {
+                    top = 0x19;
+                }
+                if (bottom < 0)
+                {
+                    bottom = 0x19;
+                }
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else
+                {
+                    int num = Module1.ach(this.m_pBookInfo->pSheetDef, ((double)left) / 25.4, ((double)right) / 25.4, ((double)top) / 25.4, ((double)bottom) / 25.4, -1.0, -1.0);
+                    if (num == 0)
+                    {
+                        this.SetError(xlErrorNo.errWrite);
+                    }
+                }
+            }
+        }
+
+        public void Header(string left, string center, string right)
+        {
+            this.SetHeaderFooterEx(left, center, right, 0, xlHeaderFooterType.xHeaderFooterUseStandard);
+        }
+
+        public void Header2(string left, string center, string right, xlHeaderFooterType _type)
+        {
+            this.SetHeaderFooterEx(left, center, right, 0, _type);
+        }
+
+        public void Footer(string left, string center, string right)
+        {
+            this.SetHeaderFooterEx(left, center, right, 1, xlHeaderFooterType.xHeaderFooterUseStandard);
+        }
+
+        public void Footer2(string left, string center, string right, xlHeaderFooterType _type)
+        {
+            this.SetHeaderFooterEx(left, center, right, 1, _type);
+        }
+
+        public unsafe void RowDelete(int sy, int count)
+        {
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else if ((sy < 0) || (sy > 0xfffff))
+                {
+                    this.SetError(xlErrorNo.errLocate);
+                }
+                else if ((count <= 0) || ((sy + count) > 0x100000))
+                {
+                    this.SetError(xlErrorNo.errParam);
+                }
+                else
+                {
+                    Module1.akp(this.m_pBookInfo->pSheetDef, sy, count, 1);
+                }
+            }
+        }
+
+        public unsafe void TableRowDelete(int sy, int count)
+        {
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else if ((sy < 0) || (sy > 0xfffff))
+                {
+                    this.SetError(xlErrorNo.errLocate);
+                }
+                else if ((count <= 0) || ((sy + count) > 0x100000))
+                {
+                    this.SetError(xlErrorNo.errParam);
+                }
+                else
+                {
+                    Module1.acc(this.m_pBookInfo->pSheetDef, sy, count);
+                }
+            }
+        }
+
+        public unsafe void RowClear(int sy, int count)
+        {
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else if ((sy < 0) || (sy > 0xfffff))
+                {
+                    this.SetError(xlErrorNo.errLocate);
+                }
+                else if ((count <= 0) || ((sy + count) > 0x100000))
+                {
+                    this.SetError(xlErrorNo.errParam);
+                }
+                else
+                {
+                    Module1.akp(this.m_pBookInfo->pSheetDef, sy, count, 0);
+                }
+            }
+        }
+
+        public unsafe void RowInsert(int sy, int count)
+        {
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else if ((sy < 0) || (sy > 0xfffff))
+                {
+                    this.SetError(xlErrorNo.errLocate);
+                }
+                else if ((count <= 0) || ((sy + count) > 0x100000))
+                {
+                    this.SetError(xlErrorNo.errParam);
+                }
+                else
+                {
+                    Module1.ako(this.m_pBookInfo->pSheetDef, sy, count);
+                }
+            }
+        }
+
+        public unsafe void TableRowInsert(int sy, int count)
+        {
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else if ((sy < 0) || (sy > 0xfffff))
+                {
+                    this.SetError(xlErrorNo.errLocate);
+                }
+                else if ((count <= 0) || ((sy + count) > 0x100000))
+                {
+                    this.SetError(xlErrorNo.errParam);
+                }
+                else
+                {
+                    Module1.acb(this.m_pBookInfo->pSheetDef, sy, count);
+                }
+            }
+        }
+
+        public unsafe void RowCopy(int sy, int dy)
+        {
+            xlErrorNo num;
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else if ((((sy < 0) || (sy > 0xfffff)) || ((((dy < 0) || (dy > 0xfffff)) && (dy != -1)) || (sy == dy))))
+                {
+                    this.SetError(xlErrorNo.errLocate);
+                }
+                else
+                {
+                    num = xlErrorNo.errNone;
+                    if (Module1.akn(this.m_pBookInfo->pSheetDef, sy, 1) == 0)
+                    {
+                        num = xlErrorNo.errCopy;
+                    }
+                    if ((dy != -1) && (Module1.akm(this.m_pBookInfo->pSheetDef, dy) == 0))
+                    {
+                        num = xlErrorNo.errPaste;
+                    }
+                    this.SetError(num);
+                }
+            }
+        }
+
+        public unsafe void RowPaste(int dy)
+        {
+            xlErrorNo num;
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else if ((dy < 0) || (dy > 0xfffff))
+                {
+                    this.SetError(xlErrorNo.errLocate);
+                }
+                else
+                {
+                    num = xlErrorNo.errNone;
+                    if (Module1.akm(this.m_pBookInfo->pSheetDef, dy) == 0)
+                    {
+                        num = xlErrorNo.errPaste;
+                    }
+                    this.SetError(num);
+                }
+            }
+        }
+
+        public unsafe void ColumnDelete(int sx, int count)
+        {
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else if ((sx < 0) || (sx > 0x3fff))
+                {
+                    this.SetError(xlErrorNo.errLocate);
+                }
+                else if ((count < 0) || ((sx + count) > 0x4000))
+                {
+                    this.SetError(xlErrorNo.errParam);
+                }
+                else
+                {
+                    Module1.akl(this.m_pBookInfo->pSheetDef, sx, count, 1);
+                }
+            }
+        }
+
+        public unsafe void ColumnClear(int sx, int count)
+        {
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else if ((sx < 0) || (sx > 0x3fff))
+                {
+                    this.SetError(xlErrorNo.errLocate);
+                }
+                else if ((count < 0) || ((sx + count) > 0x4000))
+                {
+                    this.SetError(xlErrorNo.errParam);
+                }
+                else
+                {
+                    Module1.akl(this.m_pBookInfo->pSheetDef, sx, count, 0);
+                }
+            }
+        }
+
+        public unsafe void ColumnInsert(int sx, int count)
+        {
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else if ((sx < 0) || (sx > 0x3fff))
+                {
+                    this.SetError(xlErrorNo.errLocate);
+                }
+                else if ((count < 0) || ((sx + count) > 0x4000))
+                {
+                    this.SetError(xlErrorNo.errParam);
+                }
+                else
+                {
+                    Module1.akk(this.m_pBookInfo->pSheetDef, sx, count);
+                }
+            }
+        }
+
+        public unsafe void ColumnCopy(int sx, int dx)
+        {
+            xlErrorNo num;
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else if ((((sx < 0) || (sx > 0x3fff)) || ((((dx < 0) || (dx > 0x3fff)) && (dx != -1)) || (sx == dx))))
+                {
+                    this.SetError(xlErrorNo.errLocate);
+                }
+                else
+                {
+                    num = xlErrorNo.errNone;
+                    if (Module1.akj(this.m_pBookInfo->pSheetDef, sx, 1) == 0)
+                    {
+                        num = xlErrorNo.errCopy;
+                    }
+                    if ((dx != -1) && (Module1.aki(this.m_pBookInfo->pSheetDef, dx) == 0))
+                    {
+                        num = xlErrorNo.errPaste;
+                    }
+                    this.SetError(num);
+                }
+            }
+        }
+
+        public unsafe void ColumnPaste(int dx)
+        {
+            xlErrorNo num;
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else if ((dx < 0) || (dx > 0x3fff))
+                {
+                    this.SetError(xlErrorNo.errLocate);
+                }
+                else
+                {
+                    num = xlErrorNo.errNone;
+                    if (Module1.aki(this.m_pBookInfo->pSheetDef, dx) == 0)
+                    {
+                        num = xlErrorNo.errPaste;
+                    }
+                    this.SetError(num);
+                }
+            }
+        }
+
+        public void Box(xlBorderStyle line, xlBoxType box, Color clr)
+        {
+            this._Box(line, box, clr.ToArgb() & 0xffffff);
+        }
+
+        public void Box(xlBorderStyle line, xlBoxType box, xlColor clr)
+        {
+            this._Box(line, box, (int)clr);
+        }
+
+        public void Value2(object value, int attr)
+        {
+            int num;
+            double number;
+            string strvalue = null;
+            Type type = null;
+            if (this.IsValid() && (value != null))
+            {
+                type = value.GetType();
+                try
+                {
+                    switch (Type.GetTypeCode(type))
+                    {
+                        case TypeCode.SByte:
+                        case TypeCode.Byte:
+                        case TypeCode.Int16:
+                        case TypeCode.UInt16:
+                        case TypeCode.Int32:
+                            num = Convert.ToInt32(value);
+                            this.Long2(num, attr);
+                            return;
+
+                        case TypeCode.UInt32:
+                        case TypeCode.Int64:
+                        case TypeCode.UInt64:
+                            number = Convert.ToDouble(value);
+                            this.Double2(number, attr);
+                            return;
+
+                        case TypeCode.Single:
+                        case TypeCode.Double:
+                        case TypeCode.Decimal:
+                            number = Convert.ToDouble(value);
+                            if (double.IsNaN(number) || double.IsInfinity(number))
+                            {
+                                this.SetError(xlErrorNo.errDataCat);
+                            }
+                            else
+                            {
+                                this.Double2(number, attr);
+                            }
+                            return;
+
+                        case TypeCode.DateTime:
+                            {
+                                DateTime time = Convert.ToDateTime(value);
+                                number = time.ToOADate();
+                                if (double.IsNaN(number) || double.IsInfinity(number))
+                                {
+                                    this.SetError(xlErrorNo.errDataCat);
+                                }
+                                else
+                                {
+                                    this.Double2(number, attr);
+                                }
+                                return;
+                            }
+
+                        default:
+                            strvalue = value.ToString();
+                            this.Str2(strvalue, attr);
+                            return;
+                    }
+                }
+                catch (Exception)
+                {
+                    this.SetError(xlErrorNo.errDataCat);
+                }
+            }
+        }
+
+        public unsafe string KeyWord
+        {
+            set
+            {
+                if (this.IsValidString(value))
+                {
+                    if (value.Length > 0x40)
+                    {
+                        this.SetError(xlErrorNo.errParam);
+                    }
+                    else
+                    {
+                        this.StringToWCHAR(value, this.m_pszKeyWord);
+                        Module1.amj(this.m_pszKeyWord);
+                    }
+                }
+            }
+        }
+
+        public xlVarInsertMode VarInsertMode
+        {
+            set
+            {
+                Module1.vw = ((int)value);
+            }
+        }
+
+        public string Password
+        {
+            set
+            {
+                if (this.IsValidString(value))
+                {
+                    if ((value == null) || (value.Length > 0x100))
+                    {
+                        this.SetError(xlErrorNo.errParam);
+                    }
+                    else
+                    {
+                        this.m_strPassword = value;
+                    }
+                }
+            }
+        }
+
+        public string TempPath
+        {
+            set
+            {
+                if (this.IsValidString(value))
+                {
+                    if ((value == null) || (value.Length > 260))
+                    {
+                        this.SetError(xlErrorNo.errParam);
+                    }
+                    else
+                    {
+                        this.m_strTempPath = value;
+                    }
+                }
+            }
+        }
+
+        public unsafe int SheetNo
+        {
+            set
+            {
+                if (this.IsValid())
+                {
+                    if (value < 0)
+                    {
+                        this.SetError(xlErrorNo.errParam);
+                    }
+                    else
+                    {
+                        CXlsxSheetData* pSheetData = Module1.ami(this.m_pBookInfo->hBook, value);
+                        if (pSheetData == null)
+                        {
+                            this.SetError(xlErrorNo.errSheetNo);
+                        }
+                        else
+                        {
+                            this.m_pBookInfo->hSheet = value;
+                            this.m_pBookInfo->pSheetDef = pSheetData;
+                            this.SetError(xlErrorNo.errNone);
+                        }
+                    }
+                }
+            }
+        }
+
+        public unsafe string SheetName
+        {
+            set
+            {
+                if (this.IsValid() && this.IsValidString(value))
+                {
+                    if (value.Length >= 0x20)
+                    {
+                        this.SetError(xlErrorNo.errParam);
+                    }
+                    else if (this.m_pBookInfo->pSheetDef == null)
+                    {
+                        this.SetError(xlErrorNo.errSheetNo);
+                    }
+                    else
+                    {
+                        uint length = (uint)(value.Length + 1);
+                        uint num2 = (length <= 0x7fffffff) ? (length * 2) : uint.MaxValue;
+                        char* lpstr = (char*)Module1.aib(num2);
+                        this.StringToWCHAR(value, lpstr);
+                        Module1.amd(this.m_pBookInfo->pSheetDef, lpstr);
+                        Module1.aia((void*)lpstr);
+                    }
+                }
+            }
+        }
+
+        public unsafe int SheetCount
+        {
+            get
+            {
+                int num;
+                if (this.IsValid())
+                {
+                    num = Module1.amb(this.m_pBookInfo->hBook);
+                }
+                else
+                {
+                    num = -1;
+                }
+                return num;
+            }
+        }
+
+        public unsafe int ActiveSheet
+        {
+            set
+            {
+                if (this.IsValid())
+                {
+                    CXlsxSheetData* pSheetData = Module1.ami(this.m_pBookInfo->hBook, value);
+                    if (pSheetData != null)
+                    {
+                        if ((Module1.ama(pSheetData) == 0) && (Module1.alz(this.m_pBookInfo->hBook) != value))
+                        {
+                            int num = Module1.amb(this.m_pBookInfo->hBook);
+                            for (int i = 0; i < num; i++)
+                            {
+                                pSheetData = Module1.ami(this.m_pBookInfo->hBook, i);
+                                if ((pSheetData != null) && (Module1.ama(pSheetData) == 1))
+                                {
+                                    Module1.aly(pSheetData, 0);
+                                }
+                            }
+                        }
+                        Module1.alx(this.m_pBookInfo->hBook, value);
+                    }
+                }
+            }
+            get
+            {
+                int num;
+                if (this.IsValid())
+                {
+                    num = Module1.alz(this.m_pBookInfo->hBook);
+                }
+                else
+                {
+                    num = -1;
+                }
+                return num;
+            }
+        }
+
+        public unsafe bool TabSelected
+        {
+            [param: MarshalAs(UnmanagedType.U1)]
+            set
+            {
+                if (this.IsValid())
+                {
+                    if (this.m_pBookInfo->pSheetDef == null)
+                    {
+                        this.SetError(xlErrorNo.errSheetNo);
+                    }
+                    else
+                    {
+                        int num = 0;
+                        num = Module1.aly(this.m_pBookInfo->pSheetDef, value ? 1 : 0);
+                        if (num != 1)
+                        {
+                            this.SetError(xlErrorNo.errParam);
+                        }
+                    }
+                }
+            }
+        }
+
+        public unsafe string DefFontName
+        {
+            set
+            {
+                if (this.IsValid() && this.IsValidString(value))
+                {
+                    if (value.Length > 0x20)
+                    {
+                        this.SetError(xlErrorNo.errParam);
+                    }
+                    else
+                    {
+                        uint length = (uint)(value.Length + 1);
+                        uint num2 = (length <= 0x7fffffff) ? (length * 2) : uint.MaxValue;
+                        char* lpstr = (char*)Module1.aib(num2);
+                        this.StringToWCHAR(value, lpstr);
+                        Module1.alw(this.m_pBookInfo->hBook, lpstr, 0.0);
+                        Module1.agn(&this.m_pBookInfo->strFontName, lpstr);
+                        this.m_pBookInfo->hDefWidth = 0;
+                        this.m_pBookInfo->hDefWidth2 = 0;
+                        Module1.aia((void*)lpstr);
+                    }
+                }
+            }
+        }
+
+        public unsafe double DefFontPoint
+        {
+            set
+            {
+                if (this.IsValid())
+                {
+                    if ((value < 1.0) || (value > 409.0))
+                    {
+                        this.SetError(xlErrorNo.errParam);
+                    }
+                    else
+                    {
+                        Module1.alw(this.m_pBookInfo->hBook, null, value);
+                        this.m_pBookInfo->dblDefHeight = value;
+                        this.m_pBookInfo->hDefWidth = 0;
+                        this.m_pBookInfo->hDefWidth2 = 0;
+                        this.SetDefaultWidth();
+                        double num = 0.0;
+                        if (this.m_pBookInfo->dblDefHeight >= 11.0)
+                        {
+                            num = (int)((this.m_pBookInfo->dblDefHeight * 96.0) / 72.0 + 0.5);
+                            num = (int)(num * 1.2) * 0.75;
+                        }
+                        else
+                        {
+                            num = (int)(this.m_pBookInfo->dblDefHeight + 6.0) * 0.75;
+                        }
+                        Module1.amf(this.m_pBookInfo->pSheetDef, -1, num);
+                    }
+                }
+            }
+        }
+
+        public unsafe bool ModeGrid
+        {
+            [param: MarshalAs(UnmanagedType.U1)]
+            set
+            {
+                if (this.IsValid())
+                {
+                    if (this.m_pBookInfo->pSheetDef == null)
+                    {
+                        this.SetError(xlErrorNo.errSheetNo);
+                    }
+                    else
+                    {
+                        int num;
+                        num = value ? 1 : 0;
+                        xlErrorNo num2 = xlErrorNo.errNone;
+                        if (Module1.alv(this.m_pBookInfo->pSheetDef, num) == 0)
+                        {
+                            num2 = xlErrorNo.errParam;
+                        }
+                        this.SetError(num2);
+                    }
+                }
+            }
+        }
+
+        public unsafe int Zoom
+        {
+            set
+            {
+                if (this.IsValid())
+                {
+                    if (this.m_pBookInfo->pSheetDef == null)
+                    {
+                        this.SetError(xlErrorNo.errSheetNo);
+                    }
+                    else
+                    {
+                        xlErrorNo num = xlErrorNo.errNone;
+                        if (Module1.alu(this.m_pBookInfo->pSheetDef, value) == 0)
+                        {
+                            num = xlErrorNo.errParam;
+                        }
+                        this.SetError(num);
+                    }
+                }
+            }
+        }
+
+        public unsafe xlHeaderFooterMode HeaderFooterMode
+        {
+            set
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else
+                {
+                    Module1.aco(this.m_pBookInfo->pSheetDef, (int)value);
+                }
+            }
+        }
+
+        public unsafe bool IsProtectedSheet
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                bool flag;
+                if (this.IsValid())
+                {
+                    if (this.m_pBookInfo->pSheetDef == null)
+                    {
+                        this.SetError(xlErrorNo.errSheetNo);
+                        flag = true;
+                    }
+                    else
+                    {
+                        int num = Module1.adc(this.m_pBookInfo->pSheetDef);
+                        flag = (num != 1) ? false : true;
+                    }
+                }
+                else
+                {
+                    flag = false;
+                }
+                return flag;
+            }
+        }
+
+        public Rectangle[] GetPrintArea()
+        {
+            Rectangle[] rectangleArray = NameRangePos("_xlnm.Print_Area");
+            if (rectangleArray == null)
+            {
+                return new Rectangle[0];
+            }
+            return rectangleArray;
+        }
+
+        public unsafe int VarNameCount(int nSheetNo)
+        {
+            int num;
+            if (!this.IsValid())
+            {
+                num = 0;
+            }
+            else
+            {
+                CXlsxSheetData* sheetDefAt = Module1.ami(this.m_pBookInfo->hBook, nSheetNo);
+                if (sheetDefAt == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                    num = 0;
+                }
+                else
+                {
+                    num = (int)Module1.aex(&sheetDefAt->varList);
+                }
+            }
+            return num;
+        }
+
+        public unsafe int VarNameCount()
+        {
+            int num = this.VarNameCount(this.m_pBookInfo->hSheet);
+            return num;
+        }
+
+        public unsafe CellPositions[] GetVarNames(int nSheetNo)
+        {
+            int index;
+            CellPositions[] positionsArray = null;
+            CellPositions[] positionsArray2;
+            if (!this.IsValid())
+            {
+                positionsArray2 = null;
+            }
+            else
+            {
+                CXlsxVarNameDef* varNameDef;
+                int num2;
+                CXlsxSheetData* sheetDefAt = Module1.ami(this.m_pBookInfo->hBook, nSheetNo);
+                if (sheetDefAt == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                    positionsArray2 = null;
+                }
+                else
+                {
+                    num2 = (int)Module1.aex(&sheetDefAt->varList);
+                    if (num2 == 0)
+                    {
+                        positionsArray2 = null;
+                    }
+                    else
+                    {
+                        positionsArray = new CellPositions[num2];
+                        for (index = 0; index < num2; index++)
+                        {
+                            varNameDef = *((CXlsxVarNameDef**)Module1.aey(&sheetDefAt->varList, (uint)index));
+                            positionsArray[index].name = new string(Module1.agl(&varNameDef->strName));
+                            positionsArray[index].sx = varNameDef->nCol;
+                            positionsArray[index].sy = varNameDef->nRow;
+                            positionsArray[index].ex = -1;
+                            positionsArray[index].ey = -1;
+                        }
+                        positionsArray2 = positionsArray;
+                    }
+                }
+            }
+            return positionsArray2;
+        }
+
+        public unsafe CellPositions[] GetVarNames()
+        {
+            CellPositions[] positionsArray = this.GetVarNames(this.m_pBookInfo->hSheet);
+            return positionsArray;
+        }
+
+        public unsafe int SharedStringCount()
+        {
+            int num;
+            if (!this.IsValid())
+            {
+                num = 0;
+            }
+            else
+            {
+                num = Module1.aio(this.m_pBookInfo->hBook);
+            }
+            return num;
+        }
+
+        public unsafe string SharedStringData(int index)
+        {
+            string str;
+            string result = null;
+            if (!this.IsValid())
+            {
+                str = "";
+            }
+            else
+            {
+                result = new string((char*)Module1.ain(this.m_pBookInfo->hBook, index));
+                str = result;
+            }
+            return str;
+        }
+
+        public unsafe int GetDataValidationCount()
+        {
+            int num;
+            if (!this.IsValid())
+            {
+                num = 0;
+            }
+            else if (this.m_pBookInfo->pSheetDef == null)
+            {
+                this.SetError(xlErrorNo.errSheetNo);
+                num = 0;
+            }
+            else
+            {
+                num = Module1.aim(this.m_pBookInfo->pSheetDef);
+            }
+            return num;
+        }
+
+        public unsafe DataValidation GetDataValidation(int index)
+        {
+            DataValidation validation;
+            CT_dataValidation* validationAt;
+            DataValidation validation2;
+            string strText = null;
+            string str2 = null;
+            validation2 = new DataValidation {
+                sqref = null
+            };
+            if (!this.IsValid())
+            {
+                validation = validation2;
+            }
+            else if (this.m_pBookInfo->pSheetDef == null)
+            {
+                this.SetError(xlErrorNo.errSheetNo);
+                validation = validation2;
+            }
+            else
+            {
+                validationAt = Module1.ail(this.m_pBookInfo->pSheetDef, index);
+                if (validationAt != null)
+                {
+                    validation2.type = Module1.aik(Module1.agl(&validationAt->strType));
+                    validation2._operator = Module1.aij(Module1.agl(&validationAt->strOperator));
+                    validation2.allowBlank = Module1._wtoi(Module1.agl(&validationAt->strAllowBlank));
+                    validation2.showInputMessage = Module1._wtoi(Module1.agl(&validationAt->strShowInputMessage));
+                    validation2.showErrorMessage = Module1._wtoi(Module1.agl(&validationAt->strShowErrorMessage));
+                    validation2.errorTitle = new string(Module1.agl(&validationAt->strErrorTitle));
+                    validation2.error = new string(Module1.agl(&validationAt->strError));
+                    validation2.promptTitle = new string(Module1.agl(&validationAt->strPromptTitle));
+                    validation2.prompt = new string(Module1.agl(&validationAt->strPrompt));
+                    validation2.sqref = new string(Module1.agl(&validationAt->strSqref));
+                    validation2.errorTitle = new string(Module1.agl(&validationAt->strErrorTitle));
+                    switch (validation2.type)
+                    {
+                        case 3:
+                        case 7:
+                            if (validationAt->pFormula1 != null)
+                            {
+                                validation2.data = new string(Module1.agl(&validationAt->pFormula1->strValue));
+                            }
+                            break;
+
+                        default:
+                            if (validationAt->pFormula1 != null)
+                            {
+                                strText = new string(Module1.agl(&validationAt->pFormula1->strValue));
+                                double result = 0.0;
+                                if (double.TryParse(strText, out result))
+                                {
+                                    validation2.min = result;
+                                }
+                                else
+                                {
+                                    validation2.data = strText;
+                                }
+                            }
+                            if (validationAt->pFormula2 != null)
+                            {
+                                str2 = new string(Module1.agl(&validationAt->pFormula2->strValue));
+                                double num2 = 0.0;
+                                if (double.TryParse(str2, out num2))
+                                {
+                                    validation2.max = num2;
+                                }
+                                else
+                                {
+                                    validation2.data2 = str2;
+                                }
+                            }
+                            break;
+                    }
+                }
+                validation = validation2;
+            }
+            return validation;
+        }
+
+        public unsafe string[] GetImageNames()
+        {
+            string[] source = null;
+            char** ppszImageNames = null;
+            int num2;
+            int num;
+            string[] strArray;
+            if (!this.IsValid())
+            {
+                strArray = null;
+            }
+            else if (this.m_pBookInfo->pSheetDef == null)
+            {
+                this.SetError(xlErrorNo.errSheetNo);
+                strArray = null;
+            }
+            else
+            {
+                num2 = Module1.adf(this.m_pBookInfo->pSheetDef, null);
+                if (num2 <= 0)
+                {
+                    strArray = null;
+                }
+                else
+                {
+                    uint length = (uint)(num2 + 1);
+                    uint num3 = (length <= 0x3fffffff) ? (length * 4) : uint.MaxValue;
+                    ppszImageNames = (char**)Module1.aib(num3);
+                    ppszImageNames[num2] = null;
+                    for (num = 0; num < num2; num++)
+                    {
+                        char* lpMem = (char*)Module1.aib(0x82);
+                        ppszImageNames[num] = lpMem;
+                        Module1.memset(ppszImageNames[num], 0, 0x82);
+                    }
+                    Module1.adf(this.m_pBookInfo->pSheetDef, ppszImageNames);
+                    source = new string[num2];
+                    for (num = 0; num < num2; num++)
+                    {
+                        source[num] = new string(ppszImageNames[num]);
+                        Module1.aia((void*)ppszImageNames[num]);
+                    }
+                    Module1.aia((void*)ppszImageNames);
+                    strArray = source;
+                }
+            }
+            return strArray;
+        }
+
+        public unsafe void DeleteImage(string imageName)
+        {
+            uint length;
+            uint num2;
+            this.SetError(xlErrorNo.errNone);
+            if (!this.IsValid())
+            {
+                this.SetError(xlErrorNo.errSheetNo);
+            }
+            else if (this.m_pBookInfo->pSheetDef == null)
+            {
+                this.SetError(xlErrorNo.errSheetNo);
+            }
+            else
+            {
+                length = (uint)(imageName.Length + 1);
+                num2 = (length <= 0x7fffffff) ? (length * 2) : uint.MaxValue;
+                char* lpstr = (char*)Module1.aib(num2);
+                this.StringToWCHAR(imageName, lpstr);
+                if (Module1.adg(this.m_pBookInfo->pSheetDef, lpstr) == 0)
+                {
+                    this.SetError(xlErrorNo.errNoData);
+                }
+                Module1.aia((void*)lpstr);
+            }
+        }
+
+        public string Func
+        {
+            set
+            {
+                this.Func2(value, null);
+            }
+        }
+
+        public string Format
+        {
+            set
+            {
+                if (this.IsValid() && this.IsValidString(value))
+                {
+                    if (value.Length > 0xff)
+                    {
+                        this.SetError(xlErrorNo.errParam);
+                    }
+                    else
+                    {
+                        value = value.Replace("G/標準", "General");
+                        value = value.Replace("g/標準", "General");
+                        value = value.Replace("赤", "Red");
+                        value = value.Replace("色", "Color");
+                        value = value.Replace("青", "Blue");
+                        value = value.Replace("緑", "Green");
+                        value = value.Replace("黄", "Yellow");
+                        value = value.Replace("白", "White");
+                        value = value.Replace("黒", "Black");
+                        value = value.Replace("水", "Cyan");
+                        value = value.Replace("紫", "Magenta");
+                        this.SetAttr(xlAttr.xAttrFormat, value, 0.0, 0);
+                    }
+                }
+            }
+        }
+
+        public string FontName
+        {
+            set
+            {
+                if (this.IsValid() && this.IsValidString(value))
+                {
+                    if (value.Length > 0x20)
+                    {
+                        this.SetError(xlErrorNo.errParam);
+                    }
+                    else
+                    {
+                        this.SetAttr(xlAttr.xAttrFontName, value, 0.0, 0);
+                    }
+                }
+            }
+        }
+
+        public double FontPoint
+        {
+            set
+            {
+                if (this.IsValid())
+                {
+                    if ((value < 1.0) || (value > 409.0))
+                    {
+                        this.SetError(xlErrorNo.errParam);
+                    }
+                    else
+                    {
+                        this.SetAttr(xlAttr.xAttrFontHeight, "", value, 0);
+                    }
+                }
+            }
+        }
+
+        public Color FontColor
+        {
+            set
+            {
+                if (this.IsValid())
+                {
+                    this.SetAttr(xlAttr.xAttrFontColorFG, "", 0.0, value.ToArgb() & 0xffffff);
+                }
+            }
+        }
+
+        public xlColor FontColor2
+        {
+            set
+            {
+                if (this.IsValid())
+                {
+                    this.SetAttr(xlAttr.xAttrFontColorFG, "", 0.0, (int)value);
+                }
+            }
+        }
+
+        public xlFontStyle FontStyle
+        {
+            set
+            {
+                if (this.IsValid())
+                {
+                    this.SetAttr(xlAttr.xAttrFontStyle, "", 0.0, (int)value);
+                }
+            }
+        }
+
+        public xlFontULine FontULine
+        {
+            set
+            {
+                if (this.IsValid())
+                {
+                    this.SetAttr(xlAttr.xAttrFontULine, "", 0.0, (int)value);
+                }
+            }
+        }
+
+        public void LineRight(xlBorderStyle line, Color clr)
+        {
+            if (this.IsValid())
+            {
+                this.WriteLine(xlAttr.xAttrLineRight, line, clr.ToArgb() & 0xffffff);
+            }
+        }
+
+        public void LineRight(xlBorderStyle line, xlColor clr)
+        {
+            if (this.IsValid())
+            {
+                this.WriteLine(xlAttr.xAttrLineRight, line, (int)clr);
+            }
+        }
+
+        public void LineLeft(xlBorderStyle line, Color clr)
+        {
+            if (this.IsValid())
+            {
+                this.WriteLine(xlAttr.xAttrLineLeft, line, clr.ToArgb() & 0xffffff);
+            }
+        }
+
+        public void LineLeft(xlBorderStyle line, xlColor clr)
+        {
+            if (this.IsValid())
+            {
+                this.WriteLine(xlAttr.xAttrLineLeft, line, (int)clr);
+            }
+        }
+
+        public void LineTop(xlBorderStyle line, Color clr)
+        {
+            if (this.IsValid())
+            {
+                this.WriteLine(xlAttr.xAttrLineTop, line, clr.ToArgb() & 0xffffff);
+            }
+        }
+
+        public void LineTop(xlBorderStyle line, xlColor clr)
+        {
+            if (this.IsValid())
+            {
+                this.WriteLine(xlAttr.xAttrLineTop, line, (int)clr);
+            }
+        }
+
+        public void LineBottom(xlBorderStyle line, Color clr)
+        {
+            if (this.IsValid())
+            {
+                this.WriteLine(xlAttr.xAttrLineBottom, line, clr.ToArgb() & 0xffffff);
+            }
+        }
+
+        public void LineBottom(xlBorderStyle line, xlColor clr)
+        {
+            if (this.IsValid())
+            {
+                this.WriteLine(xlAttr.xAttrLineBottom, line, (int)clr);
+            }
+        }
+
+        public void LineRightUp(xlBorderStyle line, Color clr)
+        {
+            if (this.IsValid())
+            {
+                this.WriteLine(xlAttr.xAttrLineRightUp, line, clr.ToArgb() & 0xffffff);
+            }
+        }
+
+        public void LineRightUp(xlBorderStyle line, xlColor clr)
+        {
+            if (this.IsValid())
+            {
+                this.WriteLine(xlAttr.xAttrLineRightUp, line, (int)clr);
+            }
+        }
+
+        public void LineLeftUp(xlBorderStyle line, Color clr)
+        {
+            if (this.IsValid())
+            {
+                this.WriteLine(xlAttr.xAttrLineLeftUp, line, clr.ToArgb() & 0xffffff);
+            }
+        }
+
+        public void LineLeftUp(xlBorderStyle line, xlColor clr)
+        {
+            if (this.IsValid())
+            {
+                this.WriteLine(xlAttr.xAttrLineLeftUp, line, (int)clr);
+            }
+        }
+
+        public xlPatternType Pattern
+        {
+            set
+            {
+                if (this.IsValid())
+                {
+                    this.SetAttr(xlAttr.xAttrPattern, "", 0.0, (int)value);
+                }
+            }
+        }
+
+        public Color ForeColor
+        {
+            set
+            {
+                if (this.IsValid())
+                {
+                    this.SetAttr(xlAttr.xAttrPatternColorFG, "", 0.0, value.ToArgb() & 0xffffff);
+                }
+            }
+        }
+
+        public xlColor ForeColor2
+        {
+            set
+            {
+                if (this.IsValid())
+                {
+                    this.SetAttr(xlAttr.xAttrPatternColorFG, "", 0.0, (int)value);
+                }
+            }
+        }
+
+        public Color BackColor
+        {
+            set
+            {
+                if (this.IsValid())
+                {
+                    this.SetAttr(xlAttr.xAttrPatternColorBG, "", 0.0, value.ToArgb() & 0xffffff);
+                }
+            }
+        }
+
+        public xlColor BackColor2
+        {
+            set
+            {
+                if (this.IsValid())
+                {
+                    this.SetAttr(xlAttr.xAttrPatternColorBG, "", 0.0, (int)value);
+                }
+            }
+        }
+
+        public xlPosHorz PosHorz
+        {
+            set
+            {
+                if (this.IsValid())
+                {
+                    this.SetAttr(xlAttr.xAttrAlignHorz, "", 0.0, (int)value);
+                }
+            }
+        }
+
+        public xlPosVert PosVert
+        {
+            set
+            {
+                if (this.IsValid())
+                {
+                    this.SetAttr(xlAttr.xAttrAlignVert, "", 0.0, (int)value);
+                }
+            }
+        }
+
+        public xlPosTurn PosTurn
+        {
+            set
+            {
+                if (this.IsValid())
+                {
+                    this.SetAttr(xlAttr.xAttrAlignRot, "", 0.0, (int)value);
+                }
+            }
+        }
+
+        public bool OverReturn
+        {
+            [param: MarshalAs(UnmanagedType.U1)]
+            set
+            {
+                if (this.IsValid())
+                {
+                    this.SetAttr(xlAttr.xAttrOverReturn, "", 0.0, value ? 1 : 0);
+                }
+            }
+        }
+
+        public bool Fit
+        {
+            [param: MarshalAs(UnmanagedType.U1)]
+            set
+            {
+                if (this.IsValid())
+                {
+                    this.SetAttr(xlAttr.xAttrAlignFit, "", 0.0, value ? 1 : 0);
+                }
+            }
+        }
+
+        public bool Joint
+        {
+            [param: MarshalAs(UnmanagedType.U1)]
+            set
+            {
+                if (this.IsValid())
+                {
+                    this.SetAttr(xlAttr.xAttrJoint, "", 0.0, value ? 1 : 0);
+                }
+            }
+        }
+
+        public bool Locked
+        {
+            [param: MarshalAs(UnmanagedType.U1)]
+            set
+            {
+                if (this.IsValid())
+                {
+                    this.SetAttr(xlAttr.xAttrLocked, "", 0.0, value ? 1 : 0);
+                }
+            }
+        }
+
+        public unsafe bool Break
+        {
+            [param: MarshalAs(UnmanagedType.U1)]
+            set
+            {
+                int num;
+                int num2;
+                int num3 = 0;
+                int num4 = 0;
+                if (this.IsValid())
+                {
+                    if (this.m_pBookInfo->pSheetDef == null)
+                    {
+                        this.SetError(xlErrorNo.errSheetNo);
+                    }
+                    else
+                    {
+                        this.GetCurrentPos(ref num4, ref num3);
+                        if (num4 != -1)
+                        {
+                            num = !value ? 1 : 0;
+                            Module1.acr(this.m_pBookInfo->pSheetDef, num4, num);
+                        }
+                        if (num3 != -1)
+                        {
+                            num2 = !value ? 1 : 0;
+                            Module1.acs(this.m_pBookInfo->pSheetDef, num3, num2);
+                        }
+                    }
+                }
+            }
+        }
+
+        public XlsxCrt Cell(string cell)
+        {
+            XlsxCrt crt = this.Cell(cell, 0, 0);
+            return crt;
+        }
+
+        public XlsxCrt CellOff(string cell, int cx, int cy)
+        {
+            XlsxCrt crt = this.Cell(cell, cx, cy);
+            return crt;
+        }
+
+        public unsafe XlsxCrt Pos(int sx, int sy, int ex, int ey)
+        {
+            XlsxCrt crt;
+            if (this.IsValid())
+            {
+                this.m_strCell = new string(this.SetPos(sx, sy, ex, ey));
+                crt = this;
+            }
+            else
+            {
+                crt = this;
+            }
+            return crt;
+        }
+
+        public XlsxCrt Pos(int sx, int sy)
+        {
+            XlsxCrt crt = this.Pos(sx, sy, -1, -1);
+            return crt;
+        }
+
+        public XlsxCrt PosOff(int sx, int sy, int ex, int ey)
+        {
+            XlsxCrt crt = this.Pos(sx, sy, ex, ey);
+            return crt;
+        }
+
+        public uint WaitTimeout
+        {
+            set
+            {
+                this.m_dwTimeout = value;
+            }
+        }
+
+        public unsafe bool InitFormulaAnswer
+        {
+            [param: MarshalAs(UnmanagedType.U1)]
+            set
+            {
+                if (this.IsValid())
+                {
+                    this.m_pBookInfo->bInitFormulaAnswer = value ? 1 : 0;
+                }
+            }
+        }
+
+        public unsafe bool FullCalcOnLoad
+        {
+            [param: MarshalAs(UnmanagedType.U1)]
+            set
+            {
+                if (this.IsValid())
+                {
+                    this.m_pBookInfo->bFullCalcOnLoad = value ? 1 : 0;
+                }
+            }
+        }
+
+        public unsafe bool ImageFileNonDeleteMode
+        {
+            [param: MarshalAs(UnmanagedType.U1)]
+            set
+            {
+                if (this.IsValid())
+                {
+                    Module1.adi(this.m_pBookInfo->hBook, value ? 1 : 0);
+                }
+            }
+        }
+
+        public unsafe bool IsDspZeros
+        {
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                bool flag;
+                if (this.IsValid())
+                {
+                    if (this.m_pBookInfo->pSheetDef == null)
+                    {
+                        this.SetError(xlErrorNo.errSheetNo);
+                        flag = true;
+                    }
+                    else
+                    {
+                        int num = Module1.alo(this.m_pBookInfo->pSheetDef);
+                        flag = (num != 1) ? false : true;
+                    }
+                }
+                else
+                {
+                    flag = true;
+                }
+                return flag;
+            }
+        }
+
+        public unsafe bool ChangeRefSheetAddress
+        {
+            [param: MarshalAs(UnmanagedType.U1)]
+            set
+            {
+                bool flag = true;
+                if (this.IsValid())
+                {
+                    int num = (value == flag) ? 1 : 0;
+                    Module1.adb(this.m_pBookInfo->pSheetDef, num);
+                }
+            }
+            [return: MarshalAs(UnmanagedType.U1)]
+            get
+            {
+                bool flag;
+                if (this.IsValid())
+                {
+                    if (this.m_pBookInfo->pSheetDef == null)
+                    {
+                        this.SetError(xlErrorNo.errSheetNo);
+                        flag = true;
+                    }
+                    else
+                    {
+                        int num = Module1.ada(this.m_pBookInfo->pSheetDef);
+                        flag = (num != 1) ? false : true;
+                    }
+                }
+                else
+                {
+                    flag = false;
+                }
+                return flag;
+            }
+        }
+
+        public xlErrorNo ErrorNo
+        {
+            get
+            {
+                return this.m_nErrorNo;
+            }
+        }
+
+        public string ErrorMessage
+        {
+            get
+            {
+                ResourceManager manager;
+                string str = null;
+                if (this.m_nErrorNo != xlErrorNo.errNone)
+                {
+                    manager = new ResourceManager("ExcelCrtNET.My", System.Reflection.Assembly.GetExecutingAssembly());
+                    switch (this.m_nErrorNo)
+                    {
+                        case xlErrorNo.errDontOpen:
+                            str = manager.GetString("errDontOpen");
+                            break;
+
+                        case xlErrorNo.errFileHandle:
+                            str = manager.GetString("errFileHandle");
+                            break;
+
+                        case xlErrorNo.errNotOpen:
+                            str = manager.GetString("errNotOpen");
+                            break;
+
+                        case xlErrorNo.errSheetNo:
+                            str = manager.GetString("errSheetNo");
+                            break;
+
+                        case xlErrorNo.errWrite:
+                            str = manager.GetString("errWrite");
+                            break;
+
+                        case xlErrorNo.errAction:
+                            str = manager.GetString("errAction");
+                            break;
+
+                        case xlErrorNo.errDataCat:
+                            str = manager.GetString("errDataCat");
+                            break;
+
+                        case xlErrorNo.errValue:
+                            str = manager.GetString("errErrorValue");
+                            break;
+
+                        case xlErrorNo.errComboFile:
+                            str = manager.GetString("errComboFile");
+                            break;
+
+                        case xlErrorNo.errClear:
+                            str = manager.GetString("errClear");
+                            break;
+
+                        case xlErrorNo.errCopy:
+                            str = manager.GetString("errCopy");
+                            break;
+
+                        case xlErrorNo.errPaste:
+                            str = manager.GetString("errPaste");
+                            break;
+
+                        case xlErrorNo.errInsert:
+                            str = manager.GetString("errInsert");
+                            break;
+
+                        case xlErrorNo.errDelete:
+                            str = manager.GetString("errDelete");
+                            break;
+
+                        case xlErrorNo.errLength:
+                            str = manager.GetString("errLength");
+                            break;
+
+                        case xlErrorNo.errLocate:
+                            str = manager.GetString("errLocate");
+                            break;
+
+                        case xlErrorNo.errAttr:
+                            str = manager.GetString("errAttr");
+                            break;
+
+                        case xlErrorNo.errParam:
+                            str = manager.GetString("errParam");
+                            break;
+
+                        case xlErrorNo.errNoData:
+                            str = manager.GetString("errNoData");
+                            break;
+
+                        case xlErrorNo.errEndOfData:
+                            str = manager.GetString("errEndOfData");
+                            break;
+
+                        case xlErrorNo.errVarPoint:
+                            str = manager.GetString("errVarPoint");
+                            break;
+
+                        case xlErrorNo.errBreakCount:
+                            str = manager.GetString("errBreakCount");
+                            break;
+
+                        case xlErrorNo.errMemory1:
+                            str = manager.GetString("errMemory1");
+                            break;
+
+                        case xlErrorNo.errMemory2:
+                            str = manager.GetString("errMemory2");
+                            break;
+
+                        case xlErrorNo.errOther:
+                            str = manager.GetString("errOther");
+                            break;
+
+                        case xlErrorNo.errFunction:
+                            str = manager.GetString("errFunction");
+                            break;
+
+                        case xlErrorNo.errCreate:
+                            str = manager.GetString("errCreate");
+                            break;
+
+                        case xlErrorNo.errTempCreate:
+                            str = manager.GetString("errTempCreate");
+                            break;
+
+                        case xlErrorNo.errTempOpen:
+                            str = manager.GetString("errTempOpen");
+                            break;
+
+                        case xlErrorNo.errStream:
+                            str = manager.GetString("errStream");
+                            break;
+
+                        case xlErrorNo.errProtect:
+                            str = manager.GetString("errProtect");
+                            break;
+
+                        case xlErrorNo.errDoubleOpen:
+                            str = manager.GetString("errDoubleOpen");
+                            break;
+
+                        case xlErrorNo.errMutex:
+                            str = manager.GetString("errMutex");
+                            break;
+
+                        case xlErrorNo.errMaxFileName:
+                            str = manager.GetString("errMaxFileName");
+                            break;
+
+                        case xlErrorNo.errInvalidFileName:
+                            str = manager.GetString("errInvalidFileName");
+                            break;
+
+                        case xlErrorNo.errEmbedFile:
+                            str = manager.GetString("errEmbedFile");
+                            break;
+
+                        default:
+                            str = manager.GetString("errError");
+                            break;
+                    }
+                }
+                return str;
+            }
+        }
+
+        public unsafe string GetFileName()
+        {
+            string str = new string(this.m_pBookInfo->szFileName);
+            return str;
+        }
+
+        public unsafe int GetOpenMode()
+        {
+            int num = this.m_pBookInfo->hBackUp;
+            return num;
+        }
+
+        public void GetVersion(ref int version)
+        {
+            if (this.IsValid())
+            {
+                version = 0x7d7;
+            }
+        }
+
+        public void GetVersionExA(ref int version)
+        {
+            if (this.IsValid())
+            {
+                version = 2;
+            }
+        }
+
+        public unsafe void SetPageMode2(int orientation, int scale, int papersize, int pagestart)
+        {
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else
+                {
+                    xlErrorNo num = xlErrorNo.errNone;
+                    if (Module1.acj(this.m_pBookInfo->pSheetDef, papersize, scale, orientation, -1) == 0)
+                    {
+                        num = xlErrorNo.errParam;
+                    }
+                    this.SetError(num);
+                }
+            }
+        }
+
+        public unsafe void SetMargin2(int left, int right, int top, int bottom, int header, int footer)
+        {
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else
+                {
+                    xlErrorNo num = xlErrorNo.errNone;
+                    if (Module1.ach(this.m_pBookInfo->pSheetDef, ((double)left) / 25.4, ((double)right) / 25.4, ((double)top) / 25.4, ((double)bottom) / 25.4, ((double)header) / 25.4, ((double)footer) / 25.4) == 0)
+                    {
+                        num = xlErrorNo.errParam;
+                    }
+                    this.SetError(num);
+                }
+            }
+        }
+
+        public unsafe void SetPrintCenter(int center)
+        {
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else
+                {
+                    int num2;
+                    xlErrorNo num = xlErrorNo.errNone;
+                    num2 = (center == 0) ? 4 : center;
+                    if (Module1.acl(this.m_pBookInfo->pSheetDef, num2) == 0)
+                    {
+                        num = xlErrorNo.errParam;
+                    }
+                    this.SetError(num);
+                }
+            }
+        }
+
+        public unsafe void SetSheetMode([MarshalAs(UnmanagedType.U1)] bool gridline, [MarshalAs(UnmanagedType.U1)] bool blackwhite, [MarshalAs(UnmanagedType.U1)] bool draft, [MarshalAs(UnmanagedType.U1)] bool headno, int comment, int order)
+        {
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else
+                {
+                    xlErrorNo num = xlErrorNo.errNone;
+                    if (Module1.acj(this.m_pBookInfo->pSheetDef, -1, -1, -1, order) == 0)
+                    {
+                        num = xlErrorNo.errParam;
+                    }
+                    this.SetError(num);
+                }
+            }
+        }
+
+        public unsafe void RowCopyEx(int sheetno, int sy, int dy, int count)
+        {
+            xlErrorNo num2;
+            CXlsxSheetData* pSheetData;
+            if (this.IsValid())
+            {
+                if (((sy < 0) || (sy > 0xfffff)) || ((((dy < 0) || (dy > 0xfffff)) && (dy != -1)) || ((dy + count) > 0x100000)))
+                {
+                    this.SetError(xlErrorNo.errLocate);
+                }
+                else
+                {
+                    num2 = xlErrorNo.errNone;
+                    if (this.m_pBookInfo->pSheetDef == null)
+                    {
+                        this.SetError(xlErrorNo.errSheetNo);
+                    }
+                    else if (Module1.akn(this.m_pBookInfo->pSheetDef, sy, count) == 0)
+                    {
+                        this.SetError(xlErrorNo.errCopy);
+                    }
+                    else
+                    {
+                        pSheetData = Module1.ami(this.m_pBookInfo->hBook, sheetno);
+                        if (pSheetData == null)
+                        {
+                            this.SetError(xlErrorNo.errSheetNo);
+                        }
+                        else
+                        {
+                            if (Module1.akm(pSheetData, dy) == 0)
+                            {
+                                num2 = xlErrorNo.errCopy;
+                            }
+                            this.SetError(num2);
+                        }
+                    }
+                }
+            }
+        }
+
+        public unsafe void GetAttrCnt(ref int attr, ref int format, ref int font)
+        {
+            if (this.IsValid())
+            {
+                attr = Module1.ake(this.m_pBookInfo->hBook);
+                if (attr < 0)
+                {
+                    attr = 0;
+                }
+                format = Module1.akd(this.m_pBookInfo->hBook);
+                if (format < 0)
+                {
+                    format = 0;
+                }
+                font = Module1.akc(this.m_pBookInfo->hBook);
+                if (font < 0)
+                {
+                    font = 0;
+                }
+            }
+        }
+
+        public unsafe void Close()
+        {
+            if (this.m_pFile != null)
+            {
+                Module1.xv(this.m_pFile);
+            }
+        }
+
+        public unsafe int Seek(int off, uint mode)
+        {
+            int num;
+            if (this.m_pFile == null)
+            {
+                num = 0;
+            }
+            else
+            {
+                num = Module1.xy(this.m_pFile, off, mode);
+            }
+            return num;
+        }
+
+        public unsafe void FontHeight(string fontname, int point, ref int height)
+        {
+            sbyte* lpstr;
+            int num;
+            int length = fontname.Length;
+            lpstr = (sbyte*)Module1.aib((uint)((length * 2) + 1));
+            this.StringToLPSTR(fontname, lpstr);
+            num = Module1.GetFontHeight(point);
+            Module1.aia((void*)lpstr);
+            height = num;
+        }
+
+        public unsafe int GetfMCellCnt()
+        {
+            int num;
+            if (!this.IsValid())
+            {
+                num = 0;
+            }
+            else if (this.m_pBookInfo->pSheetDef == null)
+            {
+                this.SetError(xlErrorNo.errSheetNo);
+                num = 0;
+            }
+            else
+            {
+                num = Module1.ajz(this.m_pBookInfo->pSheetDef);
+            }
+            return num;
+        }
+
+        public unsafe int GetColXfNo(int column)
+        {
+            int num;
+            if (!this.IsValid())
+            {
+                num = 0;
+            }
+            else if (this.m_pBookInfo->pSheetDef == null)
+            {
+                this.SetError(xlErrorNo.errSheetNo);
+                num = 0;
+            }
+            else
+            {
+                num = Module1.acn(this.m_pBookInfo->pSheetDef, column);
+            }
+            return num;
+        }
+
+        public unsafe void GetBreakCnt(ref int vcount, ref int hcount)
+        {
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else
+                {
+                    vcount = Module1.ajq(this.m_pBookInfo->pSheetDef);
+                    hcount = Module1.ajp(this.m_pBookInfo->pSheetDef);
+                }
+            }
+        }
+
+        public unsafe Color[] GetPalette()
+        {
+            int num;
+            Color[] colorArray;
+            Color[] colorArray2 = null;
+            if (!this.IsValid())
+            {
+                colorArray = null;
+            }
+            else
+            {
+                if (this.m_pPalettes != null)
+                {
+                    Module1.aia((void*)this.m_pPalettes);
+                    this.m_pPalettes = null;
+                }
+                CT_rgbColor* colorAt;
+                int paletteCount = Module1.aig(this.m_pBookInfo->hBook);
+                if (paletteCount <= 0)
+                {
+                    colorArray = null;
+                }
+                else
+                {
+                    uint* ptr2 = (uint*)Module1.aib(0x100);
+                    this.m_pPalettes = ptr2;
+                    Module1.memset(this.m_pPalettes, 0xff, 0x100);
+                    colorArray2 = new Color[0x40];
+                    for (num = 0; num < 0x40; num++)
+                    {
+                        colorAt = Module1.aif(this.m_pBookInfo->hBook, num);
+                        this.m_pPalettes[num] = Module1.hexToUint(Module1.agl(&colorAt->strRgb));
+                        colorArray2[num] = Color.FromArgb(0xff, (int)(this.m_pPalettes[num] & 0xff), (int)((this.m_pPalettes[num] >> 8) & 0xff), (int)((this.m_pPalettes[num] >> 0x10) & 0xff));
+                    }
+                    colorArray = colorArray2;
+                }
+            }
+            return colorArray;
+        }
+
+        public unsafe void GetShapeCnt(ref int count, ref int pos)
+        {
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else
+                {
+                    count = Module1.ajm(this.m_pBookInfo->pSheetDef);
+                    pos = 0;
+                }
+            }
+        }
+
+        public void GetShapeType(ref int typeshape, ref int pos)
+        {
+            if (this.IsValid())
+            {
+                typeshape = 0;
+                pos++;
+            }
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public unsafe bool GetTextBoxInfo(int pos, ref TextBoxInfo textboxinfo)
+        {
+            int num;
+            bool flag;
+            if (!this.IsValid())
+            {
+                flag = false;
+            }
+            else if (this.m_pBookInfo->pSheetDef == null)
+            {
+                this.SetError(xlErrorNo.errSheetNo);
+                flag = false;
+            }
+            else
+            {
+                CXlsxDrawValue* drawAt = Module1.ajj(this.m_pBookInfo->pSheetDef, pos);
+                if (drawAt == null)
+                {
+                    flag = false;
+                }
+                else if (drawAt->pText == null)
+                {
+                    flag = false;
+                }
+                else
+                {
+                    textboxinfo.alcV = (short)drawAt->nAlcV;
+                    textboxinfo.rot = (short)drawAt->nRot;
+                    textboxinfo.row = (int)Module1.aej(&drawAt->paragraphs);
+                    textboxinfo.col = new int[textboxinfo.row];
+                    for (num = 0; num < textboxinfo.row; num++)
+                    {
+                        CXlsxDrawTxBody_p* txBody = *((CXlsxDrawTxBody_p**)Module1.ael(&drawAt->paragraphs, (uint)num));
+                        if (num == 0)
+                        {
+                            textboxinfo.alcH = (short)Module1.ajf(Module1.agl(&txBody->strAlign));
+                        }
+                        if (textboxinfo.alcH < 0)
+                        {
+                            textboxinfo.alcH = 0;
+                        }
+                        textboxinfo.col[num] = (int)Module1.aed(&txBody->runs);
+                    }
+                    switch (textboxinfo.rot)
+                    {
+                        case 1:
+                        case 7:
+                            switch (textboxinfo.alcH)
+                            {
+                                case 1:
+                                    switch (textboxinfo.alcV)
+                                    {
+                                        case 1:
+                                            textboxinfo.alcV = 2;
+                                            textboxinfo.alcH = 6;
+                                            break;
+
+                                        case 3:
+                                            textboxinfo.alcV = 2;
+                                            textboxinfo.alcH = 5;
+                                            break;
+                                    }
+                                    break;
+
+                                case 5:
+                                    switch (textboxinfo.alcV)
+                                    {
+                                        case 1:
+                                            textboxinfo.alcH = 6;
+                                            break;
+
+                                        case 2:
+                                            textboxinfo.alcV = 1;
+                                            textboxinfo.alcH = 1;
+                                            break;
+
+                                        case 3:
+                                            textboxinfo.alcV = 1;
+                                            break;
+                                    }
+                                    break;
+
+                                case 6:
+                                    switch (textboxinfo.alcV)
+                                    {
+                                        case 1:
+                                            textboxinfo.alcV = 3;
+                                            break;
+
+                                        case 2:
+                                            textboxinfo.alcV = 3;
+                                            textboxinfo.alcH = 1;
+                                            break;
+
+                                        case 3:
+                                            textboxinfo.alcV = 3;
+                                            textboxinfo.alcH = 5;
+                                            break;
+                                    }
+                                    break;
+
+                                default:
+                                    switch (textboxinfo.alcV)
+                                    {
+                                        case 1:
+                                            textboxinfo.alcV = (short)((drawAt->nStyle == 0) ? 1 : 2);
+                                            textboxinfo.alcH = 6;
+                                            break;
+
+                                        case 2:
+                                            textboxinfo.alcV = (short)((drawAt->nStyle == 0) ? 1 : 2);
+                                            textboxinfo.alcH = 1;
+                                            break;
+
+                                        case 3:
+                                            textboxinfo.alcV = (short)((drawAt->nStyle == 0) ? 1 : 2);
+                                            textboxinfo.alcH = 5;
+                                            break;
+                                    }
+                                    break;
+                            }
+                            break;
+
+                        case 4:
+                            switch (textboxinfo.alcH)
+                            {
+                                case 1:
+                                    switch (textboxinfo.alcV)
+                                    {
+                                        case 1:
+                                            textboxinfo.alcV = 2;
+                                            textboxinfo.alcH = 6;
+                                            break;
+
+                                        case 2:
+                                            textboxinfo.alcV = 2;
+                                            textboxinfo.alcH = 1;
+                                            break;
+
+                                        default:
+                                            textboxinfo.alcV = 2;
+                                            textboxinfo.alcH = 5;
+                                            break;
+                                    }
+                                    break;
+
+                                case 5:
+                                    switch (textboxinfo.alcV)
+                                    {
+                                        case 1:
+                                            textboxinfo.alcV = 1;
+                                            textboxinfo.alcH = 6;
+                                            break;
+
+                                        case 2:
+                                            textboxinfo.alcV = 1;
+                                            textboxinfo.alcH = 1;
+                                            break;
+
+                                        default:
+                                            textboxinfo.alcV = 1;
+                                            textboxinfo.alcH = 5;
+                                            break;
+                                    }
+                                    break;
+
+                                case 6:
+                                    switch (textboxinfo.alcV)
+                                    {
+                                        case 1:
+                                            textboxinfo.alcV = 3;
+                                            textboxinfo.alcH = 6;
+                                            break;
+
+                                        case 2:
+                                            textboxinfo.alcV = 3;
+                                            textboxinfo.alcH = 1;
+                                            break;
+
+                                        default:
+                                            textboxinfo.alcV = 3;
+                                            textboxinfo.alcH = 5;
+                                            break;
+                                    }
+                                    break;
+                            }
+                            break;
+
+                        case 5:
+                            switch (textboxinfo.alcH)
+                            {
+                                case 1:
+                                    switch (textboxinfo.alcV)
+                                    {
+                                        case 1:
+                                            textboxinfo.alcV = 2;
+                                            textboxinfo.alcH = 5;
+                                            break;
+
+                                        case 2:
+                                            textboxinfo.alcV = 2;
+                                            textboxinfo.alcH = 1;
+                                            break;
+
+                                        default:
+                                            textboxinfo.alcV = 2;
+                                            textboxinfo.alcH = 6;
+                                            break;
+                                    }
+                                    break;
+
+                                case 5:
+                                    switch (textboxinfo.alcV)
+                                    {
+                                        case 1:
+                                            textboxinfo.alcV = 3;
+                                            textboxinfo.alcH = 5;
+                                            break;
+
+                                        case 2:
+                                            textboxinfo.alcV = 3;
+                                            textboxinfo.alcH = 1;
+                                            break;
+
+                                        default:
+                                            textboxinfo.alcV = 3;
+                                            textboxinfo.alcH = 6;
+                                            break;
+                                    }
+                                    break;
+
+                                case 6:
+                                    switch (textboxinfo.alcV)
+                                    {
+                                        case 1:
+                                            textboxinfo.alcV = 1;
+                                            textboxinfo.alcH = 5;
+                                            break;
+
+                                        case 2:
+                                            textboxinfo.alcV = 1;
+                                            textboxinfo.alcH = 1;
+                                            break;
+
+                                        default:
+                                            textboxinfo.alcV = 1;
+                                            textboxinfo.alcH = 6;
+                                            break;
+                                    }
+                                    break;
+                            }
+                            break;
+                    }
+                    flag = true;
+                }
+            }
+            return flag;
+        }
+
+        public unsafe void GetTextBoxData(int pos, int row, int col, ref TextBoxData textboxdata)
+        {
+            if (this.IsValid())
+            {
+                if (this.m_pBookInfo->pSheetDef == null)
+                {
+                    this.SetError(xlErrorNo.errSheetNo);
+                }
+                else
+                {
+                    CXlsxDrawTxBody_r* ttxbody_rPtr;
+                    CXlsxDrawValue* drawAt = Module1.ajj(this.m_pBookInfo->pSheetDef, pos);
+                    if (drawAt != null)
+                    {
+                        CXlsxDrawTxBody_p* txBody = *((CXlsxDrawTxBody_p**)Module1.ael(&drawAt->paragraphs, (uint)row));
+                        ttxbody_rPtr = *((CXlsxDrawTxBody_r**)Module1.aef(&txBody->runs, (uint)col));
+                        textboxdata.strText = new string(Module1.agl(&ttxbody_rPtr->strText));
+                        if (Module1.aje(Module1.agl(&ttxbody_rPtr->strText)) == 1)
+                        {
+                            CT_p* ctPtr;
+                            CT_txBody* body = drawAt->pTxBody;
+                            ctPtr = (CT_p*)Module1.abk((CXlsxBase*)body);
+                            if (ctPtr != null)
+                            {
+                                CT_r* ctPtr2 = (CT_r*)Module1.abk((CXlsxBase*)ctPtr);
+                                if ((ctPtr2 != null) && (ctPtr2->pText != null))
+                                {
+                                    textboxdata.strText = new string(Module1.agl(&ctPtr2->pText->strValue));
+                                }
+                            }
+                        }
+                        if (Module1.agl(&ttxbody_rPtr->strFontName) != null)
+                        {
+                            textboxdata.strFontName = new string(Module1.agl(&ttxbody_rPtr->strFontName));
+                        }
+                        if (ttxbody_rPtr->nFontSize != 0)
+                        {
+                            textboxdata.dblFontPoint = ((double)ttxbody_rPtr->nFontSize) / 100.0;
+                        }
+                        if (ttxbody_rPtr->nItalic != 0)
+                        {
+                            textboxdata.nFontStyle |= 1;
+                        }
+                        if (ttxbody_rPtr->nBold != 0)
+                        {
+                            textboxdata.nFontStyle |= 2;
+                        }
+                        if (Module1.agl(&ttxbody_rPtr->strULine) != null)
+                        {
+                            textboxdata.nFontULine = Module1.ajd(Module1.agl(&ttxbody_rPtr->strULine));
+                        }
+                        if (ttxbody_rPtr->nThemeColor != 0)
+                        {
+                            textboxdata.clrFontColor = this.GetSchemeColor(((this.GetThemeSchemeColorFromIndex(ttxbody_rPtr->nThemeColor) >> 0x10) & 0xff) | (this.GetThemeSchemeColorFromIndex(ttxbody_rPtr->nThemeColor) & 0xff00) | ((this.GetThemeSchemeColorFromIndex(ttxbody_rPtr->nThemeColor) << 0x10) & 0xff0000), ttxbody_rPtr->nLumMod, ttxbody_rPtr->nLumOff, ttxbody_rPtr->nShade);
+                        }
+                        else if (Module1.agm(&ttxbody_rPtr->strColorRGB) != 0)
+                        {
+                            textboxdata.clrFontColor = ((((int)Module1.hexToUint(Module1.agl(&ttxbody_rPtr->strColorRGB))) >> 0x10) & 0xff) | (((int)Module1.hexToUint(Module1.agl(&ttxbody_rPtr->strColorRGB))) & 0xff00) | ((((int)Module1.hexToUint(Module1.agl(&ttxbody_rPtr->strColorRGB))) << 0x10) & 0xff0000);
+                        }
+                        else
+                        {
+                            textboxdata.clrFontColor = 0;
+                        }
+                    }
+                }
+            }
+        }
+
+        public void WriteObjectData(int pos, int width, int height, [MarshalAs(UnmanagedType.U1)] bool oleflg, ref int pOffset)
+        {
+            this.IsValid();
+        }
+
+        public unsafe void ReleaseDevMode(IntPtr hDevMode)
+        {
+            if (this.m_pDevMode != null)
+            {
+                Module1.aia((void*)this.m_pDevMode);
+                this.m_pDevMode = null;
+            }
+            Module1.GlobalUnlock((void*)hDevMode);
+        }
+
+        public unsafe int GetDefCharWidth()
+        {
+            int num;
+            if ((this.m_pBookInfo != null) && (this.m_pBookInfo->hBook != 0) && (this.m_pBookInfo->pSheetDef != null))
+            {
+                if (this.m_pBookInfo->hDefWidth2 == 0)
+                {
+                    this.SetDefaultWidth();
+                }
+                if (this.m_pBookInfo->hDefWidth2 > 0)
+                {
+                    return this.m_pBookInfo->hDefWidth2;
+                }
+            }
+            if (this.m_pDefCharWidth > 0)
+            {
+                num = this.m_pDefCharWidth;
+            }
+            else
+            {
+                int num2 = 15;
+                num = (int)((((double)num2) / 2.0) + 0.5);
+            }
+            return num;
+        }
+
+        protected void SetError(xlErrorNo nErrorNo)
+        {
+            this.m_nErrorNo = (nErrorNo >= 0) ? nErrorNo : (xlErrorNo)(-(int)nErrorNo);
+        }
+
+        private unsafe void Initialize(int bInit)
+        {
+            this.SetPos(0, 0, 0, 0);
+            if (bInit == 1)
+            {
+                this.m_nErrorNo = xlErrorNo.errNone;
+            }
+        }
+
+        private unsafe void StringToLPSTR(string str, sbyte* lpstr)
+        {
+            int index;
+            char* pWideCharStr = null;
+            int length = str.Length;
+            uint num3 = (uint)(length + 1);
+            uint dwBytes = (num3 <= 0x7fffffff) ? (num3 * 2) : uint.MaxValue;
+            pWideCharStr = (char*)Module1.aib(dwBytes);
+            for (index = 0; index < length; index++)
+            {
+                pWideCharStr[index] = str[index];
+            }
+            pWideCharStr[length] = '\0';
+            Module1.WideCharToMultiByte(0, 0, pWideCharStr, -1, lpstr, (length * 2) + 1, null, null);
+            Module1.aia((void*)pWideCharStr);
+        }
+
+        private unsafe void StringToWCHAR(string str, char* lpstr)
+        {
+            if ((str != null) && (lpstr != null))
+            {
+                int num;
+                int length = str.Length;
+                for (num = 0; num < length; num++)
+                {
+                    lpstr[num] = str[num];
+                }
+                lpstr[length] = '\0';
+            }
+        }
+
+        private unsafe int _OpenBook(string strFileName, string strOverlay, tagBOOKINFO* pBookInfo, [MarshalAs(UnmanagedType.U1)] bool bEmbed)
+        {
+            int num;
+            string strPassword = (this.m_strPassword == "") ? null : this.m_strPassword;
+            num = this._OpenBook(strFileName, strOverlay, pBookInfo, bEmbed, strPassword);
+            return num;
+        }
+
+        private unsafe void _CloseBook([MarshalAs(UnmanagedType.U1)] bool mode, tagBOOKINFO* pBookInfo, Stream stream)
+        {
+            FileStream stream2;
+            xlErrorNo num3;
+            byte[] buffer;
+            string fileName = null;
+            stream2 = null;
+            buffer = null;
+            string path = null;
+            if (pBookInfo->bReadMode == 0)
+            {
+                this._CloseBook(mode, pBookInfo);
+            }
+            else if (this.IsValid())
+            {
+                num3 = xlErrorNo.errNone;
+                fileName = new string(pBookInfo->szFileName);
+                if (mode && (pBookInfo->hBackUp != 2))
+                {
+                    if (pBookInfo->bInitFormulaAnswer == 1)
+                    {
+                        Module1.aku(pBookInfo->hBook);
+                    }
+                    if (pBookInfo->bFullCalcOnLoad == 1)
+                    {
+                        Module1.akt(pBookInfo->hBook);
+                    }
+                    int num4 = this.SetCustom(pBookInfo) ? 1 : 0;
+                    int num5 = Module1.aks(pBookInfo->hBook);
+                    if (num5 == 0)
+                    {
+                        num3 = xlErrorNo.errWrite;
+                    }
+                    else
+                    {
+                        num5 = Module1.akr(pBookInfo->context, pBookInfo->szFileName);
+                        if (num5 == 0)
+                        {
+                            num3 = xlErrorNo.errWrite;
+                        }
+                        else
+                        {
+                            try
+                            {
+                                stream2 = new FileStream(fileName, FileMode.Open);
+                                buffer = new byte[(int)stream2.Length];
+                                stream2.Read(buffer, 0, (int)stream2.Length);
+                                stream.Write(buffer, 0, (int)stream2.Length);
+                                stream2.Close();
+                            }
+                            catch (Exception)
+                            {
+                                num3 = xlErrorNo.errStream;
+                            }
+                            finally
+                            {
+                                if (stream2 != null)
+                                {
+                                    stream2.Close();
+                                }
+                            }
+                        }
+                    }
+                }
+                File.Delete(fileName);
+                Module1.XTRACE_END();
+                if (pBookInfo->szPrimeFile[0] != '\0')
+                {
+                    path = new string(pBookInfo->szPrimeFile);
+                    File.Delete(path);
+                }
+                this.SetError(num3);
+                this.Initialize(0);
+            }
+        }
+
+        private unsafe void _CloseBook([MarshalAs(UnmanagedType.U1)] bool mode, tagBOOKINFO* pBookInfo)
+        {
+            int num3;
+            xlErrorNo num2;
+            string path = null;
+            if (this.IsValid())
+            {
+                num2 = xlErrorNo.errNone;
+                if (mode && (pBookInfo->hBackUp != 2))
+                {
+                    if (pBookInfo->bInitFormulaAnswer == 1)
+                    {
+                        Module1.aku(pBookInfo->hBook);
+                    }
+                    if (pBookInfo->bFullCalcOnLoad == 1)
+                    {
+                        Module1.akt(pBookInfo->hBook);
+                    }
+                    int num4 = this.SetCustom(pBookInfo) ? 1 : 0;
+                    num3 = Module1.aks(pBookInfo->hBook);
+                    if (num3 == 0)
+                    {
+                        num2 = xlErrorNo.errWrite;
+                    }
+                    else
+                    {
+                        num3 = Module1.akr(pBookInfo->context, pBookInfo->szFileName);
+                        if (num3 == 0)
+                        {
+                            num2 = xlErrorNo.errWrite;
+                        }
+                    }
+                }
+                Module1.XTRACE_END();
+                if (pBookInfo->bReadMode == 1)
+                {
+                    path = new string(pBookInfo->szFileName);
+                    File.Delete(path);
+                }
+                if (pBookInfo->szPrimeFile[0] != '\0')
+                {
+                    File.Delete(new string(pBookInfo->szPrimeFile));
+                }
+                this.SetError(num2);
+                this.Initialize(0);
+            }
+        }
+
+        private unsafe uint GetColor(CColorDefine* pColorDefine, int bFG)
+        {
+            uint num;
+            if (((pColorDefine->type & 8) != 0) || ((pColorDefine->type & 0x10) != 0))
+            {
+                int color = this.GetThemeSchemeColorFromThemeNo(pColorDefine->themeNo);
+                if (pColorDefine->valTint != 0.0)
+                {
+                    int nlumOff = 0;
+                    int num6 = 0;
+                    if (pColorDefine->valTint > 0.0)
+                    {
+                        nlumOff = ((int)(((pColorDefine->valTint * 1000.0) / 10.0) + (((pColorDefine->valTint * 1000.0) < 0.0) ? -0.9 : 0.9))) * 1000;
+                    }
+                    if (pColorDefine->valTint < 0.0)
+                    {
+                        num6 = ((int)(((pColorDefine->valTint * -1000.0) / 10.0) + (((pColorDefine->valTint * -1000.0) < 0.0) ? -0.9 : 0.9))) * 1000;
+                    }
+                    if (num6 == 0)
+                    {
+                        num6 = 0x186a0 - nlumOff;
+                    }
+                    else
+                    {
+                        num6 = 0x186a0 - num6;
+                    }
+                    num = (uint)this.GetSchemeColor(((color >> 0x10) & 0xff) | (color & 0xff00) | ((color << 0x10) & 0xff0000), num6, nlumOff);
+                }
+                else
+                {
+                    num = (uint)(((color >> 0x10) & 0xff) | (color & 0xff00) | ((color << 0x10) & 0xff0000));
+                }
+            }
+            else if ((pColorDefine->type & 4) != 0)
+            {
+                num = (uint)(((pColorDefine->aiRGB >> 0x10) & 0xff) | (pColorDefine->aiRGB & 0xff00) | ((pColorDefine->aiRGB << 0x10) & 0xff0000));
+            }
+            else if ((pColorDefine->type & 1) != 0)
+            {
+                int index = (pColorDefine->indexed == 0) ? 0x40 : pColorDefine->indexed;
+                num = this.GetPal(index);
+            }
+            else if ((pColorDefine->type & 2) != 0)
+            {
+                num = this.GetPal(0x40);
+            }
+            else
+            {
+                int num2 = (bFG != 0) ? 0x41 : 0x40;
+                num = this.GetPal(num2);
+            }
+            return num;
+        }
+
+        private unsafe int GetDefColWidth()
+        {
+            int num;
+            if ((this.m_pBookInfo != null) && (this.m_pBookInfo->hBook != 0) && (this.m_pBookInfo->pSheetDef != null))
+            {
+                if (this.m_pBookInfo->hDefWidth == 0)
+                {
+                    this.SetDefaultWidth();
+                }
+                if (this.m_pBookInfo->hDefWidth > 0)
+                {
+                    return this.m_pBookInfo->hDefWidth;
+                }
+            }
+            if (this.m_pDefColWidth > 0)
+            {
+                num = this.m_pDefColWidth;
+            }
+            else
+            {
+                int num2 = 15;
+                int num3 = (int)((((double)num2) / 2.0) + 0.5);
+                num = (0x800 / num3) + 0x800;
+            }
+            return num;
+        }
+
+        private unsafe void SetDefaultWidth(tagBOOKINFO* pBookInfo)
+        {
+            int num;
+            int num2 = (int)(((pBookInfo->dblDefHeight * 96.0) / 72.0) + 0.5);
+            num = (int)((((double)num2) / 2.0) + 0.5);
+            pBookInfo->hDefWidth = (0x800 / num) + 0x800;
+            pBookInfo->hDefWidth2 = num;
+            this.m_pDefColWidth = pBookInfo->hDefWidth;
+            this.m_pDefCharWidth = pBookInfo->hDefWidth2;
+        }
+
+        private unsafe void SetDefaultWidth()
+        {
+            if (this.m_pBookInfo != null)
+            {
+                this.SetDefaultWidth(this.m_pBookInfo);
+            }
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        private unsafe bool IsValid()
+        {
+            bool flag;
+            if ((this.m_pBookInfo == null) || (this.m_pBookInfo->hBook == 0))
+            {
+                this.SetError(xlErrorNo.errDontOpen);
+                flag = false;
+            }
+            else
+            {
+                flag = true;
+            }
+            return flag;
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        private bool IsValidString(string str)
+        {
+            bool flag;
+            if ((str == null) || (str.Length == 0))
+            {
+                this.SetError(xlErrorNo.errParam);
+                flag = false;
+            }
+            else
+            {
+                flag = true;
+            }
+            return flag;
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        private bool MutexSet(uint dwMilliseconds)
+        {
+            bool flag;
+            if (this.m_dwTimeout >= 0x7fffffff)
+            {
+                flag = true;
+            }
+            else
+            {
+                try
+                {
+                    if (m_Mutex.Handle == ((IntPtr) (-1)))
+                    {
+                        return false;
+                    }
+                    return m_Mutex.WaitOne((int) dwMilliseconds, false);
+                }
+                catch (NullReferenceException)
+                {
+                    return false;
+                }
+            }
+            return flag;
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        private bool MutexReset()
+        {
+            bool flag;
+            if (this.m_dwTimeout >= 0x7fffffff)
+            {
+                flag = true;
+            }
+            else
+            {
+                try
+                {
+                    if (m_Mutex.Handle == ((IntPtr) (-1)))
+                    {
+                        return false;
+                    }
+                    m_Mutex.ReleaseMutex();
+                }
+                catch (NullReferenceException)
+                {
+                    return false;
+                }
+                return true;
+            }
+            return flag;
+        }
+
+        private int GetThemeSchemeColorFromThemeNo(int themeNo)
+        {
+            return ((themeNo >= 0) ? this.GetThemeSchemeColorFromIndex(themeNo + 1) : -1);
+        }
+
+        private int GetSchemeColor(int nSchemeColor, int lumMod, int lumOff, int nShade)
+        {
+            byte num;
+            byte num2;
+            byte num3;
+            int num4;
+            if (nSchemeColor == 0xe1ecee)
+            {
+                switch (lumMod / 0x3e8)
+                {
+                    case 10:
+                        num4 = 0x111b1d;
+                        break;
+
+                    case 25:
+                        num4 = 0x2a454a;
+                        break;
+
+                    case 50:
+                        num4 = 0x548b94;
+                        break;
+
+                    case 75:
+                        num4 = 0x97bec5;
+                        break;
+
+                    case 90:
+                        num4 = 0xc3d9dd;
+                        break;
+
+                    default:
+                        num4 = 0xe1ecee;
+                        break;
+                }
+            }
+            else if ((nSchemeColor == 0xffffff) && (nShade == 0xc350))
+            {
+                num4 = 0xbcbcbc;
+            }
+            else if (lumMod != 0)
+            {
+                lumMod /= 0x3e8;
+                lumOff = (lumOff != 0) ? (lumOff / 0x3e8) : 0;
+                num = (byte) (nSchemeColor & 0xff);
+                num2 = (byte) ((nSchemeColor >> 8) & 0xff);
+                num3 = (byte) ((nSchemeColor >> 0x10) & 0xff);
+                if (lumOff != 0)
+                {
+                    num = (byte) (((byte) ((int) ((((255 - num) * lumOff) / 100.0) + ((((255 - num) * lumOff) < 0) ? -0.9 : 0.9)))) + num);
+                    num2 = (byte) (((byte) ((int) ((((255 - num2) * lumOff) / 100.0) + ((((255 - num2) * lumOff) < 0) ? -0.9 : 0.9)))) + num2);
+                    num3 = (byte) (((byte) ((int) ((((255 - num3) * lumOff) / 100.0) + ((((255 - num3) * lumOff) < 0) ? -0.9 : 0.9)))) + num3);
+                    num4 = (num | (num2 << 8)) | (num3 << 0x10);
+                }
+                else
+                {
+                    num = (byte) (num - ((num * (100 - lumMod)) / 100));
+                    num2 = (byte) (num2 - ((num2 * (100 - lumMod)) / 100));
+                    num3 = (byte) (num3 - ((num3 * (100 - lumMod)) / 100));
+                    num4 = (num | (num2 << 8)) | (num3 << 0x10);
+                }
+            }
+            else
+            {
+                num4 = nSchemeColor;
+            }
+            return num4;
+        }
+
+        private int GetSchemeColor(int nSchemeColor, int lumMod, int lumOff)
+        {
+            int num = this.GetSchemeColor(nSchemeColor, lumMod, lumOff, 0);
+            return num;
+        }
+
+        private unsafe uint GetPal(int index)
+        {
+            uint num;
+            if (index == 0x41)
+            {
+                return 0xffffff;
+            }
+            if ((index < 0) || (index >= 0x40))
+            {
+                return 0;
+            }
+            if (this.m_pPalettes != null)
+            {
+                num = ((this.m_pPalettes[index] >> 0x10) & 0xff) | (((this.m_pPalettes[index] >> 8) & 0xff) << 8) | ((this.m_pPalettes[index] & 0xff) << 0x10);
+            }
+            else
+            {
+                num = Module1.GetPal(index);
+            }
+            return num;
+        }
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            if (disposing)
+            {
+                this.ReleaseResources();
+            }
+        }
+
+        public void Dispose()
+        {
+            this.Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}
