@@ -71,6 +71,33 @@ namespace XlsxCrt
 			outFileName = "";
 		}
 
+		private byte[] DecryptToArray(string inFileName, string password)
+		{
+			try
+			{
+				using (OpenMcdf.RootStorage root = OpenMcdf.RootStorage.OpenRead(inFileName))
+				{
+					encryptionInfo = ReadStream(root, "EncryptionInfo");
+					encryptedPackage = ReadStream(root, "EncryptedPackage");
+				}
+			}
+			catch (Exception)
+			{
+				return null;
+			}
+			return DecryptInternal(password, encryptionInfo, encryptedPackage);
+		}
+
+		private static byte[] ReadStream(OpenMcdf.RootStorage root, string name)
+		{
+			using (OpenMcdf.CfbStream stream = root.OpenStream(name))
+			using (MemoryStream ms = new MemoryStream())
+			{
+				stream.CopyTo(ms);
+				return ms.ToArray();
+			}
+		}
+
 		private byte[] DecryptInternal(string password, byte[] encryptionInfo, byte[] encryptedPackage)
 		{
 			MemoryStream ms = null;

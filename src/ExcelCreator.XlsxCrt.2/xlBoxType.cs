@@ -1,0 +1,8 @@
+namespace XlsxCrt
+{
+	public enum xlBoxType
+	{
+		xBoxTypeBox = 0,
+		xBoxTypeLtc = 1
+	}
+}

@@ -1,0 +1,43 @@
+namespace XlsxCrt
+{
+	public enum xlErrorNo
+	{
+		errNone = 0,
+		errDontOpen,
+		errFileHandle,
+		errNotOpen,
+		errSheetNo,
+		errWrite,
+		errAction,
+		errDataCat,
+		errValue,
+		errComboFile,
+		errClear,
+		errCopy,
+		errPaste,
+		errInsert,
+		errDelete,
+		errLength,
+		errLocate,
+		errAttr,
+		errParam,
+		errNoData,
+		errEndOfData,
+		errVarPoint,
+		errBreakCount,
+		errMemory1,
+		errMemory2,
+		errOther,
+		errFunction,
+		errCreate,
+		errTempCreate,
+		errTempOpen,
+		errStream,
+		errProtect,
+		errDoubleOpen,
+		errMutex,
+		errMaxFileName,
+		errInvalidFileName,
+		errEmbedFile
+	}
+}

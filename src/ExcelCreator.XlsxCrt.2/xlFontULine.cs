@@ -1,0 +1,11 @@
+namespace XlsxCrt
+{
+	public enum xlFontULine
+	{
+		xFontULineNone = 0,
+		xFontULineSingle,
+		xFontULineDouble,
+		xFontULineSingleAccounting,
+		xFontULineDoubleAccounting
+	}
+}

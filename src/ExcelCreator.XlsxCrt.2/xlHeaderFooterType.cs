@@ -1,0 +1,9 @@
+namespace XlsxCrt
+{
+	public enum xlHeaderFooterType
+	{
+		xHeaderFooterUseStandard = 0,
+		xHeaderFooterFirstPage = 1,
+		xHeaderFooterEvenPage = 2
+	}
+}

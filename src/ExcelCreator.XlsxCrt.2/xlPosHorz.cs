@@ -1,0 +1,14 @@
+namespace XlsxCrt
+{
+	public enum xlPosHorz
+	{
+		xPosHorzGeneral = 0,
+		xPosHorzLeft,
+		xPosHorzCenter,
+		xPosHorzRight,
+		xPosHorzFill,
+		xPosHorzJustify,
+		xPosHorzCenterContinuous,
+		xPosHorzDistributed
+	}
+}

@@ -1,0 +1,11 @@
+namespace XlsxCrt
+{
+	public enum xlPosVert
+	{
+		xPosVertTop = 0,
+		xPosVertCenter,
+		xPosVertBottom,
+		xPosVertJustify,
+		xPosVertDistributed
+	}
+}

@@ -1,0 +1,8 @@
+namespace XlsxCrt
+{
+	public enum xlVarInsertMode
+	{
+		xVarInsertModeCell = 0,
+		xVarInsertModeText = 1
+	}
+}
