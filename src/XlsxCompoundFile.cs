@@ -255,7 +255,7 @@ namespace XlsxCrt
 
 				MemoryStream mStream = new MemoryStream(encryptedPackage, encryptedPackageOffset, encryptedPackageSegmentSize);
 				CryptoStream cStream = new CryptoStream(mStream, cipher, CryptoStreamMode.Read);
-				int readBytes = cStream.Read(decryptedPackage, i * 4096, decryptedPackageSegmentSize);
+				cStream.ReadExactly(decryptedPackage, i * 4096, decryptedPackageSegmentSize);
 			}
 
 			FileStream fs = new FileStream(outFileName, FileMode.Create);
@@ -309,7 +309,7 @@ namespace XlsxCrt
 			decryptedBytes = new byte[decryptedByteCount];
 			mStream = new MemoryStream(encryptedBytes, 0, encryptedBytes.Length);
 			cStream = new CryptoStream(mStream, cipher, CryptoStreamMode.Read);
-			cStream.Read(decryptedBytes, 0, decryptedBytes.Length);
+			cStream.ReadExactly(decryptedBytes, 0, decryptedBytes.Length);
 
 			return decryptedBytes;
 		}

@@ -139,8 +139,7 @@ namespace XlsxCrt
             int hBook = Module1.LoadBook(strFile);
             if (hBook == 0)
             {
-                this.SetError(xlErrorNo.errNotOpen);
-                return -1;
+                return this.FailOpen(pBookInfo, xlErrorNo.errNotOpen);
             }
             return this.SetBook(pBookInfo, hBook, strFileName, 2);
         }
@@ -173,8 +172,7 @@ namespace XlsxCrt
             int hBook = Module1.LoadBook(strFile);
             if (hBook == 0)
             {
-                this.SetError(xlErrorNo.errNotOpen);
-                return -1;
+                return this.FailOpen(pBookInfo, xlErrorNo.errNotOpen);
             }
             return this.SetBook(pBookInfo, hBook, strFileName, 1);
         }
@@ -215,10 +213,22 @@ namespace XlsxCrt
             this.StringToWCHAR(strFile, pBookInfo->szPrimeFile);
             if (strPassword == null || !new XlsxCrypt().DecryptToPackage(strOverlay, strFile, strPassword))
             {
-                this.SetError(xlErrorNo.errProtect);
+                this.FailOpen(pBookInfo, xlErrorNo.errProtect);
                 return null;
             }
             return strFile;
+        }
+
+        // A template that could not be opened: its work copy goes.
+        private unsafe int FailOpen(tagBOOKINFO* pBookInfo, xlErrorNo nError)
+        {
+            if (pBookInfo->szPrimeFile[0] != '\0')
+            {
+                File.Delete(new string(pBookInfo->szPrimeFile));
+                pBookInfo->szPrimeFile[0] = '\0';
+            }
+            this.SetError(nError);
+            return -1;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
