@@ -53,12 +53,16 @@ namespace XlsxCrt.Tests
                 Assert.Equal(xlErrorNo.errParam, x.ErrorNo);
                 x.SheetName = "Data";
                 x.Pos(0, 4).Break = true;
+                x.SheetNo = 2;
+                x.SheetName = "DATA";
+                x.SheetName = "a:b";
             });
             Assert.Equal(new[] { "Sheet2", "Data", "Sheet4" }, Names(file, "sheet"));
             Assert.Equal(3, Xlsx.Part(file, "xl/_rels/workbook.xml.rels").Root.Elements().Count(e => ((string)e.Attribute("Type")).EndsWith("/worksheet")));
             Assert.Equal(4, Xlsx.Part(file, "[Content_Types].xml").ToString().Split("/xl/worksheets/").Length);
             Assert.Null(Xlsx.Part(file, "xl/worksheets/sheet3.xml"));
             Assert.NotNull(El(file, 1, "rowBreaks"));
+            Assert.Null(El(file, 2, "rowBreaks") ?? El(file, 4, "rowBreaks"));
         }
 
         [Fact]
