@@ -1573,7 +1573,7 @@ namespace XlsxCrt
                 else
                 {
                     uint length = (uint)(num2 + 1);
-                    uint num3 = (length <= 0x3fffffff) ? (length * 4) : uint.MaxValue;
+                    uint num3 = (length <= 0x1fffffff) ? (length * 8) : uint.MaxValue;
                     ppszImageNames = (char**)Module1.aib(num3);
                     ppszImageNames[num2] = null;
                     for (num = 0; num < num2; num++)
