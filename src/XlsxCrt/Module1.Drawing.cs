@@ -10,7 +10,7 @@ namespace XlsxCrt
 		public static readonly XNamespace NS_XDR = "http://schemas.openxmlformats.org/drawingml/2006/spreadsheetDrawing";
 		public static readonly XNamespace NS_A = "http://schemas.openxmlformats.org/drawingml/2006/main";
 
-		// The theme colours by the index of CXlsxDrawTxBody_r.nThemeColor.
+		// The theme colours by the index of CXlsxDrawTxBody_r.nThemeColor (a run names lt1, dk1, lt2, dk2 also bg1, tx1, bg2, tx2).
 		public static readonly string[] SCHEME_COLORS = { "", "lt1", "dk1", "lt2", "dk2", "accent1", "accent2", "accent3", "accent4", "accent5", "accent6", "hlink", "folHlink" };
 
 		// Data validations.
