@@ -14,6 +14,7 @@ class Program
                 Console.WriteLine(xlsx.ErrorMessage);
                 return 1;
             }
+            xlsx.Cell("B3").Value2("Hello", -1);
             xlsx.CloseBook(true);
             Console.WriteLine(xlsx.ErrorNo == xlErrorNo.errNone ? "Wrote " + file : xlsx.ErrorMessage);
         }

@@ -248,6 +248,8 @@ namespace XlsxCrt
             if ((sx < -1) || (sx > 0x3fff) || (sy < -1) || (sy > 0xfffff) || (ex < sx) || (ex > 0x3fff) || (ey < sy) || (ey > 0xfffff) || ((sx == -1) && (sy == -1)))
             {
                 this.SetError(xlErrorNo.errLocate);
+                this.m_nSx = -1;
+                this.m_nSy = -1;
                 return this.m_pszCell;
             }
             this.m_nSx = sx;
