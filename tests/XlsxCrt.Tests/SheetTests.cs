@@ -52,7 +52,7 @@ namespace XlsxCrt.Tests
                 x.SheetName = new string('a', 32);
                 Assert.Equal(xlErrorNo.errParam, x.ErrorNo);
                 x.SheetName = "Data";
-                x.Pos(0, 4).Break = true;
+                x.Cell("A5").Value2("on Data", -1);
                 x.SheetNo = 2;
                 x.SheetName = "DATA";
                 x.SheetName = "a:b";
@@ -61,8 +61,8 @@ namespace XlsxCrt.Tests
             Assert.Equal(3, Xlsx.Part(file, "xl/_rels/workbook.xml.rels").Root.Elements().Count(e => ((string)e.Attribute("Type")).EndsWith("/worksheet")));
             Assert.Equal(4, Xlsx.Part(file, "[Content_Types].xml").ToString().Split("/xl/worksheets/").Length);
             Assert.Null(Xlsx.Part(file, "xl/worksheets/sheet3.xml"));
-            Assert.NotNull(El(file, 1, "rowBreaks"));
-            Assert.Null(El(file, 2, "rowBreaks") ?? El(file, 4, "rowBreaks"));
+            Assert.NotNull(Xlsx.Cell(file, 1, "A5"));
+            Assert.Null(Xlsx.Cell(file, 2, "A5") ?? Xlsx.Cell(file, 4, "A5"));
         }
 
         [Fact]
@@ -158,7 +158,7 @@ namespace XlsxCrt.Tests
             int v = 0, h = 0;
             string file = Run(null, x =>
             {
-                x.Pos(0, 9).Break = true;
+                x.Cell("A10").Break = true;
                 x.Pos(3, 20).Break = true;
                 x.Pos(5, 2).Break = true;
                 x.GetBreakCnt(ref v, ref h);
