@@ -68,8 +68,12 @@ namespace XlsxCrt
 		public XElement GetRow(int y, bool bCreate)
 		{
 			XElement sheetData = this.SheetData;
-			XElement after = null;
-			foreach (XElement row in sheetData.Elements(NS + "row"))
+			XElement after = sheetData.LastNode as XElement;
+			if (after == null || (int)after.Attribute("r") - 1 >= y)
+			{
+				after = null;
+			}
+			foreach (XElement row in (after == null) ? sheetData.Elements(NS + "row") : Enumerable.Empty<XElement>())
 			{
 				int r = (int)row.Attribute("r") - 1;
 				if (r == y)
@@ -105,8 +109,13 @@ namespace XlsxCrt
 			{
 				return null;
 			}
-			XElement after = null;
-			foreach (XElement c in row.Elements(NS + "c"))
+			int lx, ly;
+			XElement after = row.LastNode as XElement;
+			if (after == null || !ParseCell((string)after.Attribute("r"), out lx, out ly) || lx >= x)
+			{
+				after = null;
+			}
+			foreach (XElement c in (after == null) ? row.Elements(NS + "c") : Enumerable.Empty<XElement>())
 			{
 				int cx, cy;
 				ParseCell((string)c.Attribute("r"), out cx, out cy);
