@@ -2617,7 +2617,7 @@ namespace XlsxCrt
                     {
                         colorAt = Module1.aif(this.m_pBookInfo->hBook, num);
                         this.m_pPalettes[num] = Module1.hexToUint(Module1.agl(&colorAt->strRgb));
-                        colorArray2[num] = Color.FromArgb(0xff, (int)(this.m_pPalettes[num] & 0xff), (int)((this.m_pPalettes[num] >> 8) & 0xff), (int)((this.m_pPalettes[num] >> 0x10) & 0xff));
+                        colorArray2[num] = Color.FromArgb(0xff, (int)((this.m_pPalettes[num] >> 0x10) & 0xff), (int)((this.m_pPalettes[num] >> 8) & 0xff), (int)(this.m_pPalettes[num] & 0xff));
                     }
                     colorArray = colorArray2;
                 }
