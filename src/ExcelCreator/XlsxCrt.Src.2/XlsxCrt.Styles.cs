@@ -59,19 +59,18 @@ namespace XlsxCrt
                 return;
             }
             CXlsxSheetData* pSheetDef = this.m_pBookInfo->pSheetDef;
-            int sx = this.m_nSx;
-            int sy = this.m_nSy;
-            int ex = (sx == -1) ? 0x3fff : this.m_nEx;
-            int ey = (sy == -1) ? 0xfffff : this.m_nEy;
-            Module1.SetBorder(pSheetDef, this.m_nSx, Math.Max(sy, 0), this.m_nEx, Math.Max(sy, 0), xlAttr.xAttrLineTop, (int)style, clr);
-            Module1.SetBorder(pSheetDef, this.m_nSx, ey, this.m_nEx, ey, xlAttr.xAttrLineBottom, (int)style, clr);
-            Module1.SetBorder(pSheetDef, Math.Max(sx, 0), this.m_nSy, Math.Max(sx, 0), this.m_nEy, xlAttr.xAttrLineLeft, (int)style, clr);
-            xlErrorNo num = xlErrorNo.errNone;
-            if (Module1.SetBorder(pSheetDef, ex, this.m_nSy, ex, this.m_nEy, xlAttr.xAttrLineRight, (int)style, clr) == 0)
+            int nOk = 1;
+            if (this.m_nSy != -1)
             {
-                num = xlErrorNo.errParam;
+                nOk &= Module1.SetBorder(pSheetDef, this.m_nSx, this.m_nSy, this.m_nEx, this.m_nSy, xlAttr.xAttrLineTop, (int)style, clr);
+                nOk &= Module1.SetBorder(pSheetDef, this.m_nSx, this.m_nEy, this.m_nEx, this.m_nEy, xlAttr.xAttrLineBottom, (int)style, clr);
             }
-            this.SetError(num);
+            if (this.m_nSx != -1)
+            {
+                nOk &= Module1.SetBorder(pSheetDef, this.m_nSx, this.m_nSy, this.m_nSx, this.m_nEy, xlAttr.xAttrLineLeft, (int)style, clr);
+                nOk &= Module1.SetBorder(pSheetDef, this.m_nEx, this.m_nSy, this.m_nEx, this.m_nEy, xlAttr.xAttrLineRight, (int)style, clr);
+            }
+            this.SetError((nOk == 0) ? xlErrorNo.errParam : xlErrorNo.errNone);
         }
     }
 }
