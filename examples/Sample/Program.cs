@@ -14,6 +14,7 @@ class Program
                 Console.WriteLine(xlsx.ErrorMessage);
                 return 1;
             }
+            xlsx.Pos(1, 1, 3, 3).Box(xlBorderStyle.xBorderStyleThin, xlBoxType.xBoxTypeLtc, xlColor.xColorBlack);
             xlsx.CloseBook(true);
             Console.WriteLine(xlsx.ErrorNo == xlErrorNo.errNone ? "Wrote " + file : xlsx.ErrorMessage);
         }
