@@ -15,6 +15,7 @@ class Program
                 return 1;
             }
             xlsx.Cell("B3").Value2("Hello", -1);
+            xlsx.Pos(1, 1, 3, 3).Box(xlBorderStyle.xBorderStyleThin, xlBoxType.xBoxTypeLtc, xlColor.xColorBlack);
             xlsx.CloseBook(true);
             Console.WriteLine(xlsx.ErrorNo == xlErrorNo.errNone ? "Wrote " + file : xlsx.ErrorMessage);
         }
