@@ -119,7 +119,7 @@ namespace XlsxCrt.Tests
             }
         }
 
-        [Fact(Skip = "needs Module1.hexToUint (styles issue)")]
+        [Fact]
         public void GetTextBoxDataReadsRgbColour()
         {
             using (XlsxCrt xlsx = new XlsxCrt())
