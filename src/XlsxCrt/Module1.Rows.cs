@@ -167,7 +167,12 @@ namespace XlsxCrt
 			{
 				return strRef;
 			}
-			return LineShift(ref v[k], ref v[2 + k], p, n) ? RefText(v, abs, strRef.Contains(':')) : null;
+			if (!LineShift(ref v[k], ref v[2 + k], p, n) || v[k] > ((k == 0) ? MAX_COL : MAX_ROW))
+			{
+				return null;
+			}
+			v[2 + k] = Math.Min(v[2 + k], (k == 0) ? MAX_COL : MAX_ROW);
+			return RefText(v, abs, strRef.Contains(':'));
 		}
 
 		// The reference of a cell copied dx columns and dy rows away: its relative parts move; null when it leaves the sheet.
@@ -500,12 +505,14 @@ namespace XlsxCrt
 			{
 				if (k == 1)
 				{
-					if (m_CopyLines[i] != null)
+					XElement row = sheet.GetRow(p + i, true);
+					if (m_CopyLines[i] == null)
 					{
-						XElement row = sheet.GetRow(p + i, true);
-						row.ReplaceAttributes(m_CopyLines[i].Attributes());
-						row.SetAttributeValue("r", p + i + 1);
+						row.Remove();
+						continue;
 					}
+					row.ReplaceAttributes(m_CopyLines[i].Attributes());
+					row.SetAttributeValue("r", p + i + 1);
 					continue;
 				}
 				XElement col = LineCol(sheet, p + i);
