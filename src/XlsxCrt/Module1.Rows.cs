@@ -350,6 +350,10 @@ namespace XlsxCrt
 			}
 			foreach (XDocument table in TableParts(sheet))
 			{
+				if (k == 0)
+				{
+					TableColumnsMove(sheet, table.Root, p, n);
+				}
 				RangesMove(new XElement[] { table.Root, table.Root.Element(NS + "autoFilter") }, false, k, p, n, w1, w2);
 			}
 			RangesMove(new XElement[] { sheet.GetElement("autoFilter", false) }, true, k, p, n, w1, w2);
@@ -398,6 +402,38 @@ namespace XlsxCrt
 				}
 			}
 			book.m_bMoved = true;
+		}
+
+		// The tableColumns of a table whose columns get n columns inserted (n > 0) or -n deleted at p; an inserted one is named ColumnN in its header cell.
+		static void TableColumnsMove(CXlsxSheet sheet, XElement table, int p, int n)
+		{
+			XNamespace NS = CXlsxSheet.NS;
+			bool[] abs = new bool[4];
+			int[] v = RefParse((string)table.Attribute("ref"), abs);
+			XElement columns = table.Element(NS + "tableColumns");
+			List<XElement> list = columns.Elements(NS + "tableColumn").ToList();
+			for (int i = 0; i < list.Count; i++)
+			{
+				if (n < 0 && v[0] + i >= p && v[0] + i < p - n)
+				{
+					list[i].Remove();
+				}
+			}
+			XElement prev = (n > 0 && p > v[0] && p <= v[2]) ? list[p - v[0] - 1] : null;
+			int nId = list.Max(e => (int)e.Attribute("id"));
+			for (int i = 0; prev != null && i < n; i++)
+			{
+				string strName = "Column" + (++nId);
+				prev.AddAfterSelf(new XElement(NS + "tableColumn", new XAttribute("id", nId), new XAttribute("name", strName)));
+				prev = (XElement)prev.NextNode;
+				if ((string)table.Attribute("headerRowCount") != "0")
+				{
+					XElement c = sheet.GetCell(v[1], p + i, true);
+					c.SetAttributeValue("t", "s");
+					c.Add(new XElement(NS + "v", sheet.m_Book.AddString(strName)));
+				}
+			}
+			columns.SetAttributeValue("count", columns.Elements().Count());
 		}
 
 		// Whether a reference of a formula on host, naming strSheet (null: none), points into sheet and moves with its cells.

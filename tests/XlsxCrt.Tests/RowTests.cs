@@ -130,6 +130,10 @@ namespace XlsxCrt.Tests
             Assert.Equal(new[] { "A1:C3", "30", "7", "101", "SUM(B2:B3)" }, new[] { (string)table(file).Attribute("ref"), V(file, "C3"), V(file, "A5"), V(file, "E3"), F(file, "E7") });
             file = Run("rows-table.xlsx", x => x.TableRowInsert(5, 1));
             Assert.Equal(new[] { "A1:C4", "7" }, new[] { (string)table(file).Attribute("ref"), V(file, "A6") });
+            file = Run("rows-table.xlsx", x => x.ColumnInsert(1, 1));
+            Assert.Equal(new[] { "A1:D4", "Name Column4 Qty Price", "6" }, new[] { (string)table(file).Attribute("ref"), string.Join(" ", table(file).Descendants(Xlsx.NS + "tableColumn").Select(e => (string)e.Attribute("name"))), V(file, "B1") });
+            file = Run("rows-table.xlsx", x => x.ColumnDelete(1, 1));
+            Assert.Equal(new[] { "A1:B4", "2" }, new[] { (string)table(file).Attribute("ref"), (string)table(file).Element(Xlsx.NS + "tableColumns").Attribute("count") });
         }
 
         [Theory]
