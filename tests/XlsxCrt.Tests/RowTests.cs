@@ -48,7 +48,12 @@ namespace XlsxCrt.Tests
         [Fact]
         public void RowInsertMovesCellsAndReferences()
         {
-            string file = Run("rows-book.xlsx", x => x.RowInsert(2, 3));
+            string file = Run("rows-book.xlsx", x =>
+            {
+                x.RowInsert(2, 3);
+                x.Cell("**var").Value2("moved", -1);
+            });
+            Assert.Equal("moved", Xlsx.Part(file, "xl/sharedStrings.xml").Descendants(Xlsx.NS + "t").ElementAt(int.Parse(V(file, "D11"))).Value);
             Assert.Equal(new[] { "3", "SUM(A1:A13)", "$A$2+A6", "A2*2", "SUM(6:6)" }, new[] { V(file, "A6"), F(file, "A14"), F(file, "C2"), F(file, "B2"), F(file, "B15") });
             Assert.Equal(new[] { "30", "1", null }, new[] { Attr(file, "row", "8", "ht"), Attr(file, "row", "7", "s"), Attr(file, "row", "5", "ht") });
             Assert.Equal(new[] { "C8:D9" }, Merges(file));
