@@ -8,18 +8,6 @@ namespace XlsxCrt.Tests
 {
     public class CellTests
     {
-        static string Create(Action<XlsxCrt> write)
-        {
-            string file = Path.Combine(Xlsx.NewDir(), "out.xlsx");
-            using (XlsxCrt xlsx = new XlsxCrt())
-            {
-                xlsx.CreateBook(file, 1, xlVersion.xVersion2010);
-                write(xlsx);
-                xlsx.CloseBook(true);
-            }
-            return file;
-        }
-
         // The cell's value as a user reads it: a shared string's text, else its <v>.
         static string Text(string file, string address, int sheet = 1)
         {
@@ -35,7 +23,7 @@ namespace XlsxCrt.Tests
         [Fact]
         public void PositionsNameTheCells()
         {
-            string file = Create(x =>
+            string file = Xlsx.Run(null, x =>
             {
                 x.Cell("B3").Value2("b3", -1);
                 x.Cell("C5:D6").Value2(1, -1);
@@ -60,7 +48,7 @@ namespace XlsxCrt.Tests
         public void BadAddressWritesNothing(string address)
         {
             xlErrorNo error = xlErrorNo.errNone;
-            string file = Create(x =>
+            string file = Xlsx.Run(null, x =>
             {
                 x.Cell("A1").Cell(address).Value2("x", -1);
                 error = x.ErrorNo;
@@ -75,7 +63,7 @@ namespace XlsxCrt.Tests
             DateTime date = new DateTime(2024, 1, 2, 12, 0, 0);
             object[] values = { 7, (short)-3, (byte)255, 1L << 40, 4000000000u, 1.5f, 0.1, 2.25m, date, "text" };
             string[] expected = { "7", "-3", "255", "1099511627776", "4000000000", "1.5", "0.1", "2.25", "45293.5", "text" };
-            string file = Create(x =>
+            string file = Xlsx.Run(null, x =>
             {
                 for (int i = 0; i < values.Length; i++)
                 {
@@ -90,7 +78,7 @@ namespace XlsxCrt.Tests
         public void BadValuesSetErrors()
         {
             var errors = new System.Collections.Generic.List<xlErrorNo>();
-            string file = Create(x =>
+            string file = Xlsx.Run(null, x =>
             {
                 foreach (object value in new object[] { double.NaN, float.PositiveInfinity, new string('a', 32768) })
                 {
@@ -125,7 +113,7 @@ namespace XlsxCrt.Tests
         public void FormulaDropsEqualSign()
         {
             xlErrorNo error = xlErrorNo.errNone;
-            string file = Create(x =>
+            string file = Xlsx.Run(null, x =>
             {
                 x.Cell("A4").Func = "=SUM(A1:A3)";
                 x.Cell("A5").Func = "";

@@ -11,15 +11,11 @@ namespace XlsxCrt.Tests
         // Opens the template, runs act on its first sheet, closes and returns the written file.
         static string Run(string template, Action<XlsxCrt> act)
         {
-            string file = Path.Combine(Xlsx.NewDir(), "out.xlsx");
-            using (XlsxCrt xlsx = new XlsxCrt())
+            return Xlsx.Run(template, x =>
             {
-                Assert.Equal(0, xlsx.OpenBook(file, Xlsx.Data(template)));
-                act(xlsx);
-                Assert.Equal(xlErrorNo.errNone, xlsx.ErrorNo);
-                xlsx.CloseBook(true);
-            }
-            return file;
+                act(x);
+                Assert.Equal(xlErrorNo.errNone, x.ErrorNo);
+            });
         }
 
         static string F(string file, string cell, int n = 1)

@@ -9,18 +9,6 @@ namespace XlsxCrt.Tests
 {
     public class SheetTests
     {
-        static string Run(string template, Action<XlsxCrt> action)
-        {
-            string file = Path.Combine(Xlsx.NewDir(), "out.xlsx");
-            using (XlsxCrt x = new XlsxCrt())
-            {
-                Assert.Equal(0, template == null ? x.CreateBook(file, 1, xlVersion.xVersion2010) : x.OpenBook(file, Xlsx.Data(template)));
-                action(x);
-                x.CloseBook(true);
-            }
-            return file;
-        }
-
         static string[] Names(string file, string name)
         {
             return Xlsx.Part(file, "xl/workbook.xml").Descendants(Xlsx.NS + name).Select(e => (string)e.Attribute("localSheetId") ?? (string)e.Attribute("name")).ToArray();
@@ -34,7 +22,7 @@ namespace XlsxCrt.Tests
         [Fact]
         public void AddDeleteRenameAndSelectSheets()
         {
-            string file = Run(null, x =>
+            string file = Xlsx.Run(null, x =>
             {
                 x.AddSheet(2, 0);
                 x.AddSheet(1, -1);
@@ -68,7 +56,7 @@ namespace XlsxCrt.Tests
         [Fact]
         public void DeleteSheetKeepsTemplateConsistent()
         {
-            string file = Run("sheets-template.xlsx", x => x.DelSheet(0, 1));
+            string file = Xlsx.Run("sheets-template.xlsx", x => x.DelSheet(0, 1));
             Assert.Equal(new[] { "Sheet2", "Sheet3", "0", "1" }, Names(file, "sheet").Concat(Names(file, "definedName")));
             Assert.Equal("1", (string)Xlsx.Part(file, "xl/workbook.xml").Descendants(Xlsx.NS + "workbookView").Single().Attribute("activeTab"));
             Assert.Null(Xlsx.Bytes(file, "xl/worksheets/sheet1.xml") ?? Xlsx.Bytes(file, "xl/worksheets/_rels/sheet1.xml.rels") ?? Xlsx.Bytes(file, "xl/calcChain.xml"));
@@ -78,7 +66,7 @@ namespace XlsxCrt.Tests
         [Fact]
         public void ActiveSheetAndTabSelected()
         {
-            string file = Run(null, x =>
+            string file = Xlsx.Run(null, x =>
             {
                 x.AddSheet(2, -1);
                 x.ActiveSheet = 2;
@@ -93,7 +81,7 @@ namespace XlsxCrt.Tests
         [Fact]
         public void SheetView()
         {
-            string file = Run("sheets-template.xlsx", x =>
+            string file = Xlsx.Run("sheets-template.xlsx", x =>
             {
                 Assert.False(x.IsDspZeros);
                 Assert.True(x.IsProtectedSheet);
@@ -112,7 +100,7 @@ namespace XlsxCrt.Tests
         [Fact]
         public void PageSetupMarginsAndCenter()
         {
-            string file = Run(null, x =>
+            string file = Xlsx.Run(null, x =>
             {
                 x.AddSheet(1, -1);
                 x.PageMode(-1, -1, 1, -1, -1);
@@ -137,7 +125,7 @@ namespace XlsxCrt.Tests
         [Fact]
         public void HeadersAndFooters()
         {
-            string file = Run(null, x =>
+            string file = Xlsx.Run(null, x =>
             {
                 x.Footer("", "&P", "");
                 x.Header("L", "", "R");
@@ -156,7 +144,7 @@ namespace XlsxCrt.Tests
         public void PageBreaks()
         {
             int v = 0, h = 0;
-            string file = Run(null, x =>
+            string file = Xlsx.Run(null, x =>
             {
                 x.Cell("A10").Break = true;
                 x.Pos(3, 20).Break = true;
@@ -174,7 +162,7 @@ namespace XlsxCrt.Tests
         [Fact]
         public void PrintAreaOfCurrentSheet()
         {
-            Run("sheets-template.xlsx", x =>
+            Xlsx.Run("sheets-template.xlsx", x =>
             {
                 Assert.Empty(x.GetPrintArea());
                 x.SheetNo = 1;

@@ -12,15 +12,11 @@ namespace XlsxCrt.Tests
         // A new book (or the styles template) changed by act, which ends with error err; saved.
         static string Make(Action<XlsxCrt> act, bool template = false, xlErrorNo err = xlErrorNo.errNone)
         {
-            string file = Path.Combine(Xlsx.NewDir(), "out.xlsx");
-            using (XlsxCrt x = new XlsxCrt())
+            return Xlsx.Run(template ? "styles-template.xlsx" : null, x =>
             {
-                Assert.Equal(0, template ? x.OpenBook(file, Xlsx.Data("styles-template.xlsx")) : x.CreateBook(file, 1, xlVersion.xVersion2010));
                 act(x);
                 Assert.Equal(err, x.ErrorNo);
-                x.CloseBook(true);
-            }
-            return file;
+            });
         }
 
         static XElement List(string file, string name)

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Xml.Linq;
+using Xunit;
 
 namespace XlsxCrt.Tests
 {
@@ -20,6 +21,19 @@ namespace XlsxCrt.Tests
             string dir = Path.Combine(Path.GetTempPath(), "xlsxcrt-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             return dir;
+        }
+
+        // Opens the template (null: a new book of one sheet), runs act, saves and returns the written file.
+        public static string Run(string template, Action<XlsxCrt> act)
+        {
+            string file = Path.Combine(NewDir(), "out.xlsx");
+            using (XlsxCrt xlsx = new XlsxCrt())
+            {
+                Assert.Equal(0, (template == null) ? xlsx.CreateBook(file, 1, xlVersion.xVersion2010) : xlsx.OpenBook(file, Data(template)));
+                act(xlsx);
+                xlsx.CloseBook(true);
+            }
+            return file;
         }
 
         public static byte[] Bytes(string file, string part)
