@@ -73,16 +73,7 @@ namespace XlsxCrt
 			{
 				return 0;
 			}
-			if (sx == -1)
-			{
-				sx = 0;
-				ex = 0x3fff;
-			}
-			if (sy == -1)
-			{
-				sy = 0;
-				ey = 0xfffff;
-			}
+			WholeRange(ref sx, ref sy, ref ex, ref ey);
 			for (int y = sy; y <= ey; y++)
 			{
 				for (int x = sx; x <= ex; x++)

@@ -415,16 +415,7 @@ namespace XlsxCrt
 		// Merges the range (bJoint 1; merged ranges crossing it go), or removes the merged ranges inside it (0).
 		static void SetJoint(CXlsxSheet sheet, int sx, int sy, int ex, int ey, int bJoint)
 		{
-			if (sx == -1)
-			{
-				sx = 0;
-				ex = 0x3fff;
-			}
-			if (sy == -1)
-			{
-				sy = 0;
-				ey = 0xfffff;
-			}
+			WholeRange(ref sx, ref sy, ref ex, ref ey);
 			XElement mergeCells = sheet.GetElement("mergeCells", true);
 			foreach (XElement mergeCell in mergeCells.Elements(CXlsxSheet.NS + "mergeCell").ToList())
 			{

@@ -206,6 +206,21 @@ namespace XlsxCrt
 			return elem;
 		}
 
+		// A range of whole rows (sx -1) or whole columns (sy -1) as its cells.
+		public static void WholeRange(ref int sx, ref int sy, ref int ex, ref int ey)
+		{
+			if (sx == -1)
+			{
+				sx = 0;
+				ex = 0x3fff;
+			}
+			if (sy == -1)
+			{
+				sy = 0;
+				ey = 0xfffff;
+			}
+		}
+
 		// Books.
 		public static int amb(int hBook)
 		{
