@@ -37,9 +37,9 @@ namespace XlsxCrt
 			CT_dataValidation* p = (CT_dataValidation*)book.Alloc((uint)sizeof(CT_dataValidation));
 			p->strType.psz = book.Str((string)elem.Attribute("type") ?? "");
 			p->strOperator.psz = book.Str((string)elem.Attribute("operator") ?? "");
-			p->strAllowBlank.psz = book.Str((string)elem.Attribute("allowBlank") ?? "");
-			p->strShowInputMessage.psz = book.Str((string)elem.Attribute("showInputMessage") ?? "");
-			p->strShowErrorMessage.psz = book.Str((string)elem.Attribute("showErrorMessage") ?? "");
+			p->strAllowBlank.psz = book.Str(Flag(elem, "allowBlank"));
+			p->strShowInputMessage.psz = book.Str(Flag(elem, "showInputMessage"));
+			p->strShowErrorMessage.psz = book.Str(Flag(elem, "showErrorMessage"));
 			p->strErrorTitle.psz = book.Str((string)elem.Attribute("errorTitle") ?? "");
 			p->strError.psz = book.Str((string)elem.Attribute("error") ?? "");
 			p->strPromptTitle.psz = book.Str((string)elem.Attribute("promptTitle") ?? "");
@@ -48,6 +48,13 @@ namespace XlsxCrt
 			p->pFormula1 = NewXstring(book, elem.Element(CXlsxSheet.NS + "formula1"));
 			p->pFormula2 = NewXstring(book, elem.Element(CXlsxSheet.NS + "formula2"));
 			return p;
+		}
+
+		// An xsd:boolean attribute as the "1" or "0" that _wtoi reads ("" when absent).
+		static string Flag(XElement elem, string strName)
+		{
+			string str = (string)elem.Attribute(strName) ?? "";
+			return (str == "true") ? "1" : (str == "false") ? "0" : str;
 		}
 
 		static CT_Xstring* NewXstring(CXlsxBook book, XElement elem)

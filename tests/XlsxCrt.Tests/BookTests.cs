@@ -138,6 +138,11 @@ namespace XlsxCrt.Tests
                 xlsx.Password = "secret";
                 Assert.Equal(0, xlsx.OpenBook(Path.Combine(dir, "b.xlsx"), Encrypted));
                 xlsx.CloseBook(true);
+                Assert.Equal(0, xlsx.OpenBookEmbed(Path.Combine(dir, "e.xlsx"), File.ReadAllBytes(Encrypted)));
+                xlsx.CloseBook(true);
+                xlsx.Password = "wrong";
+                Assert.Equal(-1, xlsx.OpenBookEmbed(Path.Combine(dir, "f.xlsx"), File.ReadAllBytes(Encrypted)));
+                Assert.Equal(xlErrorNo.errProtect, xlsx.ErrorNo);
                 Assert.Equal(-1, xlsx.OpenBook(Path.Combine(dir, "c.xlsx"), Encrypted, "wrong"));
                 Assert.Equal(xlErrorNo.errProtect, xlsx.ErrorNo);
             }
@@ -146,7 +151,7 @@ namespace XlsxCrt.Tests
             Assert.True(crypt.DecryptToPackage(Encrypted, Path.Combine(dir, "d.xlsx"), "secret"));
             Assert.Equal(2010, crypt.Version);
             Assert.Equal(File.ReadAllBytes(Template), File.ReadAllBytes(Path.Combine(dir, "d.xlsx")));
-            Assert.Equal(new[] { "a.xlsx", "b.xlsx", "d.xlsx" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(new[] { "a.xlsx", "b.xlsx", "d.xlsx", "e.xlsx" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
         }
 
         [Fact]

@@ -40,17 +40,19 @@ namespace XlsxCrt.Tests
         }
 
         [Theory]
-        [InlineData("3B")]
-        [InlineData("")]
-        [InlineData("XFE1")]
-        [InlineData("A0")]
-        [InlineData("A1:B")]
-        public void BadAddressWritesNothing(string address)
+        [InlineData("3B", 0, 0)]
+        [InlineData("", 0, 0)]
+        [InlineData("XFE1", 0, 0)]
+        [InlineData("A0", 0, 0)]
+        [InlineData("A1:B", 0, 0)]
+        [InlineData("B3", -2, 0)]
+        [InlineData("A1", 0, -1)]
+        public void BadAddressWritesNothing(string address, int cx, int cy)
         {
             xlErrorNo error = xlErrorNo.errNone;
             string file = Xlsx.Run(null, x =>
             {
-                x.Cell("A1").Cell(address).Value2("x", -1);
+                x.Cell("A1").CellOff(address, cx, cy).Value2("x", -1);
                 error = x.ErrorNo;
             });
             Assert.Equal(xlErrorNo.errLocate, error);

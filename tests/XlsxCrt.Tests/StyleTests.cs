@@ -127,6 +127,12 @@ namespace XlsxCrt.Tests
             Assert.Null(Xlsx.Cell(file, 1, "C3"));
             Assert.Equal("thin|thin|thin|thin|", Vals(Xf(file, "C6", "border"), paths));
             Make(x => x.LineTop((xlBorderStyle)14, xlColor.xColorRed), false, xlErrorNo.errParam);
+            file = Make(x =>
+            {
+                x.Cell("B0").LineTop(xlBorderStyle.xBorderStyleThin, xlColor.xColorRed);
+                x.Box(xlBorderStyle.xBorderStyleThin, xlBoxType.xBoxTypeBox, xlColor.xColorRed);
+            }, false, xlErrorNo.errLocate);
+            Assert.Empty(Xlsx.Sheet(file, 1).Descendants(Xlsx.NS + "c"));
         }
 
         [Fact]
@@ -141,7 +147,8 @@ namespace XlsxCrt.Tests
                 n[0] = x.GetfMCellCnt();
                 x.Pos(0, 0, 4, 8).Joint = false;
                 n[1] = x.GetfMCellCnt();
-            });
+                x.Cell("B0:C1").Joint = true;
+            }, false, xlErrorNo.errLocate);
             Assert.Equal(new[] { 2, 1 }, n);
             Assert.Equal("1|F2:G3", Vals(Xlsx.Sheet(file, 1), "mergeCells@count", "mergeCell@ref"));
         }

@@ -210,12 +210,13 @@ namespace XlsxCrt
             {
                 return null;
             }
+            this.StringToWCHAR(strFile, pBookInfo->szPrimeFile);
+            bool bDecrypted = (strPassword != null) && new XlsxCrypt().DecryptToPackage(strOverlay, strFile, strPassword);
             if (bEmbed)
             {
                 File.Delete(strOverlay);
             }
-            this.StringToWCHAR(strFile, pBookInfo->szPrimeFile);
-            if (strPassword == null || !new XlsxCrypt().DecryptToPackage(strOverlay, strFile, strPassword))
+            if (!bDecrypted)
             {
                 this.FailOpen(pBookInfo, xlErrorNo.errProtect);
                 return null;
@@ -322,6 +323,12 @@ namespace XlsxCrt
                 }
                 return this;
             }
+            if ((sx + cx < 0) || (sy + cy < 0))
+            {
+                // An offset before A1 is a bad position, not whole rows or columns.
+                this.SetPos(-1, -1, -1, -1);
+                return this;
+            }
             this.m_strCell = new string(this.SetPos(sx + cx, sy + cy, ex + cx, ey + cy));
             return this;
         }
@@ -380,6 +387,10 @@ namespace XlsxCrt
 
         private unsafe void SetAttr(xlAttr attr, string str, double dbl, int n)
         {
+            if ((this.m_nSx == -1) && (this.m_nSy == -1))
+            {
+                return;
+            }
             if (this.m_pBookInfo->pSheetDef == null)
             {
                 this.SetError(xlErrorNo.errSheetNo);
@@ -397,6 +408,10 @@ namespace XlsxCrt
 
         private unsafe void WriteLine(xlAttr edge, xlBorderStyle style, int clr)
         {
+            if ((this.m_nSx == -1) && (this.m_nSy == -1))
+            {
+                return;
+            }
             if (this.m_pBookInfo->pSheetDef == null)
             {
                 this.SetError(xlErrorNo.errSheetNo);
@@ -414,7 +429,7 @@ namespace XlsxCrt
 
         private unsafe void _Box(xlBorderStyle style, xlBoxType box, int clr)
         {
-            if (!this.IsValid())
+            if (!this.IsValid() || ((this.m_nSx == -1) && (this.m_nSy == -1)))
             {
                 return;
             }
