@@ -114,7 +114,15 @@ namespace XlsxCrt.Tests
                 Assert.Equal(Xlsx.Bytes(Template, "xl/worksheets/sheet1.xml"), new ZipArchive(ms).GetEntry("xl/worksheets/sheet1.xml").Open().ReadAllBytes());
                 Assert.Equal(0, xlsx.OpenBookEmbed(bytes));
                 xlsx.CloseBook(true, new MemoryStream());
+                MemoryStream written = new MemoryStream();
+                written.Write(bytes, 0, bytes.Length);
+                Assert.Equal(0, xlsx.OpenBookEmbed(written));
+                xlsx.CloseBook(true, new MemoryStream());
                 Assert.Equal(0, xlsx.OpenBookEmbed(Path.Combine(dir, "s.xlsx"), new MemoryStream(bytes)));
+                xlsx.CloseBook(true);
+                written.Position = 10;
+                Assert.Equal(0, xlsx.OpenBookEmbed(Path.Combine(dir, "p.xlsx"), written));
+                Assert.Equal(10, written.Position);
                 xlsx.CloseBook(true);
                 Assert.Equal(0, xlsx.OpenBookEmbed(Path.Combine(dir, "b.xlsx"), bytes));
                 xlsx.CloseBook(true);
@@ -123,7 +131,7 @@ namespace XlsxCrt.Tests
                 Assert.Equal(-1, xlsx.OpenBookEmbed(Path.Combine(dir, "n.xlsx"), (byte[])null));
                 Assert.Equal(xlErrorNo.errEmbedFile, xlsx.ErrorNo);
             }
-            Assert.Equal(new[] { "b.xlsx", "s.xlsx" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(new[] { "b.xlsx", "p.xlsx", "s.xlsx" }, Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Equal(Xlsx.Bytes(Template, "xl/workbook.xml"), Xlsx.Bytes(Path.Combine(dir, "b.xlsx"), "xl/workbook.xml"));
         }
 

@@ -226,7 +226,8 @@ namespace XlsxCrt
             {
                 strFileName = this.GetWorkFile();
                 buffer = new byte[(int)stream.Length];
-                stream.Read(buffer, 0, (int)stream.Length);
+                stream.Seek(0L, SeekOrigin.Begin);
+                stream.ReadExactly(buffer, 0, (int)stream.Length);
                 try
                 {
                     stream2 = new FileStream(strFileName, FileMode.Create);
@@ -235,6 +236,10 @@ namespace XlsxCrt
                 }
                 catch (Exception)
                 {
+                    if (stream2 != null)
+                    {
+                        stream2.Close();
+                    }
                     this.SetError(xlErrorNo.errCreate);
                     return (int)this.m_nErrorNo;
                 }
@@ -277,6 +282,10 @@ namespace XlsxCrt
                 }
                 catch (Exception)
                 {
+                    if (stream != null)
+                    {
+                        stream.Close();
+                    }
                     this.SetError(xlErrorNo.errCreate);
                     return (int)this.m_nErrorNo;
                 }
@@ -313,7 +322,8 @@ namespace XlsxCrt
                 overlayName = this.GetWorkFile();
                 uint position = (uint)stream.Position;
                 buffer = new byte[(int)stream.Length];
-                stream.Read(buffer, 0, (int)stream.Length);
+                stream.Seek(0L, SeekOrigin.Begin);
+                stream.ReadExactly(buffer, 0, (int)stream.Length);
                 stream.Seek((long)position, SeekOrigin.Begin);
                 try
                 {
@@ -323,6 +333,10 @@ namespace XlsxCrt
                 }
                 catch (Exception)
                 {
+                    if (stream2 != null)
+                    {
+                        stream2.Close();
+                    }
                     this.SetError(xlErrorNo.errCreate);
                     return (int)this.m_nErrorNo;
                 }
@@ -362,6 +376,10 @@ namespace XlsxCrt
                 }
                 catch (Exception)
                 {
+                    if (stream != null)
+                    {
+                        stream.Close();
+                    }
                     this.SetError(xlErrorNo.errCreate);
                     return (int)this.m_nErrorNo;
                 }
@@ -2464,9 +2482,9 @@ namespace XlsxCrt
                         }
                         else
                         {
-                            if (Module1.akm(pSheetData, dy) == 0)
+                            if ((dy != -1) && (Module1.akm(pSheetData, dy) == 0))
                             {
-                                num2 = xlErrorNo.errCopy;
+                                num2 = xlErrorNo.errPaste;
                             }
                             this.SetError(num2);
                         }
