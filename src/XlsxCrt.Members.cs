@@ -25,9 +25,9 @@ namespace XlsxCrt
 
         public unsafe XlsxCrt()
         {
-            this.m_pWorkBook = (tagBOOKINFO*)Module1.aib((uint)sizeof(tagBOOKINFO));
-            this.m_pszCell = (char*)Module1.aib(0x40);
-            this.m_pszKeyWord = (char*)Module1.aib(0x82);
+            this.m_pWorkBook = (tagBOOKINFO*)Module1.MemAlloc((uint)sizeof(tagBOOKINFO));
+            this.m_pszCell = (char*)Module1.MemAlloc(0x40);
+            this.m_pszKeyWord = (char*)Module1.MemAlloc(0x82);
             this.m_strPassword = "";
             this.m_strTempPath = Path.GetTempPath();
             this.m_dwTimeout = 0xFFFFFFFF;
@@ -40,7 +40,7 @@ namespace XlsxCrt
             if (bRelease)
             {
                 Module1.ReleaseBook(pBookInfo->hBook);
-                Module1.aia((void*)pBookInfo->strFontName.psz);
+                Module1.MemFree((void*)pBookInfo->strFontName.psz);
             }
             Module1.memset(pBookInfo, 0, (uint)sizeof(tagBOOKINFO));
             pBookInfo->hBackUp = -1;
@@ -50,7 +50,7 @@ namespace XlsxCrt
         private unsafe void TermBookInfo(tagBOOKINFO* pBookInfo)
         {
             this.InitBookInfo(pBookInfo, true);
-            Module1.aia((void*)pBookInfo);
+            Module1.MemFree((void*)pBookInfo);
         }
 
         private string GetWorkFile()
@@ -107,7 +107,7 @@ namespace XlsxCrt
             pBookInfo->hBook = hBook;
             pBookInfo->context = Module1.Book(hBook).m_hContext;
             pBookInfo->hSheet = 0;
-            pBookInfo->pSheetDef = Module1.ami(hBook, 0);
+            pBookInfo->pSheetDef = Module1.GetSheetData(hBook, 0);
             pBookInfo->hBackUp = nMode;
             this.StringToWCHAR(strFileName, pBookInfo->szFileName);
             this.SetError(xlErrorNo.errNone);

@@ -53,11 +53,11 @@ namespace XlsxCrt
             }
             if (this.m_pszCell != null)
             {
-                Module1.aia((void*)this.m_pszCell);
+                Module1.MemFree((void*)this.m_pszCell);
             }
             if (this.m_pszKeyWord != null)
             {
-                Module1.aia((void*)this.m_pszKeyWord);
+                Module1.MemFree((void*)this.m_pszKeyWord);
             }
             if (this.m_hEnhMetaFile != null)
             {
@@ -65,15 +65,15 @@ namespace XlsxCrt
             }
             if (this.m_pDevMode != null)
             {
-                Module1.aia((void*)this.m_pDevMode);
+                Module1.MemFree((void*)this.m_pDevMode);
             }
             if (this.m_pFile != null)
             {
-                Module1.adr(this.m_pFile, 1u);
+                Module1.FileRelease(this.m_pFile, 1u);
             }
             if (this.m_pPalettes != null)
             {
-                Module1.aia((void*)this.m_pPalettes);
+                Module1.MemFree((void*)this.m_pPalettes);
             }
             this.m_hEnhMetaFile = null;
             this.m_pDevMode = null;
@@ -462,14 +462,14 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    int num = Module1.acj(this.m_pBookInfo->pSheetDef, pagemode, scale, orientation, 0);
+                    int num = Module1.SetPageSetup(this.m_pBookInfo->pSheetDef, pagemode, scale, orientation, 0);
                     if (num == 0)
                     {
                         this.SetError(xlErrorNo.errWrite);
                     }
                     else
                     {
-                        num = Module1.ach(this.m_pBookInfo->pSheetDef, -1.0, -1.0, -1.0, -1.0, ((double)headermargin) / 25.4, ((double)footermargin) / 25.4);
+                        num = Module1.SetPageMargins(this.m_pBookInfo->pSheetDef, -1.0, -1.0, -1.0, -1.0, ((double)headermargin) / 25.4, ((double)footermargin) / 25.4);
                         if (num == 0)
                         {
                             this.SetError(xlErrorNo.errWrite);
@@ -495,14 +495,14 @@ namespace XlsxCrt
                     {
                         insertpos = -1;
                     }
-                    if (Module1.amb(this.m_pBookInfo->hBook) < insertpos)
+                    if (Module1.GetSheetCount(this.m_pBookInfo->hBook) < insertpos)
                     {
-                        insertpos = Module1.amb(this.m_pBookInfo->hBook);
+                        insertpos = Module1.GetSheetCount(this.m_pBookInfo->hBook);
                     }
                     for (num = 0; num < count; num++)
                     {
                         int position = (insertpos == -1) ? insertpos : (insertpos + num);
-                        num2 = Module1.amk(this.m_pBookInfo->hBook, 0, position, 0);
+                        num2 = Module1.AddSheet(this.m_pBookInfo->hBook, 0, position, 0);
                         if (num2 == 0)
                         {
                             break;
@@ -518,7 +518,7 @@ namespace XlsxCrt
             xlErrorNo num3;
             if (this.IsValid())
             {
-                int num = Module1.amb(this.m_pBookInfo->hBook);
+                int num = Module1.GetSheetCount(this.m_pBookInfo->hBook);
                 if ((sheetno < 0) || (sheetno >= num))
                 {
                     this.SetError(xlErrorNo.errSheetNo);
@@ -537,13 +537,13 @@ namespace XlsxCrt
                     num3 = xlErrorNo.errNone;
                     for (int num4 = 0; num4 < num2; num4++)
                     {
-                        CXlsxSheetData* pSheetData = Module1.ami(this.m_pBookInfo->hBook, sheetno);
+                        CXlsxSheetData* pSheetData = Module1.GetSheetData(this.m_pBookInfo->hBook, sheetno);
                         if (pSheetData == null)
                         {
                             sheetno++;
                             continue;
                         }
-                        if (Module1.akq(this.m_pBookInfo->hBook, sheetno, 1) == 0)
+                        if (Module1.DeleteSheet(this.m_pBookInfo->hBook, sheetno, 1) == 0)
                         {
                             num3 = xlErrorNo.errParam;
                             break;
@@ -552,17 +552,17 @@ namespace XlsxCrt
                     if (this.m_pBookInfo->hSheet >= (num - count))
                     {
                         this.m_pBookInfo->hSheet = (num - count) - 1;
-                        CXlsxSheetData* sheetDefAt = Module1.ami(this.m_pBookInfo->hBook, this.m_pBookInfo->hSheet);
+                        CXlsxSheetData* sheetDefAt = Module1.GetSheetData(this.m_pBookInfo->hBook, this.m_pBookInfo->hSheet);
                         if (sheetDefAt == null)
                         {
                             this.m_pBookInfo->hSheet = 0;
-                            sheetDefAt = Module1.ami(this.m_pBookInfo->hBook, this.m_pBookInfo->hSheet);
+                            sheetDefAt = Module1.GetSheetData(this.m_pBookInfo->hBook, this.m_pBookInfo->hSheet);
                         }
                         this.m_pBookInfo->pSheetDef = sheetDefAt;
                     }
                     else
                     {
-                        this.m_pBookInfo->pSheetDef = Module1.ami(this.m_pBookInfo->hBook, this.m_pBookInfo->hSheet);
+                        this.m_pBookInfo->pSheetDef = Module1.GetSheetData(this.m_pBookInfo->hBook, this.m_pBookInfo->hSheet);
                     }
                     this.SetError(num3);
                 }
@@ -595,7 +595,7 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    int num = Module1.ach(this.m_pBookInfo->pSheetDef, ((double)left) / 25.4, ((double)right) / 25.4, ((double)top) / 25.4, ((double)bottom) / 25.4, -1.0, -1.0);
+                    int num = Module1.SetPageMargins(this.m_pBookInfo->pSheetDef, ((double)left) / 25.4, ((double)right) / 25.4, ((double)top) / 25.4, ((double)bottom) / 25.4, -1.0, -1.0);
                     if (num == 0)
                     {
                         this.SetError(xlErrorNo.errWrite);
@@ -642,7 +642,7 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    Module1.akp(this.m_pBookInfo->pSheetDef, sy, count, 1);
+                    Module1.DeleteRows(this.m_pBookInfo->pSheetDef, sy, count, 1);
                 }
             }
         }
@@ -665,7 +665,7 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    Module1.acc(this.m_pBookInfo->pSheetDef, sy, count);
+                    Module1.DeleteTableRows(this.m_pBookInfo->pSheetDef, sy, count);
                 }
             }
         }
@@ -688,7 +688,7 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    Module1.akp(this.m_pBookInfo->pSheetDef, sy, count, 0);
+                    Module1.DeleteRows(this.m_pBookInfo->pSheetDef, sy, count, 0);
                 }
             }
         }
@@ -711,7 +711,7 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    Module1.ako(this.m_pBookInfo->pSheetDef, sy, count);
+                    Module1.InsertRows(this.m_pBookInfo->pSheetDef, sy, count);
                 }
             }
         }
@@ -734,7 +734,7 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    Module1.acb(this.m_pBookInfo->pSheetDef, sy, count);
+                    Module1.InsertTableRows(this.m_pBookInfo->pSheetDef, sy, count);
                 }
             }
         }
@@ -755,11 +755,11 @@ namespace XlsxCrt
                 else
                 {
                     num = xlErrorNo.errNone;
-                    if (Module1.akn(this.m_pBookInfo->pSheetDef, sy, 1) == 0)
+                    if (Module1.CopyRows(this.m_pBookInfo->pSheetDef, sy, 1) == 0)
                     {
                         num = xlErrorNo.errCopy;
                     }
-                    if ((dy != -1) && (Module1.akm(this.m_pBookInfo->pSheetDef, dy) == 0))
+                    if ((dy != -1) && (Module1.PasteRows(this.m_pBookInfo->pSheetDef, dy) == 0))
                     {
                         num = xlErrorNo.errPaste;
                     }
@@ -784,7 +784,7 @@ namespace XlsxCrt
                 else
                 {
                     num = xlErrorNo.errNone;
-                    if (Module1.akm(this.m_pBookInfo->pSheetDef, dy) == 0)
+                    if (Module1.PasteRows(this.m_pBookInfo->pSheetDef, dy) == 0)
                     {
                         num = xlErrorNo.errPaste;
                     }
@@ -811,7 +811,7 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    Module1.akl(this.m_pBookInfo->pSheetDef, sx, count, 1);
+                    Module1.DeleteColumns(this.m_pBookInfo->pSheetDef, sx, count, 1);
                 }
             }
         }
@@ -834,7 +834,7 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    Module1.akl(this.m_pBookInfo->pSheetDef, sx, count, 0);
+                    Module1.DeleteColumns(this.m_pBookInfo->pSheetDef, sx, count, 0);
                 }
             }
         }
@@ -857,7 +857,7 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    Module1.akk(this.m_pBookInfo->pSheetDef, sx, count);
+                    Module1.InsertColumns(this.m_pBookInfo->pSheetDef, sx, count);
                 }
             }
         }
@@ -878,11 +878,11 @@ namespace XlsxCrt
                 else
                 {
                     num = xlErrorNo.errNone;
-                    if (Module1.akj(this.m_pBookInfo->pSheetDef, sx, 1) == 0)
+                    if (Module1.CopyColumns(this.m_pBookInfo->pSheetDef, sx, 1) == 0)
                     {
                         num = xlErrorNo.errCopy;
                     }
-                    if ((dx != -1) && (Module1.aki(this.m_pBookInfo->pSheetDef, dx) == 0))
+                    if ((dx != -1) && (Module1.PasteColumns(this.m_pBookInfo->pSheetDef, dx) == 0))
                     {
                         num = xlErrorNo.errPaste;
                     }
@@ -907,7 +907,7 @@ namespace XlsxCrt
                 else
                 {
                     num = xlErrorNo.errNone;
-                    if (Module1.aki(this.m_pBookInfo->pSheetDef, dx) == 0)
+                    if (Module1.PasteColumns(this.m_pBookInfo->pSheetDef, dx) == 0)
                     {
                         num = xlErrorNo.errPaste;
                     }
@@ -1010,7 +1010,7 @@ namespace XlsxCrt
                     else
                     {
                         this.StringToWCHAR(value, this.m_pszKeyWord);
-                        Module1.amj(this.m_pszKeyWord);
+                        Module1.SetKeyWord(this.m_pszKeyWord);
                     }
                 }
             }
@@ -1020,7 +1020,7 @@ namespace XlsxCrt
         {
             set
             {
-                Module1.vw = ((int)value);
+                Module1.m_nVarInsertMode = ((int)value);
             }
         }
 
@@ -1072,7 +1072,7 @@ namespace XlsxCrt
                     }
                     else
                     {
-                        CXlsxSheetData* pSheetData = Module1.ami(this.m_pBookInfo->hBook, value);
+                        CXlsxSheetData* pSheetData = Module1.GetSheetData(this.m_pBookInfo->hBook, value);
                         if (pSheetData == null)
                         {
                             this.SetError(xlErrorNo.errSheetNo);
@@ -1106,10 +1106,10 @@ namespace XlsxCrt
                     {
                         uint length = (uint)(value.Length + 1);
                         uint num2 = (length <= 0x7fffffff) ? (length * 2) : uint.MaxValue;
-                        char* lpstr = (char*)Module1.aib(num2);
+                        char* lpstr = (char*)Module1.MemAlloc(num2);
                         this.StringToWCHAR(value, lpstr);
-                        Module1.amd(this.m_pBookInfo->pSheetDef, lpstr);
-                        Module1.aia((void*)lpstr);
+                        Module1.SetSheetName(this.m_pBookInfo->pSheetDef, lpstr);
+                        Module1.MemFree((void*)lpstr);
                     }
                 }
             }
@@ -1122,7 +1122,7 @@ namespace XlsxCrt
                 int num;
                 if (this.IsValid())
                 {
-                    num = Module1.amb(this.m_pBookInfo->hBook);
+                    num = Module1.GetSheetCount(this.m_pBookInfo->hBook);
                 }
                 else
                 {
@@ -1138,22 +1138,22 @@ namespace XlsxCrt
             {
                 if (this.IsValid())
                 {
-                    CXlsxSheetData* pSheetData = Module1.ami(this.m_pBookInfo->hBook, value);
+                    CXlsxSheetData* pSheetData = Module1.GetSheetData(this.m_pBookInfo->hBook, value);
                     if (pSheetData != null)
                     {
-                        if ((Module1.ama(pSheetData) == 0) && (Module1.alz(this.m_pBookInfo->hBook) != value))
+                        if ((Module1.GetTabSelected(pSheetData) == 0) && (Module1.GetActiveTab(this.m_pBookInfo->hBook) != value))
                         {
-                            int num = Module1.amb(this.m_pBookInfo->hBook);
+                            int num = Module1.GetSheetCount(this.m_pBookInfo->hBook);
                             for (int i = 0; i < num; i++)
                             {
-                                pSheetData = Module1.ami(this.m_pBookInfo->hBook, i);
-                                if ((pSheetData != null) && (Module1.ama(pSheetData) == 1))
+                                pSheetData = Module1.GetSheetData(this.m_pBookInfo->hBook, i);
+                                if ((pSheetData != null) && (Module1.GetTabSelected(pSheetData) == 1))
                                 {
-                                    Module1.aly(pSheetData, 0);
+                                    Module1.SetTabSelected(pSheetData, 0);
                                 }
                             }
                         }
-                        Module1.alx(this.m_pBookInfo->hBook, value);
+                        Module1.SetActiveTab(this.m_pBookInfo->hBook, value);
                     }
                 }
             }
@@ -1162,7 +1162,7 @@ namespace XlsxCrt
                 int num;
                 if (this.IsValid())
                 {
-                    num = Module1.alz(this.m_pBookInfo->hBook);
+                    num = Module1.GetActiveTab(this.m_pBookInfo->hBook);
                 }
                 else
                 {
@@ -1186,7 +1186,7 @@ namespace XlsxCrt
                     else
                     {
                         int num = 0;
-                        num = Module1.aly(this.m_pBookInfo->pSheetDef, value ? 1 : 0);
+                        num = Module1.SetTabSelected(this.m_pBookInfo->pSheetDef, value ? 1 : 0);
                         if (num != 1)
                         {
                             this.SetError(xlErrorNo.errParam);
@@ -1210,13 +1210,13 @@ namespace XlsxCrt
                     {
                         uint length = (uint)(value.Length + 1);
                         uint num2 = (length <= 0x7fffffff) ? (length * 2) : uint.MaxValue;
-                        char* lpstr = (char*)Module1.aib(num2);
+                        char* lpstr = (char*)Module1.MemAlloc(num2);
                         this.StringToWCHAR(value, lpstr);
-                        Module1.alw(this.m_pBookInfo->hBook, lpstr, 0.0);
-                        Module1.agn(&this.m_pBookInfo->strFontName, lpstr);
+                        Module1.SetDefaultFont(this.m_pBookInfo->hBook, lpstr, 0.0);
+                        Module1.StringSet(&this.m_pBookInfo->strFontName, lpstr);
                         this.m_pBookInfo->hDefWidth = 0;
                         this.m_pBookInfo->hDefWidth2 = 0;
-                        Module1.aia((void*)lpstr);
+                        Module1.MemFree((void*)lpstr);
                     }
                 }
             }
@@ -1234,7 +1234,7 @@ namespace XlsxCrt
                     }
                     else
                     {
-                        Module1.alw(this.m_pBookInfo->hBook, null, value);
+                        Module1.SetDefaultFont(this.m_pBookInfo->hBook, null, value);
                         this.m_pBookInfo->dblDefHeight = value;
                         this.m_pBookInfo->hDefWidth = 0;
                         this.m_pBookInfo->hDefWidth2 = 0;
@@ -1249,7 +1249,7 @@ namespace XlsxCrt
                         {
                             num = (int)(this.m_pBookInfo->dblDefHeight + 6.0) * 0.75;
                         }
-                        Module1.amf(this.m_pBookInfo->pSheetDef, -1, num);
+                        Module1.SetRowHeight(this.m_pBookInfo->pSheetDef, -1, num);
                     }
                 }
             }
@@ -1271,7 +1271,7 @@ namespace XlsxCrt
                         int num;
                         num = value ? 1 : 0;
                         xlErrorNo num2 = xlErrorNo.errNone;
-                        if (Module1.alv(this.m_pBookInfo->pSheetDef, num) == 0)
+                        if (Module1.SetShowGridLines(this.m_pBookInfo->pSheetDef, num) == 0)
                         {
                             num2 = xlErrorNo.errParam;
                         }
@@ -1294,7 +1294,7 @@ namespace XlsxCrt
                     else
                     {
                         xlErrorNo num = xlErrorNo.errNone;
-                        if (Module1.alu(this.m_pBookInfo->pSheetDef, value) == 0)
+                        if (Module1.SetZoom(this.m_pBookInfo->pSheetDef, value) == 0)
                         {
                             num = xlErrorNo.errParam;
                         }
@@ -1314,7 +1314,7 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    Module1.aco(this.m_pBookInfo->pSheetDef, (int)value);
+                    Module1.SetHeaderFooterMode(this.m_pBookInfo->pSheetDef, (int)value);
                 }
             }
         }
@@ -1334,7 +1334,7 @@ namespace XlsxCrt
                     }
                     else
                     {
-                        int num = Module1.adc(this.m_pBookInfo->pSheetDef);
+                        int num = Module1.IsSheetProtected(this.m_pBookInfo->pSheetDef);
                         flag = (num != 1) ? false : true;
                     }
                 }
@@ -1365,7 +1365,7 @@ namespace XlsxCrt
             }
             else
             {
-                CXlsxSheetData* sheetDefAt = Module1.ami(this.m_pBookInfo->hBook, nSheetNo);
+                CXlsxSheetData* sheetDefAt = Module1.GetSheetData(this.m_pBookInfo->hBook, nSheetNo);
                 if (sheetDefAt == null)
                 {
                     this.SetError(xlErrorNo.errSheetNo);
@@ -1373,7 +1373,7 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    num = (int)Module1.aex(&sheetDefAt->varList);
+                    num = (int)Module1.ArrayCount(&sheetDefAt->varList);
                 }
             }
             return num;
@@ -1398,7 +1398,7 @@ namespace XlsxCrt
             {
                 CXlsxVarNameDef* varNameDef;
                 int num2;
-                CXlsxSheetData* sheetDefAt = Module1.ami(this.m_pBookInfo->hBook, nSheetNo);
+                CXlsxSheetData* sheetDefAt = Module1.GetSheetData(this.m_pBookInfo->hBook, nSheetNo);
                 if (sheetDefAt == null)
                 {
                     this.SetError(xlErrorNo.errSheetNo);
@@ -1406,7 +1406,7 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    num2 = (int)Module1.aex(&sheetDefAt->varList);
+                    num2 = (int)Module1.ArrayCount(&sheetDefAt->varList);
                     if (num2 == 0)
                     {
                         positionsArray2 = null;
@@ -1416,8 +1416,8 @@ namespace XlsxCrt
                         positionsArray = new CellPositions[num2];
                         for (index = 0; index < num2; index++)
                         {
-                            varNameDef = *((CXlsxVarNameDef**)Module1.aey(&sheetDefAt->varList, (uint)index));
-                            positionsArray[index].name = new string(Module1.agl(&varNameDef->strName));
+                            varNameDef = *((CXlsxVarNameDef**)Module1.ArrayItem(&sheetDefAt->varList, (uint)index));
+                            positionsArray[index].name = new string(Module1.StringGet(&varNameDef->strName));
                             positionsArray[index].sx = varNameDef->nCol;
                             positionsArray[index].sy = varNameDef->nRow;
                             positionsArray[index].ex = -1;
@@ -1445,7 +1445,7 @@ namespace XlsxCrt
             }
             else
             {
-                num = Module1.aio(this.m_pBookInfo->hBook);
+                num = Module1.GetSharedStringCount(this.m_pBookInfo->hBook);
             }
             return num;
         }
@@ -1460,7 +1460,7 @@ namespace XlsxCrt
             }
             else
             {
-                result = new string((char*)Module1.ain(this.m_pBookInfo->hBook, index));
+                result = new string((char*)Module1.GetSharedString(this.m_pBookInfo->hBook, index));
                 str = result;
             }
             return str;
@@ -1480,7 +1480,7 @@ namespace XlsxCrt
             }
             else
             {
-                num = Module1.aim(this.m_pBookInfo->pSheetDef);
+                num = Module1.GetDataValidationCount(this.m_pBookInfo->pSheetDef);
             }
             return num;
         }
@@ -1506,34 +1506,34 @@ namespace XlsxCrt
             }
             else
             {
-                validationAt = Module1.ail(this.m_pBookInfo->pSheetDef, index);
+                validationAt = Module1.GetDataValidation(this.m_pBookInfo->pSheetDef, index);
                 if (validationAt != null)
                 {
-                    validation2.type = Module1.aik(Module1.agl(&validationAt->strType));
-                    validation2._operator = Module1.aij(Module1.agl(&validationAt->strOperator));
-                    validation2.allowBlank = Module1._wtoi(Module1.agl(&validationAt->strAllowBlank));
-                    validation2.showInputMessage = Module1._wtoi(Module1.agl(&validationAt->strShowInputMessage));
-                    validation2.showErrorMessage = Module1._wtoi(Module1.agl(&validationAt->strShowErrorMessage));
-                    validation2.errorTitle = new string(Module1.agl(&validationAt->strErrorTitle));
-                    validation2.error = new string(Module1.agl(&validationAt->strError));
-                    validation2.promptTitle = new string(Module1.agl(&validationAt->strPromptTitle));
-                    validation2.prompt = new string(Module1.agl(&validationAt->strPrompt));
-                    validation2.sqref = new string(Module1.agl(&validationAt->strSqref));
-                    validation2.errorTitle = new string(Module1.agl(&validationAt->strErrorTitle));
+                    validation2.type = Module1.GetValidationType(Module1.StringGet(&validationAt->strType));
+                    validation2._operator = Module1.GetValidationOperator(Module1.StringGet(&validationAt->strOperator));
+                    validation2.allowBlank = Module1._wtoi(Module1.StringGet(&validationAt->strAllowBlank));
+                    validation2.showInputMessage = Module1._wtoi(Module1.StringGet(&validationAt->strShowInputMessage));
+                    validation2.showErrorMessage = Module1._wtoi(Module1.StringGet(&validationAt->strShowErrorMessage));
+                    validation2.errorTitle = new string(Module1.StringGet(&validationAt->strErrorTitle));
+                    validation2.error = new string(Module1.StringGet(&validationAt->strError));
+                    validation2.promptTitle = new string(Module1.StringGet(&validationAt->strPromptTitle));
+                    validation2.prompt = new string(Module1.StringGet(&validationAt->strPrompt));
+                    validation2.sqref = new string(Module1.StringGet(&validationAt->strSqref));
+                    validation2.errorTitle = new string(Module1.StringGet(&validationAt->strErrorTitle));
                     switch (validation2.type)
                     {
                         case 3:
                         case 7:
                             if (validationAt->pFormula1 != null)
                             {
-                                validation2.data = new string(Module1.agl(&validationAt->pFormula1->strValue));
+                                validation2.data = new string(Module1.StringGet(&validationAt->pFormula1->strValue));
                             }
                             break;
 
                         default:
                             if (validationAt->pFormula1 != null)
                             {
-                                strText = new string(Module1.agl(&validationAt->pFormula1->strValue));
+                                strText = new string(Module1.StringGet(&validationAt->pFormula1->strValue));
                                 double result = 0.0;
                                 if (double.TryParse(strText, out result))
                                 {
@@ -1546,7 +1546,7 @@ namespace XlsxCrt
                             }
                             if (validationAt->pFormula2 != null)
                             {
-                                str2 = new string(Module1.agl(&validationAt->pFormula2->strValue));
+                                str2 = new string(Module1.StringGet(&validationAt->pFormula2->strValue));
                                 double num2 = 0.0;
                                 if (double.TryParse(str2, out num2))
                                 {
@@ -1583,7 +1583,7 @@ namespace XlsxCrt
             }
             else
             {
-                num2 = Module1.adf(this.m_pBookInfo->pSheetDef, null);
+                num2 = Module1.GetImageNames(this.m_pBookInfo->pSheetDef, null);
                 if (num2 <= 0)
                 {
                     strArray = null;
@@ -1592,22 +1592,22 @@ namespace XlsxCrt
                 {
                     uint length = (uint)(num2 + 1);
                     uint num3 = (length <= 0x1fffffff) ? (length * 8) : uint.MaxValue;
-                    ppszImageNames = (char**)Module1.aib(num3);
+                    ppszImageNames = (char**)Module1.MemAlloc(num3);
                     ppszImageNames[num2] = null;
                     for (num = 0; num < num2; num++)
                     {
-                        char* lpMem = (char*)Module1.aib(0x82);
+                        char* lpMem = (char*)Module1.MemAlloc(0x82);
                         ppszImageNames[num] = lpMem;
                         Module1.memset(ppszImageNames[num], 0, 0x82);
                     }
-                    Module1.adf(this.m_pBookInfo->pSheetDef, ppszImageNames);
+                    Module1.GetImageNames(this.m_pBookInfo->pSheetDef, ppszImageNames);
                     source = new string[num2];
                     for (num = 0; num < num2; num++)
                     {
                         source[num] = new string(ppszImageNames[num]);
-                        Module1.aia((void*)ppszImageNames[num]);
+                        Module1.MemFree((void*)ppszImageNames[num]);
                     }
-                    Module1.aia((void*)ppszImageNames);
+                    Module1.MemFree((void*)ppszImageNames);
                     strArray = source;
                 }
             }
@@ -1631,13 +1631,13 @@ namespace XlsxCrt
             {
                 length = (uint)(imageName.Length + 1);
                 num2 = (length <= 0x7fffffff) ? (length * 2) : uint.MaxValue;
-                char* lpstr = (char*)Module1.aib(num2);
+                char* lpstr = (char*)Module1.MemAlloc(num2);
                 this.StringToWCHAR(imageName, lpstr);
-                if (Module1.adg(this.m_pBookInfo->pSheetDef, lpstr) == 0)
+                if (Module1.DeleteImage(this.m_pBookInfo->pSheetDef, lpstr) == 0)
                 {
                     this.SetError(xlErrorNo.errNoData);
                 }
-                Module1.aia((void*)lpstr);
+                Module1.MemFree((void*)lpstr);
             }
         }
 
@@ -2011,12 +2011,12 @@ namespace XlsxCrt
                         if (num4 != -1)
                         {
                             num = !value ? 1 : 0;
-                            Module1.acr(this.m_pBookInfo->pSheetDef, num4, num);
+                            Module1.SetRowBreak(this.m_pBookInfo->pSheetDef, num4, num);
                         }
                         if (num3 != -1)
                         {
                             num2 = !value ? 1 : 0;
-                            Module1.acs(this.m_pBookInfo->pSheetDef, num3, num2);
+                            Module1.SetColBreak(this.m_pBookInfo->pSheetDef, num3, num2);
                         }
                     }
                 }
@@ -2101,7 +2101,7 @@ namespace XlsxCrt
             {
                 if (this.IsValid())
                 {
-                    Module1.adi(this.m_pBookInfo->hBook, value ? 1 : 0);
+                    Module1.SetImageFileNonDelete(this.m_pBookInfo->hBook, value ? 1 : 0);
                 }
             }
         }
@@ -2121,7 +2121,7 @@ namespace XlsxCrt
                     }
                     else
                     {
-                        int num = Module1.alo(this.m_pBookInfo->pSheetDef);
+                        int num = Module1.GetShowZeros(this.m_pBookInfo->pSheetDef);
                         flag = (num != 1) ? false : true;
                     }
                 }
@@ -2142,7 +2142,7 @@ namespace XlsxCrt
                 if (this.IsValid())
                 {
                     int num = (value == flag) ? 1 : 0;
-                    Module1.adb(this.m_pBookInfo->pSheetDef, num);
+                    Module1.SetChangeRefSheetAddress(this.m_pBookInfo->pSheetDef, num);
                 }
             }
             [return: MarshalAs(UnmanagedType.U1)]
@@ -2158,7 +2158,7 @@ namespace XlsxCrt
                     }
                     else
                     {
-                        int num = Module1.ada(this.m_pBookInfo->pSheetDef);
+                        int num = Module1.GetChangeRefSheetAddress(this.m_pBookInfo->pSheetDef);
                         flag = (num != 1) ? false : true;
                     }
                 }
@@ -2381,7 +2381,7 @@ namespace XlsxCrt
                 else
                 {
                     xlErrorNo num = xlErrorNo.errNone;
-                    if (Module1.acj(this.m_pBookInfo->pSheetDef, papersize, scale, orientation, -1) == 0)
+                    if (Module1.SetPageSetup(this.m_pBookInfo->pSheetDef, papersize, scale, orientation, -1) == 0)
                     {
                         num = xlErrorNo.errParam;
                     }
@@ -2401,7 +2401,7 @@ namespace XlsxCrt
                 else
                 {
                     xlErrorNo num = xlErrorNo.errNone;
-                    if (Module1.ach(this.m_pBookInfo->pSheetDef, ((double)left) / 25.4, ((double)right) / 25.4, ((double)top) / 25.4, ((double)bottom) / 25.4, ((double)header) / 25.4, ((double)footer) / 25.4) == 0)
+                    if (Module1.SetPageMargins(this.m_pBookInfo->pSheetDef, ((double)left) / 25.4, ((double)right) / 25.4, ((double)top) / 25.4, ((double)bottom) / 25.4, ((double)header) / 25.4, ((double)footer) / 25.4) == 0)
                     {
                         num = xlErrorNo.errParam;
                     }
@@ -2423,7 +2423,7 @@ namespace XlsxCrt
                     int num2;
                     xlErrorNo num = xlErrorNo.errNone;
                     num2 = (center == 0) ? 4 : center;
-                    if (Module1.acl(this.m_pBookInfo->pSheetDef, num2) == 0)
+                    if (Module1.SetPrintCenter(this.m_pBookInfo->pSheetDef, num2) == 0)
                     {
                         num = xlErrorNo.errParam;
                     }
@@ -2443,7 +2443,7 @@ namespace XlsxCrt
                 else
                 {
                     xlErrorNo num = xlErrorNo.errNone;
-                    if (Module1.acj(this.m_pBookInfo->pSheetDef, -1, -1, -1, order) == 0)
+                    if (Module1.SetPageSetup(this.m_pBookInfo->pSheetDef, -1, -1, -1, order) == 0)
                     {
                         num = xlErrorNo.errParam;
                     }
@@ -2469,20 +2469,20 @@ namespace XlsxCrt
                     {
                         this.SetError(xlErrorNo.errSheetNo);
                     }
-                    else if (Module1.akn(this.m_pBookInfo->pSheetDef, sy, count) == 0)
+                    else if (Module1.CopyRows(this.m_pBookInfo->pSheetDef, sy, count) == 0)
                     {
                         this.SetError(xlErrorNo.errCopy);
                     }
                     else
                     {
-                        pSheetData = Module1.ami(this.m_pBookInfo->hBook, sheetno);
+                        pSheetData = Module1.GetSheetData(this.m_pBookInfo->hBook, sheetno);
                         if (pSheetData == null)
                         {
                             this.SetError(xlErrorNo.errSheetNo);
                         }
                         else
                         {
-                            if ((dy != -1) && (Module1.akm(pSheetData, dy) == 0))
+                            if ((dy != -1) && (Module1.PasteRows(pSheetData, dy) == 0))
                             {
                                 num2 = xlErrorNo.errPaste;
                             }
@@ -2497,17 +2497,17 @@ namespace XlsxCrt
         {
             if (this.IsValid())
             {
-                attr = Module1.ake(this.m_pBookInfo->hBook);
+                attr = Module1.GetXfCount(this.m_pBookInfo->hBook);
                 if (attr < 0)
                 {
                     attr = 0;
                 }
-                format = Module1.akd(this.m_pBookInfo->hBook);
+                format = Module1.GetNumFmtCount(this.m_pBookInfo->hBook);
                 if (format < 0)
                 {
                     format = 0;
                 }
-                font = Module1.akc(this.m_pBookInfo->hBook);
+                font = Module1.GetFontCount(this.m_pBookInfo->hBook);
                 if (font < 0)
                 {
                     font = 0;
@@ -2519,7 +2519,7 @@ namespace XlsxCrt
         {
             if (this.m_pFile != null)
             {
-                Module1.xv(this.m_pFile);
+                Module1.FileClose(this.m_pFile);
             }
         }
 
@@ -2532,7 +2532,7 @@ namespace XlsxCrt
             }
             else
             {
-                num = Module1.xy(this.m_pFile, off, mode);
+                num = Module1.FileSeek(this.m_pFile, off, mode);
             }
             return num;
         }
@@ -2542,10 +2542,10 @@ namespace XlsxCrt
             sbyte* lpstr;
             int num;
             int length = fontname.Length;
-            lpstr = (sbyte*)Module1.aib((uint)((length * 2) + 1));
+            lpstr = (sbyte*)Module1.MemAlloc((uint)((length * 2) + 1));
             this.StringToLPSTR(fontname, lpstr);
             num = Module1.GetFontHeight(point);
-            Module1.aia((void*)lpstr);
+            Module1.MemFree((void*)lpstr);
             height = num;
         }
 
@@ -2563,7 +2563,7 @@ namespace XlsxCrt
             }
             else
             {
-                num = Module1.ajz(this.m_pBookInfo->pSheetDef);
+                num = Module1.GetMergeCount(this.m_pBookInfo->pSheetDef);
             }
             return num;
         }
@@ -2582,7 +2582,7 @@ namespace XlsxCrt
             }
             else
             {
-                num = Module1.acn(this.m_pBookInfo->pSheetDef, column);
+                num = Module1.GetColXf(this.m_pBookInfo->pSheetDef, column);
             }
             return num;
         }
@@ -2597,8 +2597,8 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    vcount = Module1.ajq(this.m_pBookInfo->pSheetDef);
-                    hcount = Module1.ajp(this.m_pBookInfo->pSheetDef);
+                    vcount = Module1.GetColBreakCount(this.m_pBookInfo->pSheetDef);
+                    hcount = Module1.GetRowBreakCount(this.m_pBookInfo->pSheetDef);
                 }
             }
         }
@@ -2616,25 +2616,25 @@ namespace XlsxCrt
             {
                 if (this.m_pPalettes != null)
                 {
-                    Module1.aia((void*)this.m_pPalettes);
+                    Module1.MemFree((void*)this.m_pPalettes);
                     this.m_pPalettes = null;
                 }
                 CT_rgbColor* colorAt;
-                int paletteCount = Module1.aig(this.m_pBookInfo->hBook);
+                int paletteCount = Module1.GetPaletteCount(this.m_pBookInfo->hBook);
                 if (paletteCount <= 0)
                 {
                     colorArray = null;
                 }
                 else
                 {
-                    uint* ptr2 = (uint*)Module1.aib(0x100);
+                    uint* ptr2 = (uint*)Module1.MemAlloc(0x100);
                     this.m_pPalettes = ptr2;
                     Module1.memset(this.m_pPalettes, 0xff, 0x100);
                     colorArray2 = new Color[0x40];
                     for (num = 0; num < 0x40; num++)
                     {
-                        colorAt = Module1.aif(this.m_pBookInfo->hBook, num);
-                        this.m_pPalettes[num] = Module1.hexToUint(Module1.agl(&colorAt->strRgb));
+                        colorAt = Module1.GetPaletteColor(this.m_pBookInfo->hBook, num);
+                        this.m_pPalettes[num] = Module1.hexToUint(Module1.StringGet(&colorAt->strRgb));
                         colorArray2[num] = Color.FromArgb(0xff, (int)((this.m_pPalettes[num] >> 0x10) & 0xff), (int)((this.m_pPalettes[num] >> 8) & 0xff), (int)(this.m_pPalettes[num] & 0xff));
                     }
                     colorArray = colorArray2;
@@ -2653,7 +2653,7 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    count = Module1.ajm(this.m_pBookInfo->pSheetDef);
+                    count = Module1.GetDrawCount(this.m_pBookInfo->pSheetDef);
                     pos = 0;
                 }
             }
@@ -2684,7 +2684,7 @@ namespace XlsxCrt
             }
             else
             {
-                CXlsxDrawValue* drawAt = Module1.ajj(this.m_pBookInfo->pSheetDef, pos);
+                CXlsxDrawValue* drawAt = Module1.GetDrawValue(this.m_pBookInfo->pSheetDef, pos);
                 if (drawAt == null)
                 {
                     flag = false;
@@ -2697,20 +2697,20 @@ namespace XlsxCrt
                 {
                     textboxinfo.alcV = (short)drawAt->nAlcV;
                     textboxinfo.rot = (short)drawAt->nRot;
-                    textboxinfo.row = (int)Module1.aej(&drawAt->paragraphs);
+                    textboxinfo.row = (int)Module1.ArrayCount(&drawAt->paragraphs);
                     textboxinfo.col = new int[textboxinfo.row];
                     for (num = 0; num < textboxinfo.row; num++)
                     {
-                        CXlsxDrawTxBody_p* txBody = *((CXlsxDrawTxBody_p**)Module1.ael(&drawAt->paragraphs, (uint)num));
+                        CXlsxDrawTxBody_p* txBody = *((CXlsxDrawTxBody_p**)Module1.ArrayItem(&drawAt->paragraphs, (uint)num));
                         if (num == 0)
                         {
-                            textboxinfo.alcH = (short)Module1.ajf(Module1.agl(&txBody->strAlign));
+                            textboxinfo.alcH = (short)Module1.GetTextAlign(Module1.StringGet(&txBody->strAlign));
                         }
                         if (textboxinfo.alcH < 0)
                         {
                             textboxinfo.alcH = 0;
                         }
-                        textboxinfo.col[num] = (int)Module1.aed(&txBody->runs);
+                        textboxinfo.col[num] = (int)Module1.ArrayCount(&txBody->runs);
                     }
                     switch (textboxinfo.rot)
                     {
@@ -2939,29 +2939,29 @@ namespace XlsxCrt
                 else
                 {
                     CXlsxDrawTxBody_r* ttxbody_rPtr;
-                    CXlsxDrawValue* drawAt = Module1.ajj(this.m_pBookInfo->pSheetDef, pos);
+                    CXlsxDrawValue* drawAt = Module1.GetDrawValue(this.m_pBookInfo->pSheetDef, pos);
                     if (drawAt != null)
                     {
-                        CXlsxDrawTxBody_p* txBody = *((CXlsxDrawTxBody_p**)Module1.ael(&drawAt->paragraphs, (uint)row));
-                        ttxbody_rPtr = *((CXlsxDrawTxBody_r**)Module1.aef(&txBody->runs, (uint)col));
-                        textboxdata.strText = new string(Module1.agl(&ttxbody_rPtr->strText));
-                        if (Module1.aje(Module1.agl(&ttxbody_rPtr->strText)) == 1)
+                        CXlsxDrawTxBody_p* txBody = *((CXlsxDrawTxBody_p**)Module1.ArrayItem(&drawAt->paragraphs, (uint)row));
+                        ttxbody_rPtr = *((CXlsxDrawTxBody_r**)Module1.ArrayItem(&txBody->runs, (uint)col));
+                        textboxdata.strText = new string(Module1.StringGet(&ttxbody_rPtr->strText));
+                        if (Module1.IsTextEmpty(Module1.StringGet(&ttxbody_rPtr->strText)) == 1)
                         {
                             CT_p* ctPtr;
                             CT_txBody* body = drawAt->pTxBody;
-                            ctPtr = (CT_p*)Module1.abk((CXlsxBase*)body);
+                            ctPtr = (CT_p*)Module1.FirstItem((CXlsxBase*)body);
                             if (ctPtr != null)
                             {
-                                CT_r* ctPtr2 = (CT_r*)Module1.abk((CXlsxBase*)ctPtr);
+                                CT_r* ctPtr2 = (CT_r*)Module1.FirstItem((CXlsxBase*)ctPtr);
                                 if ((ctPtr2 != null) && (ctPtr2->pText != null))
                                 {
-                                    textboxdata.strText = new string(Module1.agl(&ctPtr2->pText->strValue));
+                                    textboxdata.strText = new string(Module1.StringGet(&ctPtr2->pText->strValue));
                                 }
                             }
                         }
-                        if (Module1.agl(&ttxbody_rPtr->strFontName) != null)
+                        if (Module1.StringGet(&ttxbody_rPtr->strFontName) != null)
                         {
-                            textboxdata.strFontName = new string(Module1.agl(&ttxbody_rPtr->strFontName));
+                            textboxdata.strFontName = new string(Module1.StringGet(&ttxbody_rPtr->strFontName));
                         }
                         if (ttxbody_rPtr->nFontSize != 0)
                         {
@@ -2975,17 +2975,17 @@ namespace XlsxCrt
                         {
                             textboxdata.nFontStyle |= 2;
                         }
-                        if (Module1.agl(&ttxbody_rPtr->strULine) != null)
+                        if (Module1.StringGet(&ttxbody_rPtr->strULine) != null)
                         {
-                            textboxdata.nFontULine = Module1.ajd(Module1.agl(&ttxbody_rPtr->strULine));
+                            textboxdata.nFontULine = Module1.GetFontULine(Module1.StringGet(&ttxbody_rPtr->strULine));
                         }
                         if (ttxbody_rPtr->nThemeColor != 0)
                         {
                             textboxdata.clrFontColor = this.GetSchemeColor(((this.GetThemeSchemeColorFromIndex(ttxbody_rPtr->nThemeColor) >> 0x10) & 0xff) | (this.GetThemeSchemeColorFromIndex(ttxbody_rPtr->nThemeColor) & 0xff00) | ((this.GetThemeSchemeColorFromIndex(ttxbody_rPtr->nThemeColor) << 0x10) & 0xff0000), ttxbody_rPtr->nLumMod, ttxbody_rPtr->nLumOff, ttxbody_rPtr->nShade);
                         }
-                        else if (Module1.agm(&ttxbody_rPtr->strColorRGB) != 0)
+                        else if (Module1.StringLength(&ttxbody_rPtr->strColorRGB) != 0)
                         {
-                            textboxdata.clrFontColor = ((((int)Module1.hexToUint(Module1.agl(&ttxbody_rPtr->strColorRGB))) >> 0x10) & 0xff) | (((int)Module1.hexToUint(Module1.agl(&ttxbody_rPtr->strColorRGB))) & 0xff00) | ((((int)Module1.hexToUint(Module1.agl(&ttxbody_rPtr->strColorRGB))) << 0x10) & 0xff0000);
+                            textboxdata.clrFontColor = ((((int)Module1.hexToUint(Module1.StringGet(&ttxbody_rPtr->strColorRGB))) >> 0x10) & 0xff) | (((int)Module1.hexToUint(Module1.StringGet(&ttxbody_rPtr->strColorRGB))) & 0xff00) | ((((int)Module1.hexToUint(Module1.StringGet(&ttxbody_rPtr->strColorRGB))) << 0x10) & 0xff0000);
                         }
                         else
                         {
@@ -3005,7 +3005,7 @@ namespace XlsxCrt
         {
             if (this.m_pDevMode != null)
             {
-                Module1.aia((void*)this.m_pDevMode);
+                Module1.MemFree((void*)this.m_pDevMode);
                 this.m_pDevMode = null;
             }
             Module1.GlobalUnlock((void*)hDevMode);
@@ -3058,14 +3058,14 @@ namespace XlsxCrt
             int length = str.Length;
             uint num3 = (uint)(length + 1);
             uint dwBytes = (num3 <= 0x7fffffff) ? (num3 * 2) : uint.MaxValue;
-            pWideCharStr = (char*)Module1.aib(dwBytes);
+            pWideCharStr = (char*)Module1.MemAlloc(dwBytes);
             for (index = 0; index < length; index++)
             {
                 pWideCharStr[index] = str[index];
             }
             pWideCharStr[length] = '\0';
             Module1.WideCharToMultiByte(0, 0, pWideCharStr, -1, lpstr, (length * 2) + 1, null, null);
-            Module1.aia((void*)pWideCharStr);
+            Module1.MemFree((void*)pWideCharStr);
         }
 
         private unsafe void StringToWCHAR(string str, char* lpstr)
@@ -3111,21 +3111,21 @@ namespace XlsxCrt
                 {
                     if (pBookInfo->bInitFormulaAnswer == 1)
                     {
-                        Module1.aku(pBookInfo->hBook);
+                        Module1.ClearFormulaValues(pBookInfo->hBook);
                     }
                     if (pBookInfo->bFullCalcOnLoad == 1)
                     {
-                        Module1.akt(pBookInfo->hBook);
+                        Module1.SetFullCalcOnLoad(pBookInfo->hBook);
                     }
                     int num4 = this.SetCustom(pBookInfo) ? 1 : 0;
-                    int num5 = Module1.aks(pBookInfo->hBook);
+                    int num5 = Module1.StoreBook(pBookInfo->hBook);
                     if (num5 == 0)
                     {
                         num3 = xlErrorNo.errWrite;
                     }
                     else
                     {
-                        num5 = Module1.akr(pBookInfo->context, pBookInfo->szFileName);
+                        num5 = Module1.SavePackage(pBookInfo->context, pBookInfo->szFileName);
                         if (num5 == 0)
                         {
                             num3 = xlErrorNo.errWrite;
@@ -3178,21 +3178,21 @@ namespace XlsxCrt
                 {
                     if (pBookInfo->bInitFormulaAnswer == 1)
                     {
-                        Module1.aku(pBookInfo->hBook);
+                        Module1.ClearFormulaValues(pBookInfo->hBook);
                     }
                     if (pBookInfo->bFullCalcOnLoad == 1)
                     {
-                        Module1.akt(pBookInfo->hBook);
+                        Module1.SetFullCalcOnLoad(pBookInfo->hBook);
                     }
                     int num4 = this.SetCustom(pBookInfo) ? 1 : 0;
-                    num3 = Module1.aks(pBookInfo->hBook);
+                    num3 = Module1.StoreBook(pBookInfo->hBook);
                     if (num3 == 0)
                     {
                         num2 = xlErrorNo.errWrite;
                     }
                     else
                     {
-                        num3 = Module1.akr(pBookInfo->context, pBookInfo->szFileName);
+                        num3 = Module1.SavePackage(pBookInfo->context, pBookInfo->szFileName);
                         if (num3 == 0)
                         {
                             num2 = xlErrorNo.errWrite;

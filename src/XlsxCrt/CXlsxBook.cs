@@ -107,7 +107,7 @@ namespace XlsxCrt
 		// Memory of a view the book owns until it is released.
 		public void* Alloc(uint cb)
 		{
-			void* p = Module1.aib(cb);
+			void* p = Module1.MemAlloc(cb);
 			this.m_Views.Add((IntPtr)p);
 			return p;
 		}

@@ -29,7 +29,7 @@ namespace XlsxCrt
 			this.m_Elem = elem;
 			this.m_strPart = strPart;
 			this.m_Doc = book.m_Package.GetXml(strPart);
-			this.m_pData = (CXlsxSheetData*)Module1.aib((uint)sizeof(CXlsxSheetData));
+			this.m_pData = (CXlsxSheetData*)Module1.MemAlloc((uint)sizeof(CXlsxSheetData));
 			this.m_pData->hSheet = GCHandle.ToIntPtr(GCHandle.Alloc(this));
 		}
 
@@ -38,8 +38,8 @@ namespace XlsxCrt
 			if (this.m_pData != null)
 			{
 				GCHandle.FromIntPtr(this.m_pData->hSheet).Free();
-				Module1.aia(this.m_pData->varList.pData);
-				Module1.aia(this.m_pData);
+				Module1.MemFree(this.m_pData->varList.pData);
+				Module1.MemFree(this.m_pData);
 				this.m_pData = null;
 			}
 		}

@@ -6,7 +6,7 @@ namespace XlsxCrt
 	// Cells: values, formulas, variable names and shared strings.
 	internal static unsafe partial class Module1
 	{
-		public static int vw;
+		public static int m_nVarInsertMode;
 
 		// The keyword that marks variable names in the books opened after it is set.
 		public static string m_strKeyWord = "**";
@@ -81,7 +81,7 @@ namespace XlsxCrt
 					XElement c = sheet.GetCell(y, x, true);
 					string strType = t;
 					string strV = strValue;
-					if (vw == 1 && strFormula == null)
+					if (m_nVarInsertMode == 1 && strFormula == null)
 					{
 						string strText = VarText(sheet, c, x, y, strValue);
 						if (strText != null)
@@ -143,18 +143,18 @@ namespace XlsxCrt
 			return null;
 		}
 
-		public static int amj(char* psz)
+		public static int SetKeyWord(char* psz)
 		{
 			m_strKeyWord = new string(psz);
 			return 1;
 		}
 
-		public static int aio(int hBook)
+		public static int GetSharedStringCount(int hBook)
 		{
 			return Book(hBook).m_Strings.Count;
 		}
 
-		public static char* ain(int hBook, int i)
+		public static char* GetSharedString(int hBook, int i)
 		{
 			CXlsxBook book = Book(hBook);
 			return book.Str(book.GetString(i));

@@ -20,12 +20,12 @@ namespace XlsxCrt
 			return (dataValidations == null) ? new XElement[0] : dataValidations.Elements(CXlsxSheet.NS + "dataValidation").ToArray();
 		}
 
-		public static int aim(CXlsxSheetData* pSheetData)
+		public static int GetDataValidationCount(CXlsxSheetData* pSheetData)
 		{
 			return DataValidations(pSheetData).Length;
 		}
 
-		public static CT_dataValidation* ail(CXlsxSheetData* pSheetData, int i)
+		public static CT_dataValidation* GetDataValidation(CXlsxSheetData* pSheetData, int i)
 		{
 			XElement[] list = DataValidations(pSheetData);
 			if (i < 0 || i >= list.Length)
@@ -68,12 +68,12 @@ namespace XlsxCrt
 			return p;
 		}
 
-		public static int aik(char* psz)
+		public static int GetValidationType(char* psz)
 		{
 			return Math.Max(0, Array.IndexOf(new[] { "none", "whole", "decimal", "list", "date", "time", "textLength", "custom" }, new string(psz)));
 		}
 
-		public static int aij(char* psz)
+		public static int GetValidationOperator(char* psz)
 		{
 			return Math.Max(0, Array.IndexOf(new[] { "between", "notBetween", "equal", "notEqual", "greaterThan", "lessThan", "greaterThanOrEqual", "lessThanOrEqual" }, new string(psz)));
 		}
@@ -100,7 +100,7 @@ namespace XlsxCrt
 			return (string)pic.Element(NS_XDR + "nvPicPr").Element(NS_XDR + "cNvPr").Attribute("name");
 		}
 
-		public static int adf(CXlsxSheetData* pSheetData, char** ppsz)
+		public static int GetImageNames(CXlsxSheetData* pSheetData, char** ppsz)
 		{
 			string strPart;
 			XElement[] pics = GetPictures(GetDrawing(Sheet(pSheetData), out strPart));
@@ -115,7 +115,7 @@ namespace XlsxCrt
 			return pics.Length;
 		}
 
-		public static int adg(CXlsxSheetData* pSheetData, char* psz)
+		public static int DeleteImage(CXlsxSheetData* pSheetData, char* psz)
 		{
 			CXlsxSheet sheet = Sheet(pSheetData);
 			CXlsxPackage package = sheet.m_Book.m_Package;
@@ -172,7 +172,7 @@ namespace XlsxCrt
 			return false;
 		}
 
-		public static int adi(int hBook, int v)
+		public static int SetImageFileNonDelete(int hBook, int v)
 		{
 			Book(hBook).m_bImageNonDelete = v;
 			return 1;
@@ -186,12 +186,12 @@ namespace XlsxCrt
 			return (doc == null) ? new XElement[0] : doc.Root.Elements().Where(e => e.Name.LocalName.EndsWith("Anchor")).ToArray();
 		}
 
-		public static int ajm(CXlsxSheetData* pSheetData)
+		public static int GetDrawCount(CXlsxSheetData* pSheetData)
 		{
 			return GetAnchors(pSheetData).Length;
 		}
 
-		public static CXlsxDrawValue* ajj(CXlsxSheetData* pSheetData, int pos)
+		public static CXlsxDrawValue* GetDrawValue(CXlsxSheetData* pSheetData, int pos)
 		{
 			XElement[] anchors = GetAnchors(pSheetData);
 			if (pos < 0 || pos >= anchors.Length)
@@ -291,7 +291,7 @@ namespace XlsxCrt
 			return p;
 		}
 
-		public static int ajf(char* psz)
+		public static int GetTextAlign(char* psz)
 		{
 			switch (new string(psz))
 			{
@@ -306,7 +306,7 @@ namespace XlsxCrt
 			return -1;
 		}
 
-		public static int ajd(char* psz)
+		public static int GetFontULine(char* psz)
 		{
 			switch (new string(psz))
 			{
@@ -318,7 +318,7 @@ namespace XlsxCrt
 			return 1;
 		}
 
-		public static int aje(char* psz)
+		public static int IsTextEmpty(char* psz)
 		{
 			return (psz == null || *psz == '\0') ? 1 : 0;
 		}

@@ -25,7 +25,7 @@ namespace XlsxCrt
 		static XElement[] m_CopyLines;
 		static List<string> m_CopyMerges;
 
-		public static int akp(CXlsxSheetData* pSheetData, int y, int n, int bDelete)
+		public static int DeleteRows(CXlsxSheetData* pSheetData, int y, int n, int bDelete)
 		{
 			if (bDelete != 0)
 			{
@@ -38,23 +38,23 @@ namespace XlsxCrt
 			return 1;
 		}
 
-		public static int ako(CXlsxSheetData* pSheetData, int y, int n)
+		public static int InsertRows(CXlsxSheetData* pSheetData, int y, int n)
 		{
 			LinesMove(Sheet(pSheetData), 1, y, n, 0, int.MaxValue);
 			return 1;
 		}
 
-		public static int akn(CXlsxSheetData* pSheetData, int y, int n)
+		public static int CopyRows(CXlsxSheetData* pSheetData, int y, int n)
 		{
 			return LinesCopy(Sheet(pSheetData), 1, y, n);
 		}
 
-		public static int akm(CXlsxSheetData* pSheetData, int y)
+		public static int PasteRows(CXlsxSheetData* pSheetData, int y)
 		{
 			return LinesPaste(Sheet(pSheetData), 1, y);
 		}
 
-		public static int akl(CXlsxSheetData* pSheetData, int x, int n, int bDelete)
+		public static int DeleteColumns(CXlsxSheetData* pSheetData, int x, int n, int bDelete)
 		{
 			if (bDelete != 0)
 			{
@@ -67,38 +67,38 @@ namespace XlsxCrt
 			return 1;
 		}
 
-		public static int akk(CXlsxSheetData* pSheetData, int x, int n)
+		public static int InsertColumns(CXlsxSheetData* pSheetData, int x, int n)
 		{
 			LinesMove(Sheet(pSheetData), 0, x, n, 0, int.MaxValue);
 			return 1;
 		}
 
-		public static int akj(CXlsxSheetData* pSheetData, int x, int n)
+		public static int CopyColumns(CXlsxSheetData* pSheetData, int x, int n)
 		{
 			return LinesCopy(Sheet(pSheetData), 0, x, n);
 		}
 
-		public static int aki(CXlsxSheetData* pSheetData, int x)
+		public static int PasteColumns(CXlsxSheetData* pSheetData, int x)
 		{
 			return LinesPaste(Sheet(pSheetData), 0, x);
 		}
 
-		public static int acb(CXlsxSheetData* pSheetData, int y, int n)
+		public static int InsertTableRows(CXlsxSheetData* pSheetData, int y, int n)
 		{
 			return TableRowsMove(Sheet(pSheetData), y, n);
 		}
 
-		public static int acc(CXlsxSheetData* pSheetData, int y, int n)
+		public static int DeleteTableRows(CXlsxSheetData* pSheetData, int y, int n)
 		{
 			return TableRowsMove(Sheet(pSheetData), y, -n);
 		}
 
-		public static int ada(CXlsxSheetData* pSheetData)
+		public static int GetChangeRefSheetAddress(CXlsxSheetData* pSheetData)
 		{
 			return Sheet(pSheetData).m_bChangeRef;
 		}
 
-		public static int adb(CXlsxSheetData* pSheetData, int v)
+		public static int SetChangeRefSheetAddress(CXlsxSheetData* pSheetData, int v)
 		{
 			Sheet(pSheetData).m_bChangeRef = v;
 			return 1;

@@ -8,7 +8,7 @@ namespace XlsxCrt
 	// Sheets: add, delete, name, view, page setup, breaks.
 	internal static unsafe partial class Module1
 	{
-		public static int amk(int hBook, int n, int pos, int type)
+		public static int AddSheet(int hBook, int n, int pos, int type)
 		{
 			CXlsxBook book = Book(hBook);
 			if (pos >= 0 && pos < book.m_Sheets.Count)
@@ -19,7 +19,7 @@ namespace XlsxCrt
 			return 1;
 		}
 
-		public static int akq(int hBook, int n, int bDelete)
+		public static int DeleteSheet(int hBook, int n, int bDelete)
 		{
 			CXlsxBook book = Book(hBook);
 			if (n < 0 || n >= book.m_Sheets.Count || book.m_Sheets.Count == 1)
@@ -44,7 +44,7 @@ namespace XlsxCrt
 				}
 			}
 			MoveSheetIndex(book, n + 1, -1);
-			alx(hBook, Math.Min(alz(hBook), book.m_Sheets.Count - 1));
+			SetActiveTab(hBook, Math.Min(GetActiveTab(hBook), book.m_Sheets.Count - 1));
 			book.m_bMoved = true;
 			return 1;
 		}
@@ -62,7 +62,7 @@ namespace XlsxCrt
 			}
 		}
 
-		public static int amd(CXlsxSheetData* pSheetData, char* psz)
+		public static int SetSheetName(CXlsxSheetData* pSheetData, char* psz)
 		{
 			CXlsxSheet sheet = Sheet(pSheetData);
 			string strName = new string(psz);
@@ -92,12 +92,12 @@ namespace XlsxCrt
 			return (str == null) ? null : (str == "1" || str == "true");
 		}
 
-		public static int ama(CXlsxSheetData* pSheetData)
+		public static int GetTabSelected(CXlsxSheetData* pSheetData)
 		{
 			return (GetFlag(GetSheetView(pSheetData, false), "tabSelected") == true) ? 1 : 0;
 		}
 
-		public static int aly(CXlsxSheetData* pSheetData, int v)
+		public static int SetTabSelected(CXlsxSheetData* pSheetData, int v)
 		{
 			GetSheetView(pSheetData, true).SetAttributeValue("tabSelected", (v == 0) ? null : "1");
 			return 1;
@@ -114,25 +114,25 @@ namespace XlsxCrt
 			return views?.Element(CXlsxSheet.NS + "workbookView");
 		}
 
-		public static int alz(int hBook)
+		public static int GetActiveTab(int hBook)
 		{
 			return (int?)GetBookView(Book(hBook), false)?.Attribute("activeTab") ?? 0;
 		}
 
-		public static int alx(int hBook, int n)
+		public static int SetActiveTab(int hBook, int n)
 		{
 			CXlsxBook book = Book(hBook);
 			GetBookView(book, true).SetAttributeValue("activeTab", n);
-			return aly(book.m_Sheets[n].m_pData, 1);
+			return SetTabSelected(book.m_Sheets[n].m_pData, 1);
 		}
 
-		public static int alv(CXlsxSheetData* pSheetData, int v)
+		public static int SetShowGridLines(CXlsxSheetData* pSheetData, int v)
 		{
 			GetSheetView(pSheetData, true).SetAttributeValue("showGridLines", (v == 0) ? "0" : null);
 			return 1;
 		}
 
-		public static int alu(CXlsxSheetData* pSheetData, int zoom)
+		public static int SetZoom(CXlsxSheetData* pSheetData, int zoom)
 		{
 			if (zoom < 10 || zoom > 400)
 			{
@@ -142,18 +142,18 @@ namespace XlsxCrt
 			return 1;
 		}
 
-		public static int alo(CXlsxSheetData* pSheetData)
+		public static int GetShowZeros(CXlsxSheetData* pSheetData)
 		{
 			return (GetFlag(GetSheetView(pSheetData, false), "showZeros") == false) ? 0 : 1;
 		}
 
-		public static int adc(CXlsxSheetData* pSheetData)
+		public static int IsSheetProtected(CXlsxSheetData* pSheetData)
 		{
 			XElement protection = Sheet(pSheetData).GetElement("sheetProtection", false);
 			return (GetFlag(protection, "sheet") == true) ? 1 : 0;
 		}
 
-		public static int acj(CXlsxSheetData* pSheetData, int paper, int scale, int orient, int order)
+		public static int SetPageSetup(CXlsxSheetData* pSheetData, int paper, int scale, int orient, int order)
 		{
 			if ((paper != -1 && (paper < 1 || paper > 118)) || (scale != -1 && (scale < 10 || scale > 400)) || orient < -1 || orient > 1 || order < -1 || order > 1)
 			{
@@ -179,7 +179,7 @@ namespace XlsxCrt
 			return 1;
 		}
 
-		public static int ach(CXlsxSheetData* pSheetData, double l, double r, double t, double b, double h, double f)
+		public static int SetPageMargins(CXlsxSheetData* pSheetData, double l, double r, double t, double b, double h, double f)
 		{
 			double[] values = { l, r, t, b, h, f };
 			if (values.Any(v => v < 0 && v != -1.0))
@@ -199,7 +199,7 @@ namespace XlsxCrt
 			return 1;
 		}
 
-		public static int acl(CXlsxSheetData* pSheetData, int c)
+		public static int SetPrintCenter(CXlsxSheetData* pSheetData, int c)
 		{
 			if (c < 1 || c > 4)
 			{
@@ -211,7 +211,7 @@ namespace XlsxCrt
 			return 1;
 		}
 
-		public static int aco(CXlsxSheetData* pSheetData, int mode)
+		public static int SetHeaderFooterMode(CXlsxSheetData* pSheetData, int mode)
 		{
 			XElement hf = Sheet(pSheetData).GetElement("headerFooter", true);
 			hf.SetAttributeValue("differentFirst", ((mode & 1) != 0) ? "1" : null);
@@ -219,12 +219,12 @@ namespace XlsxCrt
 			return 1;
 		}
 
-		public static int acr(CXlsxSheetData* pSheetData, int y, int bRemove)
+		public static int SetRowBreak(CXlsxSheetData* pSheetData, int y, int bRemove)
 		{
 			return SetBreak(Sheet(pSheetData), "rowBreaks", y, 16383, bRemove);
 		}
 
-		public static int acs(CXlsxSheetData* pSheetData, int x, int bRemove)
+		public static int SetColBreak(CXlsxSheetData* pSheetData, int x, int bRemove)
 		{
 			return SetBreak(Sheet(pSheetData), "colBreaks", x, 1048575, bRemove);
 		}
@@ -282,12 +282,12 @@ namespace XlsxCrt
 			return (breaks == null) ? 0 : breaks.Elements(CXlsxSheet.NS + "brk").Count();
 		}
 
-		public static int ajq(CXlsxSheetData* pSheetData)
+		public static int GetColBreakCount(CXlsxSheetData* pSheetData)
 		{
 			return BreakCount(pSheetData, "colBreaks");
 		}
 
-		public static int ajp(CXlsxSheetData* pSheetData)
+		public static int GetRowBreakCount(CXlsxSheetData* pSheetData)
 		{
 			return BreakCount(pSheetData, "rowBreaks");
 		}

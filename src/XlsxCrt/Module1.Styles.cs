@@ -34,7 +34,7 @@ namespace XlsxCrt
 			0x003366, 0x339966, 0x003300, 0x333300, 0x993300, 0x993366, 0x333399, 0x333333
 		};
 
-		public static int alw(int hBook, char* pszName, double dblPoint)
+		public static int SetDefaultFont(int hBook, char* pszName, double dblPoint)
 		{
 			XElement font = StyleList(Book(hBook), "fonts").Elements().First();
 			if (pszName != null)
@@ -49,7 +49,7 @@ namespace XlsxCrt
 			return 1;
 		}
 
-		public static int amf(CXlsxSheetData* pSheetData, int y, double dblHeight)
+		public static int SetRowHeight(CXlsxSheetData* pSheetData, int y, double dblHeight)
 		{
 			CXlsxSheet sheet = Sheet(pSheetData);
 			if (y < 0)
@@ -65,23 +65,23 @@ namespace XlsxCrt
 			return 1;
 		}
 
-		public static int ake(int hBook)
+		public static int GetXfCount(int hBook)
 		{
 			return Book(hBook).XfCount();
 		}
 
-		public static int akd(int hBook)
+		public static int GetNumFmtCount(int hBook)
 		{
 			XElement numFmts = Book(hBook).m_Styles.Root.Element(CXlsxSheet.NS + "numFmts");
 			return (numFmts == null) ? 0 : numFmts.Elements(CXlsxSheet.NS + "numFmt").Count();
 		}
 
-		public static int akc(int hBook)
+		public static int GetFontCount(int hBook)
 		{
 			return StyleList(Book(hBook), "fonts").Elements(CXlsxSheet.NS + "font").Count();
 		}
 
-		public static int acn(CXlsxSheetData* pSheetData, int x)
+		public static int GetColXf(CXlsxSheetData* pSheetData, int x)
 		{
 			XElement cols = Sheet(pSheetData).GetElement("cols", false);
 			if (cols != null)
@@ -97,7 +97,7 @@ namespace XlsxCrt
 			return 0;
 		}
 
-		public static int ajz(CXlsxSheetData* pSheetData)
+		public static int GetMergeCount(CXlsxSheetData* pSheetData)
 		{
 			XElement mergeCells = Sheet(pSheetData).GetElement("mergeCells", false);
 			return (mergeCells == null) ? 0 : mergeCells.Elements(CXlsxSheet.NS + "mergeCell").Count();
@@ -110,13 +110,13 @@ namespace XlsxCrt
 			return (colors == null) ? null : colors.Element(CXlsxSheet.NS + "indexedColors");
 		}
 
-		public static int aig(int hBook)
+		public static int GetPaletteCount(int hBook)
 		{
 			XElement indexedColors = IndexedColors(Book(hBook));
 			return (indexedColors == null) ? 0 : indexedColors.Elements(CXlsxSheet.NS + "rgbColor").Count();
 		}
 
-		public static CT_rgbColor* aif(int hBook, int i)
+		public static CT_rgbColor* GetPaletteColor(int hBook, int i)
 		{
 			CXlsxBook book = Book(hBook);
 			XElement indexedColors = IndexedColors(book);

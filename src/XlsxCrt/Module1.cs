@@ -88,13 +88,13 @@ namespace XlsxCrt
 		}
 
 		// Memory.
-		public static void* aib(uint cb)
+		public static void* MemAlloc(uint cb)
 		{
 			void* p = (void*)Marshal.AllocHGlobal((int)cb);
 			return memset(p, 0, cb);
 		}
 
-		public static void aia(void* p)
+		public static void MemFree(void* p)
 		{
 			if (p != null)
 			{
@@ -103,73 +103,53 @@ namespace XlsxCrt
 		}
 
 		// Strings.
-		public static char* agl(CXlsxString* s)
+		public static char* StringGet(CXlsxString* s)
 		{
 			return s->psz;
 		}
 
-		public static int agm(CXlsxString* s)
+		public static int StringLength(CXlsxString* s)
 		{
 			return (s->psz == null) ? 0 : new string(s->psz).Length;
 		}
 
-		public static void agn(CXlsxString* s, char* psz)
+		public static void StringSet(CXlsxString* s, char* psz)
 		{
-			aia(s->psz);
+			MemFree(s->psz);
 			s->psz = null;
 			if (psz != null)
 			{
 				int n = new string(psz).Length;
-				s->psz = (char*)aib((uint)(n + 1) * 2);
+				s->psz = (char*)MemAlloc((uint)(n + 1) * 2);
 				Buffer.MemoryCopy(psz, s->psz, n * 2, n * 2);
 			}
 		}
 
 		// Lists.
-		public static uint aex(CXlsxArray* a)
+		public static uint ArrayCount(CXlsxArray* a)
 		{
 			return a->nCount;
 		}
 
-		public static void* aey(CXlsxArray* a, uint i)
+		public static void* ArrayItem(CXlsxArray* a, uint i)
 		{
 			return (i < a->nCount) ? &a->pData[i] : null;
 		}
 
-		public static uint aej(CXlsxArray* a)
-		{
-			return aex(a);
-		}
-
-		public static void* ael(CXlsxArray* a, uint i)
-		{
-			return aey(a, i);
-		}
-
-		public static uint aed(CXlsxArray* a)
-		{
-			return aex(a);
-		}
-
-		public static void* aef(CXlsxArray* a, uint i)
-		{
-			return aey(a, i);
-		}
-
-		public static CXlsxBase* abk(CXlsxBase* p)
+		public static CXlsxBase* FirstItem(CXlsxBase* p)
 		{
 			return (p == null || p->items.nCount == 0) ? null : (CXlsxBase*)p->items.pData[0];
 		}
 
 		public static void ArrayAdd(CXlsxArray* a, void* p)
 		{
-			void** pData = (void**)aib((uint)(a->nCount + 1) * (uint)sizeof(void*));
+			void** pData = (void**)MemAlloc((uint)(a->nCount + 1) * (uint)sizeof(void*));
 			for (uint i = 0; i < a->nCount; i++)
 			{
 				pData[i] = a->pData[i];
 			}
 			pData[a->nCount] = p;
-			aia(a->pData);
+			MemFree(a->pData);
 			a->pData = pData;
 			a->nCount++;
 		}
@@ -222,31 +202,31 @@ namespace XlsxCrt
 		}
 
 		// Books.
-		public static int amb(int hBook)
+		public static int GetSheetCount(int hBook)
 		{
 			CXlsxBook book = Book(hBook);
 			return (book == null) ? 0 : book.m_Sheets.Count;
 		}
 
-		public static CXlsxSheetData* ami(int hBook, int n)
+		public static CXlsxSheetData* GetSheetData(int hBook, int n)
 		{
 			CXlsxBook book = Book(hBook);
 			return (book == null || n < 0 || n >= book.m_Sheets.Count) ? null : book.m_Sheets[n].m_pData;
 		}
 
-		public static int aks(int hBook)
+		public static int StoreBook(int hBook)
 		{
 			CXlsxBook book = Book(hBook);
 			return (book != null && book.Store()) ? 1 : 0;
 		}
 
-		public static int akr(int context, char* pszFile)
+		public static int SavePackage(int context, char* pszFile)
 		{
 			CXlsxPackage package = Package(context);
 			return (package != null && package.Save(new string(pszFile))) ? 1 : 0;
 		}
 
-		public static void aku(int hBook)
+		public static void ClearFormulaValues(int hBook)
 		{
 			foreach (CXlsxSheet sheet in Book(hBook).m_Sheets)
 			{
@@ -258,14 +238,14 @@ namespace XlsxCrt
 			}
 		}
 
-		public static void akt(int hBook)
+		public static void SetFullCalcOnLoad(int hBook)
 		{
 			CXlsxBook book = Book(hBook);
 			GetChild(book.m_Workbook.Root, "calcPr", CXlsxBook.ORDER, true).SetAttributeValue("fullCalcOnLoad", "1");
 		}
 
 		// Files.
-		public static void xv(CFileIO* pFile)
+		public static void FileClose(CFileIO* pFile)
 		{
 			if (pFile->hFile != IntPtr.Zero)
 			{
@@ -276,7 +256,7 @@ namespace XlsxCrt
 			}
 		}
 
-		public static int xy(CFileIO* pFile, int off, uint mode)
+		public static int FileSeek(CFileIO* pFile, int off, uint mode)
 		{
 			if (pFile->hFile == IntPtr.Zero)
 			{
@@ -285,12 +265,12 @@ namespace XlsxCrt
 			return (int)((FileStream)GCHandle.FromIntPtr(pFile->hFile).Target).Seek(off, (SeekOrigin)mode);
 		}
 
-		public static void adr(CFileIO* pFile, uint bFree)
+		public static void FileRelease(CFileIO* pFile, uint bFree)
 		{
-			xv(pFile);
+			FileClose(pFile);
 			if (bFree != 0)
 			{
-				aia(pFile);
+				MemFree(pFile);
 			}
 		}
 
