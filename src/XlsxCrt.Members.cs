@@ -260,7 +260,7 @@ namespace XlsxCrt
         {
             ex = (ex == -1) ? sx : ex;
             ey = (ey == -1) ? sy : ey;
-            if ((sx < -1) || (sx > 0x3fff) || (sy < -1) || (sy > 0xfffff) || (ex < sx) || (ex > 0x3fff) || (ey < sy) || (ey > 0xfffff) || ((sx == -1) && (sy == -1)))
+            if ((sx < -1) || (sx > Module1.MAX_COL) || (sy < -1) || (sy > Module1.MAX_ROW) || (ex < sx) || (ex > Module1.MAX_COL) || (ey < sy) || (ey > Module1.MAX_ROW) || ((sx == -1) && (sy == -1)))
             {
                 this.SetError(xlErrorNo.errLocate);
                 this.m_nSx = -1;
@@ -530,7 +530,7 @@ namespace XlsxCrt
                     int sx = RefPart(m.Groups[2].Value, true, 0);
                     int sy = RefPart(m.Groups[3].Value, false, 0);
                     bool bRange = m.Groups[4].Success;
-                    rects.Add(Rectangle.FromLTRB(sx, sy, bRange ? RefPart(m.Groups[4].Value, true, 0x3fff) : sx, bRange ? RefPart(m.Groups[5].Value, false, 0xfffff) : sy));
+                    rects.Add(Rectangle.FromLTRB(sx, sy, bRange ? RefPart(m.Groups[4].Value, true, Module1.MAX_COL) : sx, bRange ? RefPart(m.Groups[5].Value, false, Module1.MAX_ROW) : sy));
                 }
             }
             return (rects.Count == 0) ? null : rects.ToArray();

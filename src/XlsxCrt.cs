@@ -632,11 +632,11 @@ namespace XlsxCrt
                 {
                     this.SetError(xlErrorNo.errSheetNo);
                 }
-                else if ((sy < 0) || (sy > 0xfffff))
+                else if ((sy < 0) || (sy > Module1.MAX_ROW))
                 {
                     this.SetError(xlErrorNo.errLocate);
                 }
-                else if ((count <= 0) || ((sy + count) > 0x100000))
+                else if ((count <= 0) || ((sy + count) > Module1.MAX_ROW + 1))
                 {
                     this.SetError(xlErrorNo.errParam);
                 }
@@ -655,11 +655,11 @@ namespace XlsxCrt
                 {
                     this.SetError(xlErrorNo.errSheetNo);
                 }
-                else if ((sy < 0) || (sy > 0xfffff))
+                else if ((sy < 0) || (sy > Module1.MAX_ROW))
                 {
                     this.SetError(xlErrorNo.errLocate);
                 }
-                else if ((count <= 0) || ((sy + count) > 0x100000))
+                else if ((count <= 0) || ((sy + count) > Module1.MAX_ROW + 1))
                 {
                     this.SetError(xlErrorNo.errParam);
                 }
@@ -678,11 +678,11 @@ namespace XlsxCrt
                 {
                     this.SetError(xlErrorNo.errSheetNo);
                 }
-                else if ((sy < 0) || (sy > 0xfffff))
+                else if ((sy < 0) || (sy > Module1.MAX_ROW))
                 {
                     this.SetError(xlErrorNo.errLocate);
                 }
-                else if ((count <= 0) || ((sy + count) > 0x100000))
+                else if ((count <= 0) || ((sy + count) > Module1.MAX_ROW + 1))
                 {
                     this.SetError(xlErrorNo.errParam);
                 }
@@ -701,11 +701,11 @@ namespace XlsxCrt
                 {
                     this.SetError(xlErrorNo.errSheetNo);
                 }
-                else if ((sy < 0) || (sy > 0xfffff))
+                else if ((sy < 0) || (sy > Module1.MAX_ROW))
                 {
                     this.SetError(xlErrorNo.errLocate);
                 }
-                else if ((count <= 0) || ((sy + count) > 0x100000))
+                else if ((count <= 0) || ((sy + count) > Module1.MAX_ROW + 1))
                 {
                     this.SetError(xlErrorNo.errParam);
                 }
@@ -724,11 +724,11 @@ namespace XlsxCrt
                 {
                     this.SetError(xlErrorNo.errSheetNo);
                 }
-                else if ((sy < 0) || (sy > 0xfffff))
+                else if ((sy < 0) || (sy > Module1.MAX_ROW))
                 {
                     this.SetError(xlErrorNo.errLocate);
                 }
-                else if ((count <= 0) || ((sy + count) > 0x100000))
+                else if ((count <= 0) || ((sy + count) > Module1.MAX_ROW + 1))
                 {
                     this.SetError(xlErrorNo.errParam);
                 }
@@ -748,7 +748,7 @@ namespace XlsxCrt
                 {
                     this.SetError(xlErrorNo.errSheetNo);
                 }
-                else if ((((sy < 0) || (sy > 0xfffff)) || ((((dy < 0) || (dy > 0xfffff)) && (dy != -1)) || (sy == dy))))
+                else if ((((sy < 0) || (sy > Module1.MAX_ROW)) || ((((dy < 0) || (dy > Module1.MAX_ROW)) && (dy != -1)) || (sy == dy))))
                 {
                     this.SetError(xlErrorNo.errLocate);
                 }
@@ -777,7 +777,7 @@ namespace XlsxCrt
                 {
                     this.SetError(xlErrorNo.errSheetNo);
                 }
-                else if ((dy < 0) || (dy > 0xfffff))
+                else if ((dy < 0) || (dy > Module1.MAX_ROW))
                 {
                     this.SetError(xlErrorNo.errLocate);
                 }
@@ -801,11 +801,11 @@ namespace XlsxCrt
                 {
                     this.SetError(xlErrorNo.errSheetNo);
                 }
-                else if ((sx < 0) || (sx > 0x3fff))
+                else if ((sx < 0) || (sx > Module1.MAX_COL))
                 {
                     this.SetError(xlErrorNo.errLocate);
                 }
-                else if ((count < 0) || ((sx + count) > 0x4000))
+                else if ((count < 0) || ((sx + count) > Module1.MAX_COL + 1))
                 {
                     this.SetError(xlErrorNo.errParam);
                 }
@@ -824,11 +824,11 @@ namespace XlsxCrt
                 {
                     this.SetError(xlErrorNo.errSheetNo);
                 }
-                else if ((sx < 0) || (sx > 0x3fff))
+                else if ((sx < 0) || (sx > Module1.MAX_COL))
                 {
                     this.SetError(xlErrorNo.errLocate);
                 }
-                else if ((count < 0) || ((sx + count) > 0x4000))
+                else if ((count < 0) || ((sx + count) > Module1.MAX_COL + 1))
                 {
                     this.SetError(xlErrorNo.errParam);
                 }
@@ -847,11 +847,11 @@ namespace XlsxCrt
                 {
                     this.SetError(xlErrorNo.errSheetNo);
                 }
-                else if ((sx < 0) || (sx > 0x3fff))
+                else if ((sx < 0) || (sx > Module1.MAX_COL))
                 {
                     this.SetError(xlErrorNo.errLocate);
                 }
-                else if ((count < 0) || ((sx + count) > 0x4000))
+                else if ((count < 0) || ((sx + count) > Module1.MAX_COL + 1))
                 {
                     this.SetError(xlErrorNo.errParam);
                 }
@@ -871,7 +871,7 @@ namespace XlsxCrt
                 {
                     this.SetError(xlErrorNo.errSheetNo);
                 }
-                else if ((((sx < 0) || (sx > 0x3fff)) || ((((dx < 0) || (dx > 0x3fff)) && (dx != -1)) || (sx == dx))))
+                else if ((((sx < 0) || (sx > Module1.MAX_COL)) || ((((dx < 0) || (dx > Module1.MAX_COL)) && (dx != -1)) || (sx == dx))))
                 {
                     this.SetError(xlErrorNo.errLocate);
                 }
@@ -900,7 +900,7 @@ namespace XlsxCrt
                 {
                     this.SetError(xlErrorNo.errSheetNo);
                 }
-                else if ((dx < 0) || (dx > 0x3fff))
+                else if ((dx < 0) || (dx > Module1.MAX_COL))
                 {
                     this.SetError(xlErrorNo.errLocate);
                 }
@@ -2458,7 +2458,7 @@ namespace XlsxCrt
             CXlsxSheetData* pSheetData;
             if (this.IsValid())
             {
-                if (((sy < 0) || (sy > 0xfffff)) || ((((dy < 0) || (dy > 0xfffff)) && (dy != -1)) || ((dy + count) > 0x100000)))
+                if (((sy < 0) || (sy > Module1.MAX_ROW)) || ((((dy < 0) || (dy > Module1.MAX_ROW)) && (dy != -1)) || ((dy + count) > Module1.MAX_ROW + 1)))
                 {
                     this.SetError(xlErrorNo.errLocate);
                 }
@@ -2969,11 +2969,11 @@ namespace XlsxCrt
                         }
                         if (ttxbody_rPtr->nItalic != 0)
                         {
-                            textboxdata.nFontStyle |= 1;
+                            textboxdata.nFontStyle |= (int)xlFontStyle.xFontStyleItalic;
                         }
                         if (ttxbody_rPtr->nBold != 0)
                         {
-                            textboxdata.nFontStyle |= 2;
+                            textboxdata.nFontStyle |= (int)xlFontStyle.xFontStyleBold;
                         }
                         if (Module1.StringGet(&ttxbody_rPtr->strULine) != null)
                         {

@@ -81,7 +81,7 @@ namespace XlsxCrt
 					XElement c = sheet.GetCell(y, x, true);
 					string strType = t;
 					string strV = strValue;
-					if (m_nVarInsertMode == 1 && strFormula == null)
+					if (m_nVarInsertMode == (int)xlVarInsertMode.xVarInsertModeText && strFormula == null)
 					{
 						string strText = VarText(sheet, c, x, y, strValue);
 						if (strText != null)

@@ -10,8 +10,8 @@ namespace XlsxCrt
 	// Lines are rows (axis 1) or columns (axis 0); a cell's coordinates are v[0] column, v[1] row.
 	internal static unsafe partial class Module1
 	{
-		const int MAX_COL = 0x3fff;
-		const int MAX_ROW = 0xfffff;
+		public const int MAX_COL = 0x3fff;
+		public const int MAX_ROW = 0xfffff;
 
 		// A formula's string literals and bracketed parts (kept as they are), and its references with their sheet names.
 		static readonly Regex m_RefToken = new Regex(@"(""[^""]*"")|(\[[^\]]*\])|(?<![\w.$'!:\]])(?:('(?:[^']|'')+'|[^\W\d][\w.]*)!)?(\$?[A-Z]{1,3}\$?\d+(?::\$?[A-Z]{1,3}\$?\d+)?|\$?[A-Z]{1,3}:\$?[A-Z]{1,3}|\$?\d+:\$?\d+)(?![\w(!])");

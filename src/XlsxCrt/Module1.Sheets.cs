@@ -221,12 +221,12 @@ namespace XlsxCrt
 
 		public static int SetRowBreak(CXlsxSheetData* pSheetData, int y, int bRemove)
 		{
-			return SetBreak(Sheet(pSheetData), "rowBreaks", y, 16383, bRemove);
+			return SetBreak(Sheet(pSheetData), "rowBreaks", y, MAX_COL, bRemove);
 		}
 
 		public static int SetColBreak(CXlsxSheetData* pSheetData, int x, int bRemove)
 		{
-			return SetBreak(Sheet(pSheetData), "colBreaks", x, 1048575, bRemove);
+			return SetBreak(Sheet(pSheetData), "colBreaks", x, MAX_ROW, bRemove);
 		}
 
 		// Adds or removes the manual break n of rowBreaks or colBreaks, kept in order of id.

@@ -192,12 +192,12 @@ namespace XlsxCrt
 			if (sx == -1)
 			{
 				sx = 0;
-				ex = 0x3fff;
+				ex = MAX_COL;
 			}
 			if (sy == -1)
 			{
 				sy = 0;
-				ey = 0xfffff;
+				ey = MAX_ROW;
 			}
 		}
 
