@@ -40,7 +40,7 @@ namespace XlsxCrt
             if (bRelease)
             {
                 Module1.ReleaseBook(pBookInfo->hBook);
-                Module1.MemFree((void*)pBookInfo->strFontName.psz);
+                Module1.MemFree(pBookInfo->strFontName.psz);
             }
             Module1.memset(pBookInfo, 0, (uint)sizeof(tagBOOKINFO));
             pBookInfo->hBackUp = -1;
@@ -50,7 +50,7 @@ namespace XlsxCrt
         private unsafe void TermBookInfo(tagBOOKINFO* pBookInfo)
         {
             this.InitBookInfo(pBookInfo, true);
-            Module1.MemFree((void*)pBookInfo);
+            Module1.MemFree(pBookInfo);
         }
 
         private string GetWorkFile()

@@ -53,11 +53,11 @@ namespace XlsxCrt
             }
             if (this.m_pszCell != null)
             {
-                Module1.MemFree((void*)this.m_pszCell);
+                Module1.MemFree(this.m_pszCell);
             }
             if (this.m_pszKeyWord != null)
             {
-                Module1.MemFree((void*)this.m_pszKeyWord);
+                Module1.MemFree(this.m_pszKeyWord);
             }
             if (this.m_hEnhMetaFile != null)
             {
@@ -65,7 +65,7 @@ namespace XlsxCrt
             }
             if (this.m_pDevMode != null)
             {
-                Module1.MemFree((void*)this.m_pDevMode);
+                Module1.MemFree(this.m_pDevMode);
             }
             if (this.m_pFile != null)
             {
@@ -73,7 +73,7 @@ namespace XlsxCrt
             }
             if (this.m_pPalettes != null)
             {
-                Module1.MemFree((void*)this.m_pPalettes);
+                Module1.MemFree(this.m_pPalettes);
             }
             this.m_hEnhMetaFile = null;
             this.m_pDevMode = null;
@@ -85,7 +85,6 @@ namespace XlsxCrt
 
         public unsafe int CreateBook(int sheetmax, xlVersion version)
         {
-            tagBOOKINFO* pWorkBook;
             int num;
             string strFileName = null;
             if (this.m_pWorkBook->hBook != 0)
@@ -97,8 +96,7 @@ namespace XlsxCrt
             {
                 strFileName = this.GetWorkFile();
                 this.InitBookInfo(this.m_pWorkBook, true);
-                pWorkBook = this.m_pWorkBook;
-                num = this._CreateBook(strFileName, sheetmax, version, pWorkBook);
+                num = this._CreateBook(strFileName, sheetmax, version, this.m_pWorkBook);
                 this.m_pBookInfo = this.m_pWorkBook;
                 this.m_pBookInfo->bReadMode = 1;
             }
@@ -107,7 +105,6 @@ namespace XlsxCrt
 
         public unsafe int CreateBook(string strFileName, int sheetmax, xlVersion version)
         {
-            tagBOOKINFO* pWorkBook;
             int num;
             if (this.m_pWorkBook->hBook != 0)
             {
@@ -117,8 +114,7 @@ namespace XlsxCrt
             else
             {
                 this.InitBookInfo(this.m_pWorkBook, true);
-                pWorkBook = this.m_pWorkBook;
-                num = this._CreateBook(strFileName, sheetmax, version, pWorkBook);
+                num = this._CreateBook(strFileName, sheetmax, version, this.m_pWorkBook);
                 this.m_pBookInfo = this.m_pWorkBook;
             }
             return num;
@@ -126,7 +122,6 @@ namespace XlsxCrt
 
         public unsafe int ReadBook(string strFileName)
         {
-            tagBOOKINFO* pWorkBook;
             int num;
             if (this.m_pWorkBook->hBook != 0)
             {
@@ -136,8 +131,7 @@ namespace XlsxCrt
             else
             {
                 this.InitBookInfo(this.m_pWorkBook, true);
-                pWorkBook = this.m_pWorkBook;
-                num = this._ReadBook(strFileName, pWorkBook);
+                num = this._ReadBook(strFileName, this.m_pWorkBook);
                 this.m_pBookInfo = this.m_pWorkBook;
             }
             return num;
@@ -145,7 +139,6 @@ namespace XlsxCrt
 
         public unsafe int OpenBook(string strOverlay)
         {
-            tagBOOKINFO* pWorkBook;
             int num;
             string strFileName = null;
             if (this.m_pWorkBook->hBook != 0)
@@ -157,8 +150,7 @@ namespace XlsxCrt
             {
                 strFileName = this.GetWorkFile();
                 this.InitBookInfo(this.m_pWorkBook, true);
-                pWorkBook = this.m_pWorkBook;
-                num = this._OpenBook(strFileName, strOverlay, pWorkBook, false);
+                num = this._OpenBook(strFileName, strOverlay, this.m_pWorkBook, false);
                 this.m_pBookInfo = this.m_pWorkBook;
                 this.m_pBookInfo->bReadMode = 1;
             }
@@ -167,7 +159,6 @@ namespace XlsxCrt
 
         public unsafe int OpenBook(string strFileName, string strOverlay, string strPassword)
         {
-            tagBOOKINFO* pWorkBook;
             int num;
             if (this.m_pWorkBook->hBook != 0)
             {
@@ -177,8 +168,7 @@ namespace XlsxCrt
             else
             {
                 this.InitBookInfo(this.m_pWorkBook, true);
-                pWorkBook = this.m_pWorkBook;
-                num = this._OpenBook(strFileName, strOverlay, pWorkBook, false, strPassword);
+                num = this._OpenBook(strFileName, strOverlay, this.m_pWorkBook, false, strPassword);
                 this.m_pBookInfo = this.m_pWorkBook;
             }
             return num;
@@ -186,7 +176,6 @@ namespace XlsxCrt
 
         public unsafe int OpenBook(string strFileName, string strOverlay)
         {
-            tagBOOKINFO* pWorkBook;
             int num;
             if (this.m_pWorkBook->hBook != 0)
             {
@@ -196,8 +185,7 @@ namespace XlsxCrt
             else
             {
                 this.InitBookInfo(this.m_pWorkBook, true);
-                pWorkBook = this.m_pWorkBook;
-                num = this._OpenBook(strFileName, strOverlay, pWorkBook, false);
+                num = this._OpenBook(strFileName, strOverlay, this.m_pWorkBook, false);
                 this.m_pBookInfo = this.m_pWorkBook;
             }
             return num;
@@ -205,12 +193,10 @@ namespace XlsxCrt
 
         public unsafe int OpenBookEmbed(Stream stream)
         {
-            FileStream stream2;
-            tagBOOKINFO* pWorkBook;
+            FileStream stream2 = null;
             int num;
             string strFileName = null;
             byte[] buffer = null;
-            stream2 = null;
             string overlayName = null;
             if (this.m_pWorkBook->hBook != 0)
             {
@@ -245,8 +231,7 @@ namespace XlsxCrt
                 }
                 overlayName = this.GetWorkFile();
                 this.InitBookInfo(this.m_pWorkBook, true);
-                pWorkBook = this.m_pWorkBook;
-                num = this._OpenBook(overlayName, strFileName, pWorkBook, true);
+                num = this._OpenBook(overlayName, strFileName, this.m_pWorkBook, true);
                 this.m_pBookInfo = this.m_pWorkBook;
                 this.m_pBookInfo->bReadMode = 1;
             }
@@ -255,11 +240,9 @@ namespace XlsxCrt
 
         public unsafe int OpenBookEmbed(byte[] bytes)
         {
-            FileStream stream;
-            tagBOOKINFO* pWorkBook;
+            FileStream stream = null;
             int num;
             string strFileName = null;
-            stream = null;
             string overlayName = null;
             if (this.m_pWorkBook->hBook != 0)
             {
@@ -291,8 +274,7 @@ namespace XlsxCrt
                 }
                 overlayName = this.GetWorkFile();
                 this.InitBookInfo(this.m_pWorkBook, true);
-                pWorkBook = this.m_pWorkBook;
-                num = this._OpenBook(overlayName, strFileName, pWorkBook, true);
+                num = this._OpenBook(overlayName, strFileName, this.m_pWorkBook, true);
                 this.m_pBookInfo = this.m_pWorkBook;
                 this.m_pBookInfo->bReadMode = 1;
             }
@@ -301,12 +283,10 @@ namespace XlsxCrt
 
         public unsafe int OpenBookEmbed(string strFileName, Stream stream)
         {
-            FileStream stream2;
-            tagBOOKINFO* pWorkBook;
+            FileStream stream2 = null;
             int num;
             string overlayName = null;
             byte[] buffer = null;
-            stream2 = null;
             if (this.m_pWorkBook->hBook != 0)
             {
                 this.SetError(xlErrorNo.errDoubleOpen);
@@ -324,7 +304,7 @@ namespace XlsxCrt
                 buffer = new byte[(int)stream.Length];
                 stream.Seek(0L, SeekOrigin.Begin);
                 stream.ReadExactly(buffer, 0, (int)stream.Length);
-                stream.Seek((long)position, SeekOrigin.Begin);
+                stream.Seek(position, SeekOrigin.Begin);
                 try
                 {
                     stream2 = new FileStream(overlayName, FileMode.Create);
@@ -341,8 +321,7 @@ namespace XlsxCrt
                     return (int)this.m_nErrorNo;
                 }
                 this.InitBookInfo(this.m_pWorkBook, true);
-                pWorkBook = this.m_pWorkBook;
-                num = this._OpenBook(strFileName, overlayName, pWorkBook, true);
+                num = this._OpenBook(strFileName, overlayName, this.m_pWorkBook, true);
                 this.m_pBookInfo = this.m_pWorkBook;
             }
             return num;
@@ -350,11 +329,9 @@ namespace XlsxCrt
 
         public unsafe int OpenBookEmbed(string strFileName, byte[] bytes)
         {
-            FileStream stream;
-            tagBOOKINFO* pWorkBook;
+            FileStream stream = null;
             int num;
             string overlayName = null;
-            stream = null;
             if (this.m_pWorkBook->hBook != 0)
             {
                 this.SetError(xlErrorNo.errDoubleOpen);
@@ -384,8 +361,7 @@ namespace XlsxCrt
                     return (int)this.m_nErrorNo;
                 }
                 this.InitBookInfo(this.m_pWorkBook, true);
-                pWorkBook = this.m_pWorkBook;
-                num = this._OpenBook(strFileName, overlayName, pWorkBook, true);
+                num = this._OpenBook(strFileName, overlayName, this.m_pWorkBook, true);
                 this.m_pBookInfo = this.m_pWorkBook;
             }
             return num;
@@ -469,7 +445,7 @@ namespace XlsxCrt
                     }
                     else
                     {
-                        num = Module1.SetPageMargins(this.m_pBookInfo->pSheetDef, -1.0, -1.0, -1.0, -1.0, ((double)headermargin) / 25.4, ((double)footermargin) / 25.4);
+                        num = Module1.SetPageMargins(this.m_pBookInfo->pSheetDef, -1.0, -1.0, -1.0, -1.0, headermargin / 25.4, footermargin / 25.4);
                         if (num == 0)
                         {
                             this.SetError(xlErrorNo.errWrite);
@@ -595,7 +571,7 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    int num = Module1.SetPageMargins(this.m_pBookInfo->pSheetDef, ((double)left) / 25.4, ((double)right) / 25.4, ((double)top) / 25.4, ((double)bottom) / 25.4, -1.0, -1.0);
+                    int num = Module1.SetPageMargins(this.m_pBookInfo->pSheetDef, left / 25.4, right / 25.4, top / 25.4, bottom / 25.4, -1.0, -1.0);
                     if (num == 0)
                     {
                         this.SetError(xlErrorNo.errWrite);
@@ -928,24 +904,19 @@ namespace XlsxCrt
 
         public void Value2(object value, int attr)
         {
-            int num;
             double number;
-            string strvalue = null;
-            Type type = null;
             if (this.IsValid() && (value != null))
             {
-                type = value.GetType();
                 try
                 {
-                    switch (Type.GetTypeCode(type))
+                    switch (Type.GetTypeCode(value.GetType()))
                     {
                         case TypeCode.SByte:
                         case TypeCode.Byte:
                         case TypeCode.Int16:
                         case TypeCode.UInt16:
                         case TypeCode.Int32:
-                            num = Convert.ToInt32(value);
-                            this.Long2(num, attr);
+                            this.Long2(Convert.ToInt32(value), attr);
                             return;
 
                         case TypeCode.UInt32:
@@ -985,8 +956,7 @@ namespace XlsxCrt
                             }
 
                         default:
-                            strvalue = value.ToString();
-                            this.Str2(strvalue, attr);
+                            this.Str2(value.ToString(), attr);
                             return;
                     }
                 }
@@ -1020,7 +990,7 @@ namespace XlsxCrt
         {
             set
             {
-                Module1.m_nVarInsertMode = ((int)value);
+                Module1.m_nVarInsertMode = (int)value;
             }
         }
 
@@ -1104,12 +1074,10 @@ namespace XlsxCrt
                     }
                     else
                     {
-                        uint length = (uint)(value.Length + 1);
-                        uint num2 = (length <= 0x7fffffff) ? (length * 2) : uint.MaxValue;
-                        char* lpstr = (char*)Module1.MemAlloc(num2);
+                        char* lpstr = (char*)Module1.MemAlloc((uint)(value.Length + 1) * 2);
                         this.StringToWCHAR(value, lpstr);
                         Module1.SetSheetName(this.m_pBookInfo->pSheetDef, lpstr);
-                        Module1.MemFree((void*)lpstr);
+                        Module1.MemFree(lpstr);
                     }
                 }
             }
@@ -1185,8 +1153,7 @@ namespace XlsxCrt
                     }
                     else
                     {
-                        int num = 0;
-                        num = Module1.SetTabSelected(this.m_pBookInfo->pSheetDef, value ? 1 : 0);
+                        int num = Module1.SetTabSelected(this.m_pBookInfo->pSheetDef, value ? 1 : 0);
                         if (num != 1)
                         {
                             this.SetError(xlErrorNo.errParam);
@@ -1208,15 +1175,13 @@ namespace XlsxCrt
                     }
                     else
                     {
-                        uint length = (uint)(value.Length + 1);
-                        uint num2 = (length <= 0x7fffffff) ? (length * 2) : uint.MaxValue;
-                        char* lpstr = (char*)Module1.MemAlloc(num2);
+                        char* lpstr = (char*)Module1.MemAlloc((uint)(value.Length + 1) * 2);
                         this.StringToWCHAR(value, lpstr);
                         Module1.SetDefaultFont(this.m_pBookInfo->hBook, lpstr, 0.0);
                         Module1.StringSet(&this.m_pBookInfo->strFontName, lpstr);
                         this.m_pBookInfo->hDefWidth = 0;
                         this.m_pBookInfo->hDefWidth2 = 0;
-                        Module1.MemFree((void*)lpstr);
+                        Module1.MemFree(lpstr);
                     }
                 }
             }
@@ -1268,10 +1233,8 @@ namespace XlsxCrt
                     }
                     else
                     {
-                        int num;
-                        num = value ? 1 : 0;
                         xlErrorNo num2 = xlErrorNo.errNone;
-                        if (Module1.SetShowGridLines(this.m_pBookInfo->pSheetDef, num) == 0)
+                        if (Module1.SetShowGridLines(this.m_pBookInfo->pSheetDef, value ? 1 : 0) == 0)
                         {
                             num2 = xlErrorNo.errParam;
                         }
@@ -1334,8 +1297,7 @@ namespace XlsxCrt
                     }
                     else
                     {
-                        int num = Module1.IsSheetProtected(this.m_pBookInfo->pSheetDef);
-                        flag = (num != 1) ? false : true;
+                        flag = Module1.IsSheetProtected(this.m_pBookInfo->pSheetDef) == 1;
                     }
                 }
                 else
@@ -1381,18 +1343,16 @@ namespace XlsxCrt
 
         public unsafe int VarNameCount()
         {
-            int num = this.VarNameCount(this.m_pBookInfo->hSheet);
-            return num;
+            return this.VarNameCount(this.m_pBookInfo->hSheet);
         }
 
         public unsafe CellPositions[] GetVarNames(int nSheetNo)
         {
             int index;
             CellPositions[] positionsArray = null;
-            CellPositions[] positionsArray2;
             if (!this.IsValid())
             {
-                positionsArray2 = null;
+                positionsArray = null;
             }
             else
             {
@@ -1402,14 +1362,14 @@ namespace XlsxCrt
                 if (sheetDefAt == null)
                 {
                     this.SetError(xlErrorNo.errSheetNo);
-                    positionsArray2 = null;
+                    positionsArray = null;
                 }
                 else
                 {
                     num2 = (int)Module1.ArrayCount(&sheetDefAt->varList);
                     if (num2 == 0)
                     {
-                        positionsArray2 = null;
+                        positionsArray = null;
                     }
                     else
                     {
@@ -1423,17 +1383,15 @@ namespace XlsxCrt
                             positionsArray[index].ex = -1;
                             positionsArray[index].ey = -1;
                         }
-                        positionsArray2 = positionsArray;
                     }
                 }
             }
-            return positionsArray2;
+            return positionsArray;
         }
 
         public unsafe CellPositions[] GetVarNames()
         {
-            CellPositions[] positionsArray = this.GetVarNames(this.m_pBookInfo->hSheet);
-            return positionsArray;
+            return this.GetVarNames(this.m_pBookInfo->hSheet);
         }
 
         public unsafe int SharedStringCount()
@@ -1453,15 +1411,13 @@ namespace XlsxCrt
         public unsafe string SharedStringData(int index)
         {
             string str;
-            string result = null;
             if (!this.IsValid())
             {
                 str = "";
             }
             else
             {
-                result = new string((char*)Module1.GetSharedString(this.m_pBookInfo->hBook, index));
-                str = result;
+                str = new string(Module1.GetSharedString(this.m_pBookInfo->hBook, index));
             }
             return str;
         }
@@ -1567,11 +1523,10 @@ namespace XlsxCrt
 
         public unsafe string[] GetImageNames()
         {
-            string[] source = null;
+            string[] strArray = null;
             char** ppszImageNames = null;
             int num2;
             int num;
-            string[] strArray;
             if (!this.IsValid())
             {
                 strArray = null;
@@ -1590,25 +1545,21 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    uint length = (uint)(num2 + 1);
-                    uint num3 = (length <= 0x1fffffff) ? (length * 8) : uint.MaxValue;
-                    ppszImageNames = (char**)Module1.MemAlloc(num3);
+                    ppszImageNames = (char**)Module1.MemAlloc((uint)((num2 + 1) * sizeof(char*)));
                     ppszImageNames[num2] = null;
                     for (num = 0; num < num2; num++)
                     {
-                        char* lpMem = (char*)Module1.MemAlloc(0x82);
-                        ppszImageNames[num] = lpMem;
+                        ppszImageNames[num] = (char*)Module1.MemAlloc(0x82);
                         Module1.memset(ppszImageNames[num], 0, 0x82);
                     }
                     Module1.GetImageNames(this.m_pBookInfo->pSheetDef, ppszImageNames);
-                    source = new string[num2];
+                    strArray = new string[num2];
                     for (num = 0; num < num2; num++)
                     {
-                        source[num] = new string(ppszImageNames[num]);
-                        Module1.MemFree((void*)ppszImageNames[num]);
+                        strArray[num] = new string(ppszImageNames[num]);
+                        Module1.MemFree(ppszImageNames[num]);
                     }
-                    Module1.MemFree((void*)ppszImageNames);
-                    strArray = source;
+                    Module1.MemFree(ppszImageNames);
                 }
             }
             return strArray;
@@ -1616,8 +1567,6 @@ namespace XlsxCrt
 
         public unsafe void DeleteImage(string imageName)
         {
-            uint length;
-            uint num2;
             this.SetError(xlErrorNo.errNone);
             if (!this.IsValid())
             {
@@ -1629,15 +1578,13 @@ namespace XlsxCrt
             }
             else
             {
-                length = (uint)(imageName.Length + 1);
-                num2 = (length <= 0x7fffffff) ? (length * 2) : uint.MaxValue;
-                char* lpstr = (char*)Module1.MemAlloc(num2);
+                char* lpstr = (char*)Module1.MemAlloc((uint)(imageName.Length + 1) * 2);
                 this.StringToWCHAR(imageName, lpstr);
                 if (Module1.DeleteImage(this.m_pBookInfo->pSheetDef, lpstr) == 0)
                 {
                     this.SetError(xlErrorNo.errNoData);
                 }
-                Module1.MemFree((void*)lpstr);
+                Module1.MemFree(lpstr);
             }
         }
 
@@ -1995,8 +1942,6 @@ namespace XlsxCrt
             [param: MarshalAs(UnmanagedType.U1)]
             set
             {
-                int num;
-                int num2;
                 int num3 = 0;
                 int num4 = 0;
                 if (this.IsValid())
@@ -2010,13 +1955,11 @@ namespace XlsxCrt
                         this.GetCurrentPos(ref num4, ref num3);
                         if (num4 != -1)
                         {
-                            num = !value ? 1 : 0;
-                            Module1.SetRowBreak(this.m_pBookInfo->pSheetDef, num4, num);
+                            Module1.SetRowBreak(this.m_pBookInfo->pSheetDef, num4, value ? 0 : 1);
                         }
                         if (num3 != -1)
                         {
-                            num2 = !value ? 1 : 0;
-                            Module1.SetColBreak(this.m_pBookInfo->pSheetDef, num3, num2);
+                            Module1.SetColBreak(this.m_pBookInfo->pSheetDef, num3, value ? 0 : 1);
                         }
                     }
                 }
@@ -2025,41 +1968,31 @@ namespace XlsxCrt
 
         public XlsxCrt Cell(string cell)
         {
-            XlsxCrt crt = this.Cell(cell, 0, 0);
-            return crt;
+            return this.Cell(cell, 0, 0);
         }
 
         public XlsxCrt CellOff(string cell, int cx, int cy)
         {
-            XlsxCrt crt = this.Cell(cell, cx, cy);
-            return crt;
+            return this.Cell(cell, cx, cy);
         }
 
         public unsafe XlsxCrt Pos(int sx, int sy, int ex, int ey)
         {
-            XlsxCrt crt;
             if (this.IsValid())
             {
                 this.m_strCell = new string(this.SetPos(sx, sy, ex, ey));
-                crt = this;
             }
-            else
-            {
-                crt = this;
-            }
-            return crt;
+            return this;
         }
 
         public XlsxCrt Pos(int sx, int sy)
         {
-            XlsxCrt crt = this.Pos(sx, sy, -1, -1);
-            return crt;
+            return this.Pos(sx, sy, -1, -1);
         }
 
         public XlsxCrt PosOff(int sx, int sy, int ex, int ey)
         {
-            XlsxCrt crt = this.Pos(sx, sy, ex, ey);
-            return crt;
+            return this.Pos(sx, sy, ex, ey);
         }
 
         public uint WaitTimeout
@@ -2121,8 +2054,7 @@ namespace XlsxCrt
                     }
                     else
                     {
-                        int num = Module1.GetShowZeros(this.m_pBookInfo->pSheetDef);
-                        flag = (num != 1) ? false : true;
+                        flag = Module1.GetShowZeros(this.m_pBookInfo->pSheetDef) == 1;
                     }
                 }
                 else
@@ -2138,11 +2070,9 @@ namespace XlsxCrt
             [param: MarshalAs(UnmanagedType.U1)]
             set
             {
-                bool flag = true;
                 if (this.IsValid())
                 {
-                    int num = (value == flag) ? 1 : 0;
-                    Module1.SetChangeRefSheetAddress(this.m_pBookInfo->pSheetDef, num);
+                    Module1.SetChangeRefSheetAddress(this.m_pBookInfo->pSheetDef, value ? 1 : 0);
                 }
             }
             [return: MarshalAs(UnmanagedType.U1)]
@@ -2158,8 +2088,7 @@ namespace XlsxCrt
                     }
                     else
                     {
-                        int num = Module1.GetChangeRefSheetAddress(this.m_pBookInfo->pSheetDef);
-                        flag = (num != 1) ? false : true;
+                        flag = Module1.GetChangeRefSheetAddress(this.m_pBookInfo->pSheetDef) == 1;
                     }
                 }
                 else
@@ -2344,14 +2273,12 @@ namespace XlsxCrt
 
         public unsafe string GetFileName()
         {
-            string str = new string(this.m_pBookInfo->szFileName);
-            return str;
+            return new string(this.m_pBookInfo->szFileName);
         }
 
         public unsafe int GetOpenMode()
         {
-            int num = this.m_pBookInfo->hBackUp;
-            return num;
+            return this.m_pBookInfo->hBackUp;
         }
 
         public void GetVersion(ref int version)
@@ -2401,7 +2328,7 @@ namespace XlsxCrt
                 else
                 {
                     xlErrorNo num = xlErrorNo.errNone;
-                    if (Module1.SetPageMargins(this.m_pBookInfo->pSheetDef, ((double)left) / 25.4, ((double)right) / 25.4, ((double)top) / 25.4, ((double)bottom) / 25.4, ((double)header) / 25.4, ((double)footer) / 25.4) == 0)
+                    if (Module1.SetPageMargins(this.m_pBookInfo->pSheetDef, left / 25.4, right / 25.4, top / 25.4, bottom / 25.4, header / 25.4, footer / 25.4) == 0)
                     {
                         num = xlErrorNo.errParam;
                     }
@@ -2420,10 +2347,8 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    int num2;
                     xlErrorNo num = xlErrorNo.errNone;
-                    num2 = (center == 0) ? 4 : center;
-                    if (Module1.SetPrintCenter(this.m_pBookInfo->pSheetDef, num2) == 0)
+                    if (Module1.SetPrintCenter(this.m_pBookInfo->pSheetDef, (center == 0) ? 4 : center) == 0)
                     {
                         num = xlErrorNo.errParam;
                     }
@@ -2539,14 +2464,10 @@ namespace XlsxCrt
 
         public unsafe void FontHeight(string fontname, int point, ref int height)
         {
-            sbyte* lpstr;
-            int num;
-            int length = fontname.Length;
-            lpstr = (sbyte*)Module1.MemAlloc((uint)((length * 2) + 1));
+            sbyte* lpstr = (sbyte*)Module1.MemAlloc((uint)((fontname.Length * 2) + 1));
             this.StringToLPSTR(fontname, lpstr);
-            num = Module1.GetFontHeight(point);
-            Module1.MemFree((void*)lpstr);
-            height = num;
+            height = Module1.GetFontHeight(point);
+            Module1.MemFree(lpstr);
         }
 
         public unsafe int GetfMCellCnt()
@@ -2606,8 +2527,7 @@ namespace XlsxCrt
         public unsafe Color[] GetPalette()
         {
             int num;
-            Color[] colorArray;
-            Color[] colorArray2 = null;
+            Color[] colorArray = null;
             if (!this.IsValid())
             {
                 colorArray = null;
@@ -2616,7 +2536,7 @@ namespace XlsxCrt
             {
                 if (this.m_pPalettes != null)
                 {
-                    Module1.MemFree((void*)this.m_pPalettes);
+                    Module1.MemFree(this.m_pPalettes);
                     this.m_pPalettes = null;
                 }
                 CT_rgbColor* colorAt;
@@ -2627,17 +2547,15 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    uint* ptr2 = (uint*)Module1.MemAlloc(0x100);
-                    this.m_pPalettes = ptr2;
+                    this.m_pPalettes = (uint*)Module1.MemAlloc(0x100);
                     Module1.memset(this.m_pPalettes, 0xff, 0x100);
-                    colorArray2 = new Color[0x40];
+                    colorArray = new Color[0x40];
                     for (num = 0; num < 0x40; num++)
                     {
                         colorAt = Module1.GetPaletteColor(this.m_pBookInfo->hBook, num);
                         this.m_pPalettes[num] = Module1.hexToUint(Module1.StringGet(&colorAt->strRgb));
-                        colorArray2[num] = Color.FromArgb(0xff, (int)((this.m_pPalettes[num] >> 0x10) & 0xff), (int)((this.m_pPalettes[num] >> 8) & 0xff), (int)(this.m_pPalettes[num] & 0xff));
+                        colorArray[num] = Color.FromArgb(0xff, (int)((this.m_pPalettes[num] >> 0x10) & 0xff), (int)((this.m_pPalettes[num] >> 8) & 0xff), (int)(this.m_pPalettes[num] & 0xff));
                     }
-                    colorArray = colorArray2;
                 }
             }
             return colorArray;
@@ -2947,9 +2865,7 @@ namespace XlsxCrt
                         textboxdata.strText = new string(Module1.StringGet(&ttxbody_rPtr->strText));
                         if (Module1.IsTextEmpty(Module1.StringGet(&ttxbody_rPtr->strText)) == 1)
                         {
-                            CT_p* ctPtr;
-                            CT_txBody* body = drawAt->pTxBody;
-                            ctPtr = (CT_p*)Module1.FirstItem((CXlsxBase*)body);
+                            CT_p* ctPtr = (CT_p*)Module1.FirstItem((CXlsxBase*)drawAt->pTxBody);
                             if (ctPtr != null)
                             {
                                 CT_r* ctPtr2 = (CT_r*)Module1.FirstItem((CXlsxBase*)ctPtr);
@@ -2965,7 +2881,7 @@ namespace XlsxCrt
                         }
                         if (ttxbody_rPtr->nFontSize != 0)
                         {
-                            textboxdata.dblFontPoint = ((double)ttxbody_rPtr->nFontSize) / 100.0;
+                            textboxdata.dblFontPoint = ttxbody_rPtr->nFontSize / 100.0;
                         }
                         if (ttxbody_rPtr->nItalic != 0)
                         {
@@ -3005,7 +2921,7 @@ namespace XlsxCrt
         {
             if (this.m_pDevMode != null)
             {
-                Module1.MemFree((void*)this.m_pDevMode);
+                Module1.MemFree(this.m_pDevMode);
                 this.m_pDevMode = null;
             }
             Module1.GlobalUnlock((void*)hDevMode);
@@ -3056,16 +2972,14 @@ namespace XlsxCrt
             int index;
             char* pWideCharStr = null;
             int length = str.Length;
-            uint num3 = (uint)(length + 1);
-            uint dwBytes = (num3 <= 0x7fffffff) ? (num3 * 2) : uint.MaxValue;
-            pWideCharStr = (char*)Module1.MemAlloc(dwBytes);
+            pWideCharStr = (char*)Module1.MemAlloc((uint)(length + 1) * 2);
             for (index = 0; index < length; index++)
             {
                 pWideCharStr[index] = str[index];
             }
             pWideCharStr[length] = '\0';
             Module1.WideCharToMultiByte(0, 0, pWideCharStr, -1, lpstr, (length * 2) + 1, null, null);
-            Module1.MemFree((void*)pWideCharStr);
+            Module1.MemFree(pWideCharStr);
         }
 
         private unsafe void StringToWCHAR(string str, char* lpstr)
@@ -3084,20 +2998,16 @@ namespace XlsxCrt
 
         private unsafe int _OpenBook(string strFileName, string strOverlay, tagBOOKINFO* pBookInfo, [MarshalAs(UnmanagedType.U1)] bool bEmbed)
         {
-            int num;
             string strPassword = (this.m_strPassword == "") ? null : this.m_strPassword;
-            num = this._OpenBook(strFileName, strOverlay, pBookInfo, bEmbed, strPassword);
-            return num;
+            return this._OpenBook(strFileName, strOverlay, pBookInfo, bEmbed, strPassword);
         }
 
         private unsafe void _CloseBook([MarshalAs(UnmanagedType.U1)] bool mode, tagBOOKINFO* pBookInfo, Stream stream)
         {
-            FileStream stream2;
+            FileStream stream2 = null;
             xlErrorNo num3;
-            byte[] buffer;
+            byte[] buffer = null;
             string fileName = null;
-            stream2 = null;
-            buffer = null;
             string path = null;
             if (pBookInfo->bReadMode == 0)
             {
@@ -3117,7 +3027,7 @@ namespace XlsxCrt
                     {
                         Module1.SetFullCalcOnLoad(pBookInfo->hBook);
                     }
-                    int num4 = this.SetCustom(pBookInfo) ? 1 : 0;
+                    this.SetCustom(pBookInfo);
                     int num5 = Module1.StoreBook(pBookInfo->hBook);
                     if (num5 == 0)
                     {
@@ -3184,7 +3094,7 @@ namespace XlsxCrt
                     {
                         Module1.SetFullCalcOnLoad(pBookInfo->hBook);
                     }
-                    int num4 = this.SetCustom(pBookInfo) ? 1 : 0;
+                    this.SetCustom(pBookInfo);
                     num3 = Module1.StoreBook(pBookInfo->hBook);
                     if (num3 == 0)
                     {
@@ -3474,8 +3384,7 @@ namespace XlsxCrt
 
         private int GetSchemeColor(int nSchemeColor, int lumMod, int lumOff)
         {
-            int num = this.GetSchemeColor(nSchemeColor, lumMod, lumOff, 0);
-            return num;
+            return this.GetSchemeColor(nSchemeColor, lumMod, lumOff, 0);
         }
 
         private unsafe uint GetPal(int index)
