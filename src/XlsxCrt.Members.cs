@@ -397,12 +397,12 @@ namespace XlsxCrt
             }
             else
             {
-                xlErrorNo num = xlErrorNo.errNone;
+                xlErrorNo nError = xlErrorNo.errNone;
                 if (Module1.SetCellAttr(this.m_pBookInfo->pSheetDef, this.m_nSx, this.m_nSy, this.m_nEx, this.m_nEy, attr, str, dbl, n) == 0)
                 {
-                    num = xlErrorNo.errParam;
+                    nError = xlErrorNo.errParam;
                 }
-                this.SetError(num);
+                this.SetError(nError);
             }
         }
 
@@ -418,12 +418,12 @@ namespace XlsxCrt
             }
             else
             {
-                xlErrorNo num = xlErrorNo.errNone;
+                xlErrorNo nError = xlErrorNo.errNone;
                 if (Module1.SetBorder(this.m_pBookInfo->pSheetDef, this.m_nSx, this.m_nSy, this.m_nEx, this.m_nEy, edge, (int)style, clr) == 0)
                 {
-                    num = xlErrorNo.errParam;
+                    nError = xlErrorNo.errParam;
                 }
-                this.SetError(num);
+                this.SetError(nError);
             }
         }
 

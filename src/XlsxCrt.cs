@@ -85,128 +85,128 @@ namespace XlsxCrt
 
         public unsafe int CreateBook(int sheetmax, xlVersion version)
         {
-            int num;
+            int nResult;
             string strFileName = null;
             if (this.m_pWorkBook->hBook != 0)
             {
                 this.SetError(xlErrorNo.errDoubleOpen);
-                num = -1;
+                nResult = -1;
             }
             else
             {
                 strFileName = this.GetWorkFile();
                 this.InitBookInfo(this.m_pWorkBook, true);
-                num = this._CreateBook(strFileName, sheetmax, version, this.m_pWorkBook);
+                nResult = this._CreateBook(strFileName, sheetmax, version, this.m_pWorkBook);
                 this.m_pBookInfo = this.m_pWorkBook;
                 this.m_pBookInfo->bReadMode = 1;
             }
-            return num;
+            return nResult;
         }
 
         public unsafe int CreateBook(string strFileName, int sheetmax, xlVersion version)
         {
-            int num;
+            int nResult;
             if (this.m_pWorkBook->hBook != 0)
             {
                 this.SetError(xlErrorNo.errDoubleOpen);
-                num = -1;
+                nResult = -1;
             }
             else
             {
                 this.InitBookInfo(this.m_pWorkBook, true);
-                num = this._CreateBook(strFileName, sheetmax, version, this.m_pWorkBook);
+                nResult = this._CreateBook(strFileName, sheetmax, version, this.m_pWorkBook);
                 this.m_pBookInfo = this.m_pWorkBook;
             }
-            return num;
+            return nResult;
         }
 
         public unsafe int ReadBook(string strFileName)
         {
-            int num;
+            int nResult;
             if (this.m_pWorkBook->hBook != 0)
             {
                 this.SetError(xlErrorNo.errDoubleOpen);
-                num = -1;
+                nResult = -1;
             }
             else
             {
                 this.InitBookInfo(this.m_pWorkBook, true);
-                num = this._ReadBook(strFileName, this.m_pWorkBook);
+                nResult = this._ReadBook(strFileName, this.m_pWorkBook);
                 this.m_pBookInfo = this.m_pWorkBook;
             }
-            return num;
+            return nResult;
         }
 
         public unsafe int OpenBook(string strOverlay)
         {
-            int num;
+            int nResult;
             string strFileName = null;
             if (this.m_pWorkBook->hBook != 0)
             {
                 this.SetError(xlErrorNo.errDoubleOpen);
-                num = -1;
+                nResult = -1;
             }
             else
             {
                 strFileName = this.GetWorkFile();
                 this.InitBookInfo(this.m_pWorkBook, true);
-                num = this._OpenBook(strFileName, strOverlay, this.m_pWorkBook, false);
+                nResult = this._OpenBook(strFileName, strOverlay, this.m_pWorkBook, false);
                 this.m_pBookInfo = this.m_pWorkBook;
                 this.m_pBookInfo->bReadMode = 1;
             }
-            return num;
+            return nResult;
         }
 
         public unsafe int OpenBook(string strFileName, string strOverlay, string strPassword)
         {
-            int num;
+            int nResult;
             if (this.m_pWorkBook->hBook != 0)
             {
                 this.SetError(xlErrorNo.errDoubleOpen);
-                num = -1;
+                nResult = -1;
             }
             else
             {
                 this.InitBookInfo(this.m_pWorkBook, true);
-                num = this._OpenBook(strFileName, strOverlay, this.m_pWorkBook, false, strPassword);
+                nResult = this._OpenBook(strFileName, strOverlay, this.m_pWorkBook, false, strPassword);
                 this.m_pBookInfo = this.m_pWorkBook;
             }
-            return num;
+            return nResult;
         }
 
         public unsafe int OpenBook(string strFileName, string strOverlay)
         {
-            int num;
+            int nResult;
             if (this.m_pWorkBook->hBook != 0)
             {
                 this.SetError(xlErrorNo.errDoubleOpen);
-                num = -1;
+                nResult = -1;
             }
             else
             {
                 this.InitBookInfo(this.m_pWorkBook, true);
-                num = this._OpenBook(strFileName, strOverlay, this.m_pWorkBook, false);
+                nResult = this._OpenBook(strFileName, strOverlay, this.m_pWorkBook, false);
                 this.m_pBookInfo = this.m_pWorkBook;
             }
-            return num;
+            return nResult;
         }
 
         public unsafe int OpenBookEmbed(Stream stream)
         {
-            FileStream stream2 = null;
-            int num;
+            FileStream fileStream = null;
+            int nResult;
             string strFileName = null;
             byte[] buffer = null;
             string overlayName = null;
             if (this.m_pWorkBook->hBook != 0)
             {
                 this.SetError(xlErrorNo.errDoubleOpen);
-                num = -1;
+                nResult = -1;
             }
             else if (stream == null)
             {
                 this.SetError(xlErrorNo.errEmbedFile);
-                num = -1;
+                nResult = -1;
             }
             else
             {
@@ -216,43 +216,43 @@ namespace XlsxCrt
                 stream.ReadExactly(buffer, 0, (int)stream.Length);
                 try
                 {
-                    stream2 = new FileStream(strFileName, FileMode.Create);
-                    stream2.Write(buffer, 0, buffer.Length);
-                    stream2.Close();
+                    fileStream = new FileStream(strFileName, FileMode.Create);
+                    fileStream.Write(buffer, 0, buffer.Length);
+                    fileStream.Close();
                 }
                 catch (Exception)
                 {
-                    if (stream2 != null)
+                    if (fileStream != null)
                     {
-                        stream2.Close();
+                        fileStream.Close();
                     }
                     this.SetError(xlErrorNo.errCreate);
                     return (int)this.m_nErrorNo;
                 }
                 overlayName = this.GetWorkFile();
                 this.InitBookInfo(this.m_pWorkBook, true);
-                num = this._OpenBook(overlayName, strFileName, this.m_pWorkBook, true);
+                nResult = this._OpenBook(overlayName, strFileName, this.m_pWorkBook, true);
                 this.m_pBookInfo = this.m_pWorkBook;
                 this.m_pBookInfo->bReadMode = 1;
             }
-            return num;
+            return nResult;
         }
 
         public unsafe int OpenBookEmbed(byte[] bytes)
         {
             FileStream stream = null;
-            int num;
+            int nResult;
             string strFileName = null;
             string overlayName = null;
             if (this.m_pWorkBook->hBook != 0)
             {
                 this.SetError(xlErrorNo.errDoubleOpen);
-                num = -1;
+                nResult = -1;
             }
             else if (bytes == null)
             {
                 this.SetError(xlErrorNo.errEmbedFile);
-                num = -1;
+                nResult = -1;
             }
             else
             {
@@ -274,28 +274,28 @@ namespace XlsxCrt
                 }
                 overlayName = this.GetWorkFile();
                 this.InitBookInfo(this.m_pWorkBook, true);
-                num = this._OpenBook(overlayName, strFileName, this.m_pWorkBook, true);
+                nResult = this._OpenBook(overlayName, strFileName, this.m_pWorkBook, true);
                 this.m_pBookInfo = this.m_pWorkBook;
                 this.m_pBookInfo->bReadMode = 1;
             }
-            return num;
+            return nResult;
         }
 
         public unsafe int OpenBookEmbed(string strFileName, Stream stream)
         {
-            FileStream stream2 = null;
-            int num;
+            FileStream fileStream = null;
+            int nResult;
             string overlayName = null;
             byte[] buffer = null;
             if (this.m_pWorkBook->hBook != 0)
             {
                 this.SetError(xlErrorNo.errDoubleOpen);
-                num = -1;
+                nResult = -1;
             }
             else if (stream == null)
             {
                 this.SetError(xlErrorNo.errEmbedFile);
-                num = -1;
+                nResult = -1;
             }
             else
             {
@@ -307,40 +307,40 @@ namespace XlsxCrt
                 stream.Seek(position, SeekOrigin.Begin);
                 try
                 {
-                    stream2 = new FileStream(overlayName, FileMode.Create);
-                    stream2.Write(buffer, 0, buffer.Length);
-                    stream2.Close();
+                    fileStream = new FileStream(overlayName, FileMode.Create);
+                    fileStream.Write(buffer, 0, buffer.Length);
+                    fileStream.Close();
                 }
                 catch (Exception)
                 {
-                    if (stream2 != null)
+                    if (fileStream != null)
                     {
-                        stream2.Close();
+                        fileStream.Close();
                     }
                     this.SetError(xlErrorNo.errCreate);
                     return (int)this.m_nErrorNo;
                 }
                 this.InitBookInfo(this.m_pWorkBook, true);
-                num = this._OpenBook(strFileName, overlayName, this.m_pWorkBook, true);
+                nResult = this._OpenBook(strFileName, overlayName, this.m_pWorkBook, true);
                 this.m_pBookInfo = this.m_pWorkBook;
             }
-            return num;
+            return nResult;
         }
 
         public unsafe int OpenBookEmbed(string strFileName, byte[] bytes)
         {
             FileStream stream = null;
-            int num;
+            int nResult;
             string overlayName = null;
             if (this.m_pWorkBook->hBook != 0)
             {
                 this.SetError(xlErrorNo.errDoubleOpen);
-                num = -1;
+                nResult = -1;
             }
             else if (bytes == null)
             {
                 this.SetError(xlErrorNo.errEmbedFile);
-                num = -1;
+                nResult = -1;
             }
             else
             {
@@ -361,10 +361,10 @@ namespace XlsxCrt
                     return (int)this.m_nErrorNo;
                 }
                 this.InitBookInfo(this.m_pWorkBook, true);
-                num = this._OpenBook(strFileName, overlayName, this.m_pWorkBook, true);
+                nResult = this._OpenBook(strFileName, overlayName, this.m_pWorkBook, true);
                 this.m_pBookInfo = this.m_pWorkBook;
             }
-            return num;
+            return nResult;
         }
 
         public unsafe void CloseBook([MarshalAs(UnmanagedType.U1)] bool mode, Stream stream)
@@ -438,15 +438,15 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    int num = Module1.SetPageSetup(this.m_pBookInfo->pSheetDef, pagemode, scale, orientation, 0);
-                    if (num == 0)
+                    int nResult = Module1.SetPageSetup(this.m_pBookInfo->pSheetDef, pagemode, scale, orientation, 0);
+                    if (nResult == 0)
                     {
                         this.SetError(xlErrorNo.errWrite);
                     }
                     else
                     {
-                        num = Module1.SetPageMargins(this.m_pBookInfo->pSheetDef, -1.0, -1.0, -1.0, -1.0, headermargin / 25.4, footermargin / 25.4);
-                        if (num == 0)
+                        nResult = Module1.SetPageMargins(this.m_pBookInfo->pSheetDef, -1.0, -1.0, -1.0, -1.0, headermargin / 25.4, footermargin / 25.4);
+                        if (nResult == 0)
                         {
                             this.SetError(xlErrorNo.errWrite);
                         }
@@ -457,8 +457,8 @@ namespace XlsxCrt
 
         public unsafe void AddSheet(int count, int insertpos)
         {
-            int num;
-            int num2 = 0;
+            int i;
+            int nResult = 0;
             if (this.IsValid())
             {
                 if (count <= 0)
@@ -475,31 +475,31 @@ namespace XlsxCrt
                     {
                         insertpos = Module1.GetSheetCount(this.m_pBookInfo->hBook);
                     }
-                    for (num = 0; num < count; num++)
+                    for (i = 0; i < count; i++)
                     {
-                        int position = (insertpos == -1) ? insertpos : (insertpos + num);
-                        num2 = Module1.AddSheet(this.m_pBookInfo->hBook, 0, position, 0);
-                        if (num2 == 0)
+                        int position = (insertpos == -1) ? insertpos : (insertpos + i);
+                        nResult = Module1.AddSheet(this.m_pBookInfo->hBook, 0, position, 0);
+                        if (nResult == 0)
                         {
                             break;
                         }
                     }
-                    this.SetError((num2 == 0) ? xlErrorNo.errWrite : xlErrorNo.errNone);
+                    this.SetError((nResult == 0) ? xlErrorNo.errWrite : xlErrorNo.errNone);
                 }
             }
         }
 
         public unsafe void DelSheet(int sheetno, int count)
         {
-            xlErrorNo num3;
+            xlErrorNo nError;
             if (this.IsValid())
             {
-                int num = Module1.GetSheetCount(this.m_pBookInfo->hBook);
-                if ((sheetno < 0) || (sheetno >= num))
+                int nCount = Module1.GetSheetCount(this.m_pBookInfo->hBook);
+                if ((sheetno < 0) || (sheetno >= nCount))
                 {
                     this.SetError(xlErrorNo.errSheetNo);
                 }
-                else if ((num == count) || ((sheetno + count) > num))
+                else if ((nCount == count) || ((sheetno + count) > nCount))
                 {
                     this.SetError(xlErrorNo.errParam);
                 }
@@ -509,9 +509,9 @@ namespace XlsxCrt
                     {
                         count = 1;
                     }
-                    int num2 = (num - sheetno) < count ? (num - sheetno) : count;
-                    num3 = xlErrorNo.errNone;
-                    for (int num4 = 0; num4 < num2; num4++)
+                    int nDelete = (nCount - sheetno) < count ? (nCount - sheetno) : count;
+                    nError = xlErrorNo.errNone;
+                    for (int i = 0; i < nDelete; i++)
                     {
                         CXlsxSheetData* pSheetData = Module1.GetSheetData(this.m_pBookInfo->hBook, sheetno);
                         if (pSheetData == null)
@@ -521,26 +521,26 @@ namespace XlsxCrt
                         }
                         if (Module1.DeleteSheet(this.m_pBookInfo->hBook, sheetno, 1) == 0)
                         {
-                            num3 = xlErrorNo.errParam;
+                            nError = xlErrorNo.errParam;
                             break;
                         }
                     }
-                    if (this.m_pBookInfo->hSheet >= (num - count))
+                    if (this.m_pBookInfo->hSheet >= (nCount - count))
                     {
-                        this.m_pBookInfo->hSheet = (num - count) - 1;
-                        CXlsxSheetData* sheetDefAt = Module1.GetSheetData(this.m_pBookInfo->hBook, this.m_pBookInfo->hSheet);
-                        if (sheetDefAt == null)
+                        this.m_pBookInfo->hSheet = (nCount - count) - 1;
+                        CXlsxSheetData* pSheetData = Module1.GetSheetData(this.m_pBookInfo->hBook, this.m_pBookInfo->hSheet);
+                        if (pSheetData == null)
                         {
                             this.m_pBookInfo->hSheet = 0;
-                            sheetDefAt = Module1.GetSheetData(this.m_pBookInfo->hBook, this.m_pBookInfo->hSheet);
+                            pSheetData = Module1.GetSheetData(this.m_pBookInfo->hBook, this.m_pBookInfo->hSheet);
                         }
-                        this.m_pBookInfo->pSheetDef = sheetDefAt;
+                        this.m_pBookInfo->pSheetDef = pSheetData;
                     }
                     else
                     {
                         this.m_pBookInfo->pSheetDef = Module1.GetSheetData(this.m_pBookInfo->hBook, this.m_pBookInfo->hSheet);
                     }
-                    this.SetError(num3);
+                    this.SetError(nError);
                 }
             }
         }
@@ -571,8 +571,8 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    int num = Module1.SetPageMargins(this.m_pBookInfo->pSheetDef, left / 25.4, right / 25.4, top / 25.4, bottom / 25.4, -1.0, -1.0);
-                    if (num == 0)
+                    int nResult = Module1.SetPageMargins(this.m_pBookInfo->pSheetDef, left / 25.4, right / 25.4, top / 25.4, bottom / 25.4, -1.0, -1.0);
+                    if (nResult == 0)
                     {
                         this.SetError(xlErrorNo.errWrite);
                     }
@@ -717,7 +717,7 @@ namespace XlsxCrt
 
         public unsafe void RowCopy(int sy, int dy)
         {
-            xlErrorNo num;
+            xlErrorNo nError;
             if (this.IsValid())
             {
                 if (this.m_pBookInfo->pSheetDef == null)
@@ -730,23 +730,23 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    num = xlErrorNo.errNone;
+                    nError = xlErrorNo.errNone;
                     if (Module1.CopyRows(this.m_pBookInfo->pSheetDef, sy, 1) == 0)
                     {
-                        num = xlErrorNo.errCopy;
+                        nError = xlErrorNo.errCopy;
                     }
                     if ((dy != -1) && (Module1.PasteRows(this.m_pBookInfo->pSheetDef, dy) == 0))
                     {
-                        num = xlErrorNo.errPaste;
+                        nError = xlErrorNo.errPaste;
                     }
-                    this.SetError(num);
+                    this.SetError(nError);
                 }
             }
         }
 
         public unsafe void RowPaste(int dy)
         {
-            xlErrorNo num;
+            xlErrorNo nError;
             if (this.IsValid())
             {
                 if (this.m_pBookInfo->pSheetDef == null)
@@ -759,12 +759,12 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    num = xlErrorNo.errNone;
+                    nError = xlErrorNo.errNone;
                     if (Module1.PasteRows(this.m_pBookInfo->pSheetDef, dy) == 0)
                     {
-                        num = xlErrorNo.errPaste;
+                        nError = xlErrorNo.errPaste;
                     }
-                    this.SetError(num);
+                    this.SetError(nError);
                 }
             }
         }
@@ -840,7 +840,7 @@ namespace XlsxCrt
 
         public unsafe void ColumnCopy(int sx, int dx)
         {
-            xlErrorNo num;
+            xlErrorNo nError;
             if (this.IsValid())
             {
                 if (this.m_pBookInfo->pSheetDef == null)
@@ -853,23 +853,23 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    num = xlErrorNo.errNone;
+                    nError = xlErrorNo.errNone;
                     if (Module1.CopyColumns(this.m_pBookInfo->pSheetDef, sx, 1) == 0)
                     {
-                        num = xlErrorNo.errCopy;
+                        nError = xlErrorNo.errCopy;
                     }
                     if ((dx != -1) && (Module1.PasteColumns(this.m_pBookInfo->pSheetDef, dx) == 0))
                     {
-                        num = xlErrorNo.errPaste;
+                        nError = xlErrorNo.errPaste;
                     }
-                    this.SetError(num);
+                    this.SetError(nError);
                 }
             }
         }
 
         public unsafe void ColumnPaste(int dx)
         {
-            xlErrorNo num;
+            xlErrorNo nError;
             if (this.IsValid())
             {
                 if (this.m_pBookInfo->pSheetDef == null)
@@ -882,12 +882,12 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    num = xlErrorNo.errNone;
+                    nError = xlErrorNo.errNone;
                     if (Module1.PasteColumns(this.m_pBookInfo->pSheetDef, dx) == 0)
                     {
-                        num = xlErrorNo.errPaste;
+                        nError = xlErrorNo.errPaste;
                     }
-                    this.SetError(num);
+                    this.SetError(nError);
                 }
             }
         }
@@ -1087,16 +1087,16 @@ namespace XlsxCrt
         {
             get
             {
-                int num;
+                int nCount;
                 if (this.IsValid())
                 {
-                    num = Module1.GetSheetCount(this.m_pBookInfo->hBook);
+                    nCount = Module1.GetSheetCount(this.m_pBookInfo->hBook);
                 }
                 else
                 {
-                    num = -1;
+                    nCount = -1;
                 }
-                return num;
+                return nCount;
             }
         }
 
@@ -1111,8 +1111,8 @@ namespace XlsxCrt
                     {
                         if ((Module1.GetTabSelected(pSheetData) == 0) && (Module1.GetActiveTab(this.m_pBookInfo->hBook) != value))
                         {
-                            int num = Module1.GetSheetCount(this.m_pBookInfo->hBook);
-                            for (int i = 0; i < num; i++)
+                            int nCount = Module1.GetSheetCount(this.m_pBookInfo->hBook);
+                            for (int i = 0; i < nCount; i++)
                             {
                                 pSheetData = Module1.GetSheetData(this.m_pBookInfo->hBook, i);
                                 if ((pSheetData != null) && (Module1.GetTabSelected(pSheetData) == 1))
@@ -1127,16 +1127,16 @@ namespace XlsxCrt
             }
             get
             {
-                int num;
+                int nActiveTab;
                 if (this.IsValid())
                 {
-                    num = Module1.GetActiveTab(this.m_pBookInfo->hBook);
+                    nActiveTab = Module1.GetActiveTab(this.m_pBookInfo->hBook);
                 }
                 else
                 {
-                    num = -1;
+                    nActiveTab = -1;
                 }
-                return num;
+                return nActiveTab;
             }
         }
 
@@ -1153,8 +1153,8 @@ namespace XlsxCrt
                     }
                     else
                     {
-                        int num = Module1.SetTabSelected(this.m_pBookInfo->pSheetDef, value ? 1 : 0);
-                        if (num != 1)
+                        int nResult = Module1.SetTabSelected(this.m_pBookInfo->pSheetDef, value ? 1 : 0);
+                        if (nResult != 1)
                         {
                             this.SetError(xlErrorNo.errParam);
                         }
@@ -1204,17 +1204,17 @@ namespace XlsxCrt
                         this.m_pBookInfo->hDefWidth = 0;
                         this.m_pBookInfo->hDefWidth2 = 0;
                         this.SetDefaultWidth();
-                        double num = 0.0;
+                        double dblHeight = 0.0;
                         if (this.m_pBookInfo->dblDefHeight >= 11.0)
                         {
-                            num = (int)((this.m_pBookInfo->dblDefHeight * 96.0) / 72.0 + 0.5);
-                            num = (int)(num * 1.2) * 0.75;
+                            dblHeight = (int)((this.m_pBookInfo->dblDefHeight * 96.0) / 72.0 + 0.5);
+                            dblHeight = (int)(dblHeight * 1.2) * 0.75;
                         }
                         else
                         {
-                            num = (int)(this.m_pBookInfo->dblDefHeight + 6.0) * 0.75;
+                            dblHeight = (int)(this.m_pBookInfo->dblDefHeight + 6.0) * 0.75;
                         }
-                        Module1.SetRowHeight(this.m_pBookInfo->pSheetDef, -1, num);
+                        Module1.SetRowHeight(this.m_pBookInfo->pSheetDef, -1, dblHeight);
                     }
                 }
             }
@@ -1233,12 +1233,12 @@ namespace XlsxCrt
                     }
                     else
                     {
-                        xlErrorNo num2 = xlErrorNo.errNone;
+                        xlErrorNo nError = xlErrorNo.errNone;
                         if (Module1.SetShowGridLines(this.m_pBookInfo->pSheetDef, value ? 1 : 0) == 0)
                         {
-                            num2 = xlErrorNo.errParam;
+                            nError = xlErrorNo.errParam;
                         }
-                        this.SetError(num2);
+                        this.SetError(nError);
                     }
                 }
             }
@@ -1256,12 +1256,12 @@ namespace XlsxCrt
                     }
                     else
                     {
-                        xlErrorNo num = xlErrorNo.errNone;
+                        xlErrorNo nError = xlErrorNo.errNone;
                         if (Module1.SetZoom(this.m_pBookInfo->pSheetDef, value) == 0)
                         {
-                            num = xlErrorNo.errParam;
+                            nError = xlErrorNo.errParam;
                         }
-                        this.SetError(num);
+                        this.SetError(nError);
                     }
                 }
             }
@@ -1287,24 +1287,24 @@ namespace XlsxCrt
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                bool flag;
+                bool bResult;
                 if (this.IsValid())
                 {
                     if (this.m_pBookInfo->pSheetDef == null)
                     {
                         this.SetError(xlErrorNo.errSheetNo);
-                        flag = true;
+                        bResult = true;
                     }
                     else
                     {
-                        flag = Module1.IsSheetProtected(this.m_pBookInfo->pSheetDef) == 1;
+                        bResult = Module1.IsSheetProtected(this.m_pBookInfo->pSheetDef) == 1;
                     }
                 }
                 else
                 {
-                    flag = false;
+                    bResult = false;
                 }
-                return flag;
+                return bResult;
             }
         }
 
@@ -1320,25 +1320,25 @@ namespace XlsxCrt
 
         public unsafe int VarNameCount(int nSheetNo)
         {
-            int num;
+            int nCount;
             if (!this.IsValid())
             {
-                num = 0;
+                nCount = 0;
             }
             else
             {
-                CXlsxSheetData* sheetDefAt = Module1.GetSheetData(this.m_pBookInfo->hBook, nSheetNo);
-                if (sheetDefAt == null)
+                CXlsxSheetData* pSheetData = Module1.GetSheetData(this.m_pBookInfo->hBook, nSheetNo);
+                if (pSheetData == null)
                 {
                     this.SetError(xlErrorNo.errSheetNo);
-                    num = 0;
+                    nCount = 0;
                 }
                 else
                 {
-                    num = (int)Module1.ArrayCount(&sheetDefAt->varList);
+                    nCount = (int)Module1.ArrayCount(&pSheetData->varList);
                 }
             }
-            return num;
+            return nCount;
         }
 
         public unsafe int VarNameCount()
@@ -1357,26 +1357,26 @@ namespace XlsxCrt
             else
             {
                 CXlsxVarNameDef* varNameDef;
-                int num2;
-                CXlsxSheetData* sheetDefAt = Module1.GetSheetData(this.m_pBookInfo->hBook, nSheetNo);
-                if (sheetDefAt == null)
+                int nCount;
+                CXlsxSheetData* pSheetData = Module1.GetSheetData(this.m_pBookInfo->hBook, nSheetNo);
+                if (pSheetData == null)
                 {
                     this.SetError(xlErrorNo.errSheetNo);
                     positionsArray = null;
                 }
                 else
                 {
-                    num2 = (int)Module1.ArrayCount(&sheetDefAt->varList);
-                    if (num2 == 0)
+                    nCount = (int)Module1.ArrayCount(&pSheetData->varList);
+                    if (nCount == 0)
                     {
                         positionsArray = null;
                     }
                     else
                     {
-                        positionsArray = new CellPositions[num2];
-                        for (index = 0; index < num2; index++)
+                        positionsArray = new CellPositions[nCount];
+                        for (index = 0; index < nCount; index++)
                         {
-                            varNameDef = *((CXlsxVarNameDef**)Module1.ArrayItem(&sheetDefAt->varList, (uint)index));
+                            varNameDef = *((CXlsxVarNameDef**)Module1.ArrayItem(&pSheetData->varList, (uint)index));
                             positionsArray[index].name = new string(Module1.StringGet(&varNameDef->strName));
                             positionsArray[index].sx = varNameDef->nCol;
                             positionsArray[index].sy = varNameDef->nRow;
@@ -1396,16 +1396,16 @@ namespace XlsxCrt
 
         public unsafe int SharedStringCount()
         {
-            int num;
+            int nCount;
             if (!this.IsValid())
             {
-                num = 0;
+                nCount = 0;
             }
             else
             {
-                num = Module1.GetSharedStringCount(this.m_pBookInfo->hBook);
+                nCount = Module1.GetSharedStringCount(this.m_pBookInfo->hBook);
             }
-            return num;
+            return nCount;
         }
 
         public unsafe string SharedStringData(int index)
@@ -1424,30 +1424,30 @@ namespace XlsxCrt
 
         public unsafe int GetDataValidationCount()
         {
-            int num;
+            int nCount;
             if (!this.IsValid())
             {
-                num = 0;
+                nCount = 0;
             }
             else if (this.m_pBookInfo->pSheetDef == null)
             {
                 this.SetError(xlErrorNo.errSheetNo);
-                num = 0;
+                nCount = 0;
             }
             else
             {
-                num = Module1.GetDataValidationCount(this.m_pBookInfo->pSheetDef);
+                nCount = Module1.GetDataValidationCount(this.m_pBookInfo->pSheetDef);
             }
-            return num;
+            return nCount;
         }
 
         public unsafe DataValidation GetDataValidation(int index)
         {
             DataValidation validation;
-            CT_dataValidation* validationAt;
+            CT_dataValidation* pValidation;
             DataValidation validation2;
             string strText = null;
-            string str2 = null;
+            string strText2 = null;
             validation2 = new DataValidation {
                 sqref = null
             };
@@ -1462,34 +1462,34 @@ namespace XlsxCrt
             }
             else
             {
-                validationAt = Module1.GetDataValidation(this.m_pBookInfo->pSheetDef, index);
-                if (validationAt != null)
+                pValidation = Module1.GetDataValidation(this.m_pBookInfo->pSheetDef, index);
+                if (pValidation != null)
                 {
-                    validation2.type = Module1.GetValidationType(Module1.StringGet(&validationAt->strType));
-                    validation2._operator = Module1.GetValidationOperator(Module1.StringGet(&validationAt->strOperator));
-                    validation2.allowBlank = Module1._wtoi(Module1.StringGet(&validationAt->strAllowBlank));
-                    validation2.showInputMessage = Module1._wtoi(Module1.StringGet(&validationAt->strShowInputMessage));
-                    validation2.showErrorMessage = Module1._wtoi(Module1.StringGet(&validationAt->strShowErrorMessage));
-                    validation2.errorTitle = new string(Module1.StringGet(&validationAt->strErrorTitle));
-                    validation2.error = new string(Module1.StringGet(&validationAt->strError));
-                    validation2.promptTitle = new string(Module1.StringGet(&validationAt->strPromptTitle));
-                    validation2.prompt = new string(Module1.StringGet(&validationAt->strPrompt));
-                    validation2.sqref = new string(Module1.StringGet(&validationAt->strSqref));
-                    validation2.errorTitle = new string(Module1.StringGet(&validationAt->strErrorTitle));
+                    validation2.type = Module1.GetValidationType(Module1.StringGet(&pValidation->strType));
+                    validation2._operator = Module1.GetValidationOperator(Module1.StringGet(&pValidation->strOperator));
+                    validation2.allowBlank = Module1._wtoi(Module1.StringGet(&pValidation->strAllowBlank));
+                    validation2.showInputMessage = Module1._wtoi(Module1.StringGet(&pValidation->strShowInputMessage));
+                    validation2.showErrorMessage = Module1._wtoi(Module1.StringGet(&pValidation->strShowErrorMessage));
+                    validation2.errorTitle = new string(Module1.StringGet(&pValidation->strErrorTitle));
+                    validation2.error = new string(Module1.StringGet(&pValidation->strError));
+                    validation2.promptTitle = new string(Module1.StringGet(&pValidation->strPromptTitle));
+                    validation2.prompt = new string(Module1.StringGet(&pValidation->strPrompt));
+                    validation2.sqref = new string(Module1.StringGet(&pValidation->strSqref));
+                    validation2.errorTitle = new string(Module1.StringGet(&pValidation->strErrorTitle));
                     switch (validation2.type)
                     {
                         case 3:
                         case 7:
-                            if (validationAt->pFormula1 != null)
+                            if (pValidation->pFormula1 != null)
                             {
-                                validation2.data = new string(Module1.StringGet(&validationAt->pFormula1->strValue));
+                                validation2.data = new string(Module1.StringGet(&pValidation->pFormula1->strValue));
                             }
                             break;
 
                         default:
-                            if (validationAt->pFormula1 != null)
+                            if (pValidation->pFormula1 != null)
                             {
-                                strText = new string(Module1.StringGet(&validationAt->pFormula1->strValue));
+                                strText = new string(Module1.StringGet(&pValidation->pFormula1->strValue));
                                 double result = 0.0;
                                 if (double.TryParse(strText, out result))
                                 {
@@ -1500,17 +1500,17 @@ namespace XlsxCrt
                                     validation2.data = strText;
                                 }
                             }
-                            if (validationAt->pFormula2 != null)
+                            if (pValidation->pFormula2 != null)
                             {
-                                str2 = new string(Module1.StringGet(&validationAt->pFormula2->strValue));
-                                double num2 = 0.0;
-                                if (double.TryParse(str2, out num2))
+                                strText2 = new string(Module1.StringGet(&pValidation->pFormula2->strValue));
+                                double result2 = 0.0;
+                                if (double.TryParse(strText2, out result2))
                                 {
-                                    validation2.max = num2;
+                                    validation2.max = result2;
                                 }
                                 else
                                 {
-                                    validation2.data2 = str2;
+                                    validation2.data2 = strText2;
                                 }
                             }
                             break;
@@ -1525,8 +1525,8 @@ namespace XlsxCrt
         {
             string[] strArray = null;
             char** ppszImageNames = null;
-            int num2;
-            int num;
+            int nCount;
+            int i;
             if (!this.IsValid())
             {
                 strArray = null;
@@ -1538,26 +1538,26 @@ namespace XlsxCrt
             }
             else
             {
-                num2 = Module1.GetImageNames(this.m_pBookInfo->pSheetDef, null);
-                if (num2 <= 0)
+                nCount = Module1.GetImageNames(this.m_pBookInfo->pSheetDef, null);
+                if (nCount <= 0)
                 {
                     strArray = null;
                 }
                 else
                 {
-                    ppszImageNames = (char**)Module1.MemAlloc((uint)((num2 + 1) * sizeof(char*)));
-                    ppszImageNames[num2] = null;
-                    for (num = 0; num < num2; num++)
+                    ppszImageNames = (char**)Module1.MemAlloc((uint)((nCount + 1) * sizeof(char*)));
+                    ppszImageNames[nCount] = null;
+                    for (i = 0; i < nCount; i++)
                     {
-                        ppszImageNames[num] = (char*)Module1.MemAlloc(0x82);
-                        Module1.memset(ppszImageNames[num], 0, 0x82);
+                        ppszImageNames[i] = (char*)Module1.MemAlloc(0x82);
+                        Module1.memset(ppszImageNames[i], 0, 0x82);
                     }
                     Module1.GetImageNames(this.m_pBookInfo->pSheetDef, ppszImageNames);
-                    strArray = new string[num2];
-                    for (num = 0; num < num2; num++)
+                    strArray = new string[nCount];
+                    for (i = 0; i < nCount; i++)
                     {
-                        strArray[num] = new string(ppszImageNames[num]);
-                        Module1.MemFree(ppszImageNames[num]);
+                        strArray[i] = new string(ppszImageNames[i]);
+                        Module1.MemFree(ppszImageNames[i]);
                     }
                     Module1.MemFree(ppszImageNames);
                 }
@@ -1942,8 +1942,8 @@ namespace XlsxCrt
             [param: MarshalAs(UnmanagedType.U1)]
             set
             {
-                int num3 = 0;
-                int num4 = 0;
+                int x = 0;
+                int y = 0;
                 if (this.IsValid())
                 {
                     if (this.m_pBookInfo->pSheetDef == null)
@@ -1952,14 +1952,14 @@ namespace XlsxCrt
                     }
                     else
                     {
-                        this.GetCurrentPos(ref num4, ref num3);
-                        if (num4 != -1)
+                        this.GetCurrentPos(ref y, ref x);
+                        if (y != -1)
                         {
-                            Module1.SetRowBreak(this.m_pBookInfo->pSheetDef, num4, value ? 0 : 1);
+                            Module1.SetRowBreak(this.m_pBookInfo->pSheetDef, y, value ? 0 : 1);
                         }
-                        if (num3 != -1)
+                        if (x != -1)
                         {
-                            Module1.SetColBreak(this.m_pBookInfo->pSheetDef, num3, value ? 0 : 1);
+                            Module1.SetColBreak(this.m_pBookInfo->pSheetDef, x, value ? 0 : 1);
                         }
                     }
                 }
@@ -2044,24 +2044,24 @@ namespace XlsxCrt
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                bool flag;
+                bool bResult;
                 if (this.IsValid())
                 {
                     if (this.m_pBookInfo->pSheetDef == null)
                     {
                         this.SetError(xlErrorNo.errSheetNo);
-                        flag = true;
+                        bResult = true;
                     }
                     else
                     {
-                        flag = Module1.GetShowZeros(this.m_pBookInfo->pSheetDef) == 1;
+                        bResult = Module1.GetShowZeros(this.m_pBookInfo->pSheetDef) == 1;
                     }
                 }
                 else
                 {
-                    flag = true;
+                    bResult = true;
                 }
-                return flag;
+                return bResult;
             }
         }
 
@@ -2078,24 +2078,24 @@ namespace XlsxCrt
             [return: MarshalAs(UnmanagedType.U1)]
             get
             {
-                bool flag;
+                bool bResult;
                 if (this.IsValid())
                 {
                     if (this.m_pBookInfo->pSheetDef == null)
                     {
                         this.SetError(xlErrorNo.errSheetNo);
-                        flag = true;
+                        bResult = true;
                     }
                     else
                     {
-                        flag = Module1.GetChangeRefSheetAddress(this.m_pBookInfo->pSheetDef) == 1;
+                        bResult = Module1.GetChangeRefSheetAddress(this.m_pBookInfo->pSheetDef) == 1;
                     }
                 }
                 else
                 {
-                    flag = false;
+                    bResult = false;
                 }
-                return flag;
+                return bResult;
             }
         }
 
@@ -2307,12 +2307,12 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    xlErrorNo num = xlErrorNo.errNone;
+                    xlErrorNo nError = xlErrorNo.errNone;
                     if (Module1.SetPageSetup(this.m_pBookInfo->pSheetDef, papersize, scale, orientation, -1) == 0)
                     {
-                        num = xlErrorNo.errParam;
+                        nError = xlErrorNo.errParam;
                     }
-                    this.SetError(num);
+                    this.SetError(nError);
                 }
             }
         }
@@ -2327,12 +2327,12 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    xlErrorNo num = xlErrorNo.errNone;
+                    xlErrorNo nError = xlErrorNo.errNone;
                     if (Module1.SetPageMargins(this.m_pBookInfo->pSheetDef, left / 25.4, right / 25.4, top / 25.4, bottom / 25.4, header / 25.4, footer / 25.4) == 0)
                     {
-                        num = xlErrorNo.errParam;
+                        nError = xlErrorNo.errParam;
                     }
-                    this.SetError(num);
+                    this.SetError(nError);
                 }
             }
         }
@@ -2347,12 +2347,12 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    xlErrorNo num = xlErrorNo.errNone;
+                    xlErrorNo nError = xlErrorNo.errNone;
                     if (Module1.SetPrintCenter(this.m_pBookInfo->pSheetDef, (center == 0) ? 4 : center) == 0)
                     {
-                        num = xlErrorNo.errParam;
+                        nError = xlErrorNo.errParam;
                     }
-                    this.SetError(num);
+                    this.SetError(nError);
                 }
             }
         }
@@ -2367,19 +2367,19 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    xlErrorNo num = xlErrorNo.errNone;
+                    xlErrorNo nError = xlErrorNo.errNone;
                     if (Module1.SetPageSetup(this.m_pBookInfo->pSheetDef, -1, -1, -1, order) == 0)
                     {
-                        num = xlErrorNo.errParam;
+                        nError = xlErrorNo.errParam;
                     }
-                    this.SetError(num);
+                    this.SetError(nError);
                 }
             }
         }
 
         public unsafe void RowCopyEx(int sheetno, int sy, int dy, int count)
         {
-            xlErrorNo num2;
+            xlErrorNo nError;
             CXlsxSheetData* pSheetData;
             if (this.IsValid())
             {
@@ -2389,7 +2389,7 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    num2 = xlErrorNo.errNone;
+                    nError = xlErrorNo.errNone;
                     if (this.m_pBookInfo->pSheetDef == null)
                     {
                         this.SetError(xlErrorNo.errSheetNo);
@@ -2409,9 +2409,9 @@ namespace XlsxCrt
                         {
                             if ((dy != -1) && (Module1.PasteRows(pSheetData, dy) == 0))
                             {
-                                num2 = xlErrorNo.errPaste;
+                                nError = xlErrorNo.errPaste;
                             }
-                            this.SetError(num2);
+                            this.SetError(nError);
                         }
                     }
                 }
@@ -2450,16 +2450,16 @@ namespace XlsxCrt
 
         public unsafe int Seek(int off, uint mode)
         {
-            int num;
+            int nPosition;
             if (this.m_pFile == null)
             {
-                num = 0;
+                nPosition = 0;
             }
             else
             {
-                num = Module1.FileSeek(this.m_pFile, off, mode);
+                nPosition = Module1.FileSeek(this.m_pFile, off, mode);
             }
-            return num;
+            return nPosition;
         }
 
         public unsafe void FontHeight(string fontname, int point, ref int height)
@@ -2472,40 +2472,40 @@ namespace XlsxCrt
 
         public unsafe int GetfMCellCnt()
         {
-            int num;
+            int nCount;
             if (!this.IsValid())
             {
-                num = 0;
+                nCount = 0;
             }
             else if (this.m_pBookInfo->pSheetDef == null)
             {
                 this.SetError(xlErrorNo.errSheetNo);
-                num = 0;
+                nCount = 0;
             }
             else
             {
-                num = Module1.GetMergeCount(this.m_pBookInfo->pSheetDef);
+                nCount = Module1.GetMergeCount(this.m_pBookInfo->pSheetDef);
             }
-            return num;
+            return nCount;
         }
 
         public unsafe int GetColXfNo(int column)
         {
-            int num;
+            int nXfNo;
             if (!this.IsValid())
             {
-                num = 0;
+                nXfNo = 0;
             }
             else if (this.m_pBookInfo->pSheetDef == null)
             {
                 this.SetError(xlErrorNo.errSheetNo);
-                num = 0;
+                nXfNo = 0;
             }
             else
             {
-                num = Module1.GetColXf(this.m_pBookInfo->pSheetDef, column);
+                nXfNo = Module1.GetColXf(this.m_pBookInfo->pSheetDef, column);
             }
-            return num;
+            return nXfNo;
         }
 
         public unsafe void GetBreakCnt(ref int vcount, ref int hcount)
@@ -2526,7 +2526,7 @@ namespace XlsxCrt
 
         public unsafe Color[] GetPalette()
         {
-            int num;
+            int i;
             Color[] colorArray = null;
             if (!this.IsValid())
             {
@@ -2539,7 +2539,7 @@ namespace XlsxCrt
                     Module1.MemFree(this.m_pPalettes);
                     this.m_pPalettes = null;
                 }
-                CT_rgbColor* colorAt;
+                CT_rgbColor* pColor;
                 int paletteCount = Module1.GetPaletteCount(this.m_pBookInfo->hBook);
                 if (paletteCount <= 0)
                 {
@@ -2550,11 +2550,11 @@ namespace XlsxCrt
                     this.m_pPalettes = (uint*)Module1.MemAlloc(0x100);
                     Module1.memset(this.m_pPalettes, 0xff, 0x100);
                     colorArray = new Color[0x40];
-                    for (num = 0; num < 0x40; num++)
+                    for (i = 0; i < 0x40; i++)
                     {
-                        colorAt = Module1.GetPaletteColor(this.m_pBookInfo->hBook, num);
-                        this.m_pPalettes[num] = Module1.hexToUint(Module1.StringGet(&colorAt->strRgb));
-                        colorArray[num] = Color.FromArgb(0xff, (int)((this.m_pPalettes[num] >> 0x10) & 0xff), (int)((this.m_pPalettes[num] >> 8) & 0xff), (int)(this.m_pPalettes[num] & 0xff));
+                        pColor = Module1.GetPaletteColor(this.m_pBookInfo->hBook, i);
+                        this.m_pPalettes[i] = Module1.hexToUint(Module1.StringGet(&pColor->strRgb));
+                        colorArray[i] = Color.FromArgb(0xff, (int)((this.m_pPalettes[i] >> 0x10) & 0xff), (int)((this.m_pPalettes[i] >> 8) & 0xff), (int)(this.m_pPalettes[i] & 0xff));
                     }
                 }
             }
@@ -2589,46 +2589,46 @@ namespace XlsxCrt
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool GetTextBoxInfo(int pos, ref TextBoxInfo textboxinfo)
         {
-            int num;
-            bool flag;
+            int i;
+            bool bResult;
             if (!this.IsValid())
             {
-                flag = false;
+                bResult = false;
             }
             else if (this.m_pBookInfo->pSheetDef == null)
             {
                 this.SetError(xlErrorNo.errSheetNo);
-                flag = false;
+                bResult = false;
             }
             else
             {
-                CXlsxDrawValue* drawAt = Module1.GetDrawValue(this.m_pBookInfo->pSheetDef, pos);
-                if (drawAt == null)
+                CXlsxDrawValue* pDrawValue = Module1.GetDrawValue(this.m_pBookInfo->pSheetDef, pos);
+                if (pDrawValue == null)
                 {
-                    flag = false;
+                    bResult = false;
                 }
-                else if (drawAt->pText == null)
+                else if (pDrawValue->pText == null)
                 {
-                    flag = false;
+                    bResult = false;
                 }
                 else
                 {
-                    textboxinfo.alcV = (short)drawAt->nAlcV;
-                    textboxinfo.rot = (short)drawAt->nRot;
-                    textboxinfo.row = (int)Module1.ArrayCount(&drawAt->paragraphs);
+                    textboxinfo.alcV = (short)pDrawValue->nAlcV;
+                    textboxinfo.rot = (short)pDrawValue->nRot;
+                    textboxinfo.row = (int)Module1.ArrayCount(&pDrawValue->paragraphs);
                     textboxinfo.col = new int[textboxinfo.row];
-                    for (num = 0; num < textboxinfo.row; num++)
+                    for (i = 0; i < textboxinfo.row; i++)
                     {
-                        CXlsxDrawTxBody_p* txBody = *((CXlsxDrawTxBody_p**)Module1.ArrayItem(&drawAt->paragraphs, (uint)num));
-                        if (num == 0)
+                        CXlsxDrawTxBody_p* pParagraph = *((CXlsxDrawTxBody_p**)Module1.ArrayItem(&pDrawValue->paragraphs, (uint)i));
+                        if (i == 0)
                         {
-                            textboxinfo.alcH = (short)Module1.GetTextAlign(Module1.StringGet(&txBody->strAlign));
+                            textboxinfo.alcH = (short)Module1.GetTextAlign(Module1.StringGet(&pParagraph->strAlign));
                         }
                         if (textboxinfo.alcH < 0)
                         {
                             textboxinfo.alcH = 0;
                         }
-                        textboxinfo.col[num] = (int)Module1.ArrayCount(&txBody->runs);
+                        textboxinfo.col[i] = (int)Module1.ArrayCount(&pParagraph->runs);
                     }
                     switch (textboxinfo.rot)
                     {
@@ -2692,17 +2692,17 @@ namespace XlsxCrt
                                     switch (textboxinfo.alcV)
                                     {
                                         case 1:
-                                            textboxinfo.alcV = (short)((drawAt->nStyle == 0) ? 1 : 2);
+                                            textboxinfo.alcV = (short)((pDrawValue->nStyle == 0) ? 1 : 2);
                                             textboxinfo.alcH = 6;
                                             break;
 
                                         case 2:
-                                            textboxinfo.alcV = (short)((drawAt->nStyle == 0) ? 1 : 2);
+                                            textboxinfo.alcV = (short)((pDrawValue->nStyle == 0) ? 1 : 2);
                                             textboxinfo.alcH = 1;
                                             break;
 
                                         case 3:
-                                            textboxinfo.alcV = (short)((drawAt->nStyle == 0) ? 1 : 2);
+                                            textboxinfo.alcV = (short)((pDrawValue->nStyle == 0) ? 1 : 2);
                                             textboxinfo.alcH = 5;
                                             break;
                                     }
@@ -2840,10 +2840,10 @@ namespace XlsxCrt
                             }
                             break;
                     }
-                    flag = true;
+                    bResult = true;
                 }
             }
-            return flag;
+            return bResult;
         }
 
         public unsafe void GetTextBoxData(int pos, int row, int col, ref TextBoxData textboxdata)
@@ -2856,52 +2856,52 @@ namespace XlsxCrt
                 }
                 else
                 {
-                    CXlsxDrawTxBody_r* ttxbody_rPtr;
-                    CXlsxDrawValue* drawAt = Module1.GetDrawValue(this.m_pBookInfo->pSheetDef, pos);
-                    if (drawAt != null)
+                    CXlsxDrawTxBody_r* pRun;
+                    CXlsxDrawValue* pDrawValue = Module1.GetDrawValue(this.m_pBookInfo->pSheetDef, pos);
+                    if (pDrawValue != null)
                     {
-                        CXlsxDrawTxBody_p* txBody = *((CXlsxDrawTxBody_p**)Module1.ArrayItem(&drawAt->paragraphs, (uint)row));
-                        ttxbody_rPtr = *((CXlsxDrawTxBody_r**)Module1.ArrayItem(&txBody->runs, (uint)col));
-                        textboxdata.strText = new string(Module1.StringGet(&ttxbody_rPtr->strText));
-                        if (Module1.IsTextEmpty(Module1.StringGet(&ttxbody_rPtr->strText)) == 1)
+                        CXlsxDrawTxBody_p* pParagraph = *((CXlsxDrawTxBody_p**)Module1.ArrayItem(&pDrawValue->paragraphs, (uint)row));
+                        pRun = *((CXlsxDrawTxBody_r**)Module1.ArrayItem(&pParagraph->runs, (uint)col));
+                        textboxdata.strText = new string(Module1.StringGet(&pRun->strText));
+                        if (Module1.IsTextEmpty(Module1.StringGet(&pRun->strText)) == 1)
                         {
-                            CT_p* ctPtr = (CT_p*)Module1.FirstItem((CXlsxBase*)drawAt->pTxBody);
-                            if (ctPtr != null)
+                            CT_p* pFirstParagraph = (CT_p*)Module1.FirstItem((CXlsxBase*)pDrawValue->pTxBody);
+                            if (pFirstParagraph != null)
                             {
-                                CT_r* ctPtr2 = (CT_r*)Module1.FirstItem((CXlsxBase*)ctPtr);
-                                if ((ctPtr2 != null) && (ctPtr2->pText != null))
+                                CT_r* pFirstRun = (CT_r*)Module1.FirstItem((CXlsxBase*)pFirstParagraph);
+                                if ((pFirstRun != null) && (pFirstRun->pText != null))
                                 {
-                                    textboxdata.strText = new string(Module1.StringGet(&ctPtr2->pText->strValue));
+                                    textboxdata.strText = new string(Module1.StringGet(&pFirstRun->pText->strValue));
                                 }
                             }
                         }
-                        if (Module1.StringGet(&ttxbody_rPtr->strFontName) != null)
+                        if (Module1.StringGet(&pRun->strFontName) != null)
                         {
-                            textboxdata.strFontName = new string(Module1.StringGet(&ttxbody_rPtr->strFontName));
+                            textboxdata.strFontName = new string(Module1.StringGet(&pRun->strFontName));
                         }
-                        if (ttxbody_rPtr->nFontSize != 0)
+                        if (pRun->nFontSize != 0)
                         {
-                            textboxdata.dblFontPoint = ttxbody_rPtr->nFontSize / 100.0;
+                            textboxdata.dblFontPoint = pRun->nFontSize / 100.0;
                         }
-                        if (ttxbody_rPtr->nItalic != 0)
+                        if (pRun->nItalic != 0)
                         {
                             textboxdata.nFontStyle |= (int)xlFontStyle.xFontStyleItalic;
                         }
-                        if (ttxbody_rPtr->nBold != 0)
+                        if (pRun->nBold != 0)
                         {
                             textboxdata.nFontStyle |= (int)xlFontStyle.xFontStyleBold;
                         }
-                        if (Module1.StringGet(&ttxbody_rPtr->strULine) != null)
+                        if (Module1.StringGet(&pRun->strULine) != null)
                         {
-                            textboxdata.nFontULine = Module1.GetFontULine(Module1.StringGet(&ttxbody_rPtr->strULine));
+                            textboxdata.nFontULine = Module1.GetFontULine(Module1.StringGet(&pRun->strULine));
                         }
-                        if (ttxbody_rPtr->nThemeColor != 0)
+                        if (pRun->nThemeColor != 0)
                         {
-                            textboxdata.clrFontColor = this.GetSchemeColor(((this.GetThemeSchemeColorFromIndex(ttxbody_rPtr->nThemeColor) >> 0x10) & 0xff) | (this.GetThemeSchemeColorFromIndex(ttxbody_rPtr->nThemeColor) & 0xff00) | ((this.GetThemeSchemeColorFromIndex(ttxbody_rPtr->nThemeColor) << 0x10) & 0xff0000), ttxbody_rPtr->nLumMod, ttxbody_rPtr->nLumOff, ttxbody_rPtr->nShade);
+                            textboxdata.clrFontColor = this.GetSchemeColor(((this.GetThemeSchemeColorFromIndex(pRun->nThemeColor) >> 0x10) & 0xff) | (this.GetThemeSchemeColorFromIndex(pRun->nThemeColor) & 0xff00) | ((this.GetThemeSchemeColorFromIndex(pRun->nThemeColor) << 0x10) & 0xff0000), pRun->nLumMod, pRun->nLumOff, pRun->nShade);
                         }
-                        else if (Module1.StringLength(&ttxbody_rPtr->strColorRGB) != 0)
+                        else if (Module1.StringLength(&pRun->strColorRGB) != 0)
                         {
-                            textboxdata.clrFontColor = ((((int)Module1.hexToUint(Module1.StringGet(&ttxbody_rPtr->strColorRGB))) >> 0x10) & 0xff) | (((int)Module1.hexToUint(Module1.StringGet(&ttxbody_rPtr->strColorRGB))) & 0xff00) | ((((int)Module1.hexToUint(Module1.StringGet(&ttxbody_rPtr->strColorRGB))) << 0x10) & 0xff0000);
+                            textboxdata.clrFontColor = ((((int)Module1.hexToUint(Module1.StringGet(&pRun->strColorRGB))) >> 0x10) & 0xff) | (((int)Module1.hexToUint(Module1.StringGet(&pRun->strColorRGB))) & 0xff00) | ((((int)Module1.hexToUint(Module1.StringGet(&pRun->strColorRGB))) << 0x10) & 0xff0000);
                         }
                         else
                         {
@@ -2929,7 +2929,7 @@ namespace XlsxCrt
 
         public unsafe int GetDefCharWidth()
         {
-            int num;
+            int nWidth;
             if ((this.m_pBookInfo != null) && (this.m_pBookInfo->hBook != 0) && (this.m_pBookInfo->pSheetDef != null))
             {
                 if (this.m_pBookInfo->hDefWidth2 == 0)
@@ -2943,14 +2943,14 @@ namespace XlsxCrt
             }
             if (this.m_pDefCharWidth > 0)
             {
-                num = this.m_pDefCharWidth;
+                nWidth = this.m_pDefCharWidth;
             }
             else
             {
-                int num2 = 15;
-                num = (int)((((double)num2) / 2.0) + 0.5);
+                int nHeight = 15;
+                nWidth = (int)((nHeight / 2.0) + 0.5);
             }
-            return num;
+            return nWidth;
         }
 
         protected void SetError(xlErrorNo nErrorNo)
@@ -2986,11 +2986,11 @@ namespace XlsxCrt
         {
             if ((str != null) && (lpstr != null))
             {
-                int num;
+                int i;
                 int length = str.Length;
-                for (num = 0; num < length; num++)
+                for (i = 0; i < length; i++)
                 {
-                    lpstr[num] = str[num];
+                    lpstr[i] = str[i];
                 }
                 lpstr[length] = '\0';
             }
@@ -3004,8 +3004,8 @@ namespace XlsxCrt
 
         private unsafe void _CloseBook([MarshalAs(UnmanagedType.U1)] bool mode, tagBOOKINFO* pBookInfo, Stream stream)
         {
-            FileStream stream2 = null;
-            xlErrorNo num3;
+            FileStream fileStream = null;
+            xlErrorNo nError;
             byte[] buffer = null;
             string fileName = null;
             string path = null;
@@ -3015,7 +3015,7 @@ namespace XlsxCrt
             }
             else if (this.IsValid())
             {
-                num3 = xlErrorNo.errNone;
+                nError = xlErrorNo.errNone;
                 fileName = new string(pBookInfo->szFileName);
                 if (mode && (pBookInfo->hBackUp != 2))
                 {
@@ -3028,37 +3028,37 @@ namespace XlsxCrt
                         Module1.SetFullCalcOnLoad(pBookInfo->hBook);
                     }
                     this.SetCustom(pBookInfo);
-                    int num5 = Module1.StoreBook(pBookInfo->hBook);
-                    if (num5 == 0)
+                    int nResult = Module1.StoreBook(pBookInfo->hBook);
+                    if (nResult == 0)
                     {
-                        num3 = xlErrorNo.errWrite;
+                        nError = xlErrorNo.errWrite;
                     }
                     else
                     {
-                        num5 = Module1.SavePackage(pBookInfo->context, pBookInfo->szFileName);
-                        if (num5 == 0)
+                        nResult = Module1.SavePackage(pBookInfo->context, pBookInfo->szFileName);
+                        if (nResult == 0)
                         {
-                            num3 = xlErrorNo.errWrite;
+                            nError = xlErrorNo.errWrite;
                         }
                         else
                         {
                             try
                             {
-                                stream2 = new FileStream(fileName, FileMode.Open);
-                                buffer = new byte[(int)stream2.Length];
-                                stream2.Read(buffer, 0, (int)stream2.Length);
-                                stream.Write(buffer, 0, (int)stream2.Length);
-                                stream2.Close();
+                                fileStream = new FileStream(fileName, FileMode.Open);
+                                buffer = new byte[(int)fileStream.Length];
+                                fileStream.Read(buffer, 0, (int)fileStream.Length);
+                                stream.Write(buffer, 0, (int)fileStream.Length);
+                                fileStream.Close();
                             }
                             catch (Exception)
                             {
-                                num3 = xlErrorNo.errStream;
+                                nError = xlErrorNo.errStream;
                             }
                             finally
                             {
-                                if (stream2 != null)
+                                if (fileStream != null)
                                 {
-                                    stream2.Close();
+                                    fileStream.Close();
                                 }
                             }
                         }
@@ -3071,19 +3071,19 @@ namespace XlsxCrt
                     path = new string(pBookInfo->szPrimeFile);
                     File.Delete(path);
                 }
-                this.SetError(num3);
+                this.SetError(nError);
                 this.Initialize(0);
             }
         }
 
         private unsafe void _CloseBook([MarshalAs(UnmanagedType.U1)] bool mode, tagBOOKINFO* pBookInfo)
         {
-            int num3;
-            xlErrorNo num2;
+            int nResult;
+            xlErrorNo nError;
             string path = null;
             if (this.IsValid())
             {
-                num2 = xlErrorNo.errNone;
+                nError = xlErrorNo.errNone;
                 if (mode && (pBookInfo->hBackUp != 2))
                 {
                     if (pBookInfo->bInitFormulaAnswer == 1)
@@ -3095,17 +3095,17 @@ namespace XlsxCrt
                         Module1.SetFullCalcOnLoad(pBookInfo->hBook);
                     }
                     this.SetCustom(pBookInfo);
-                    num3 = Module1.StoreBook(pBookInfo->hBook);
-                    if (num3 == 0)
+                    nResult = Module1.StoreBook(pBookInfo->hBook);
+                    if (nResult == 0)
                     {
-                        num2 = xlErrorNo.errWrite;
+                        nError = xlErrorNo.errWrite;
                     }
                     else
                     {
-                        num3 = Module1.SavePackage(pBookInfo->context, pBookInfo->szFileName);
-                        if (num3 == 0)
+                        nResult = Module1.SavePackage(pBookInfo->context, pBookInfo->szFileName);
+                        if (nResult == 0)
                         {
-                            num2 = xlErrorNo.errWrite;
+                            nError = xlErrorNo.errWrite;
                         }
                     }
                 }
@@ -3119,68 +3119,68 @@ namespace XlsxCrt
                 {
                     File.Delete(new string(pBookInfo->szPrimeFile));
                 }
-                this.SetError(num2);
+                this.SetError(nError);
                 this.Initialize(0);
             }
         }
 
         private unsafe uint GetColor(CColorDefine* pColorDefine, int bFG)
         {
-            uint num;
+            uint clr;
             if (((pColorDefine->type & 8) != 0) || ((pColorDefine->type & 0x10) != 0))
             {
                 int color = this.GetThemeSchemeColorFromThemeNo(pColorDefine->themeNo);
                 if (pColorDefine->valTint != 0.0)
                 {
-                    int nlumOff = 0;
-                    int num6 = 0;
+                    int nLumOff = 0;
+                    int nLumMod = 0;
                     if (pColorDefine->valTint > 0.0)
                     {
-                        nlumOff = ((int)(((pColorDefine->valTint * 1000.0) / 10.0) + (((pColorDefine->valTint * 1000.0) < 0.0) ? -0.9 : 0.9))) * 1000;
+                        nLumOff = ((int)(((pColorDefine->valTint * 1000.0) / 10.0) + (((pColorDefine->valTint * 1000.0) < 0.0) ? -0.9 : 0.9))) * 1000;
                     }
                     if (pColorDefine->valTint < 0.0)
                     {
-                        num6 = ((int)(((pColorDefine->valTint * -1000.0) / 10.0) + (((pColorDefine->valTint * -1000.0) < 0.0) ? -0.9 : 0.9))) * 1000;
+                        nLumMod = ((int)(((pColorDefine->valTint * -1000.0) / 10.0) + (((pColorDefine->valTint * -1000.0) < 0.0) ? -0.9 : 0.9))) * 1000;
                     }
-                    if (num6 == 0)
+                    if (nLumMod == 0)
                     {
-                        num6 = 0x186a0 - nlumOff;
+                        nLumMod = 0x186a0 - nLumOff;
                     }
                     else
                     {
-                        num6 = 0x186a0 - num6;
+                        nLumMod = 0x186a0 - nLumMod;
                     }
-                    num = (uint)this.GetSchemeColor(((color >> 0x10) & 0xff) | (color & 0xff00) | ((color << 0x10) & 0xff0000), num6, nlumOff);
+                    clr = (uint)this.GetSchemeColor(((color >> 0x10) & 0xff) | (color & 0xff00) | ((color << 0x10) & 0xff0000), nLumMod, nLumOff);
                 }
                 else
                 {
-                    num = (uint)(((color >> 0x10) & 0xff) | (color & 0xff00) | ((color << 0x10) & 0xff0000));
+                    clr = (uint)(((color >> 0x10) & 0xff) | (color & 0xff00) | ((color << 0x10) & 0xff0000));
                 }
             }
             else if ((pColorDefine->type & 4) != 0)
             {
-                num = (uint)(((pColorDefine->aiRGB >> 0x10) & 0xff) | (pColorDefine->aiRGB & 0xff00) | ((pColorDefine->aiRGB << 0x10) & 0xff0000));
+                clr = (uint)(((pColorDefine->aiRGB >> 0x10) & 0xff) | (pColorDefine->aiRGB & 0xff00) | ((pColorDefine->aiRGB << 0x10) & 0xff0000));
             }
             else if ((pColorDefine->type & 1) != 0)
             {
                 int index = (pColorDefine->indexed == 0) ? 0x40 : pColorDefine->indexed;
-                num = this.GetPal(index);
+                clr = this.GetPal(index);
             }
             else if ((pColorDefine->type & 2) != 0)
             {
-                num = this.GetPal(0x40);
+                clr = this.GetPal(0x40);
             }
             else
             {
-                int num2 = (bFG != 0) ? 0x41 : 0x40;
-                num = this.GetPal(num2);
+                int index = (bFG != 0) ? 0x41 : 0x40;
+                clr = this.GetPal(index);
             }
-            return num;
+            return clr;
         }
 
         private unsafe int GetDefColWidth()
         {
-            int num;
+            int nWidth;
             if ((this.m_pBookInfo != null) && (this.m_pBookInfo->hBook != 0) && (this.m_pBookInfo->pSheetDef != null))
             {
                 if (this.m_pBookInfo->hDefWidth == 0)
@@ -3194,24 +3194,24 @@ namespace XlsxCrt
             }
             if (this.m_pDefColWidth > 0)
             {
-                num = this.m_pDefColWidth;
+                nWidth = this.m_pDefColWidth;
             }
             else
             {
-                int num2 = 15;
-                int num3 = (int)((((double)num2) / 2.0) + 0.5);
-                num = (0x800 / num3) + 0x800;
+                int nHeight = 15;
+                int nCharWidth = (int)((nHeight / 2.0) + 0.5);
+                nWidth = (0x800 / nCharWidth) + 0x800;
             }
-            return num;
+            return nWidth;
         }
 
         private unsafe void SetDefaultWidth(tagBOOKINFO* pBookInfo)
         {
-            int num;
-            int num2 = (int)(((pBookInfo->dblDefHeight * 96.0) / 72.0) + 0.5);
-            num = (int)((((double)num2) / 2.0) + 0.5);
-            pBookInfo->hDefWidth = (0x800 / num) + 0x800;
-            pBookInfo->hDefWidth2 = num;
+            int nCharWidth;
+            int nHeight = (int)(((pBookInfo->dblDefHeight * 96.0) / 72.0) + 0.5);
+            nCharWidth = (int)((nHeight / 2.0) + 0.5);
+            pBookInfo->hDefWidth = (0x800 / nCharWidth) + 0x800;
+            pBookInfo->hDefWidth2 = nCharWidth;
             this.m_pDefColWidth = pBookInfo->hDefWidth;
             this.m_pDefCharWidth = pBookInfo->hDefWidth2;
         }
@@ -3227,42 +3227,42 @@ namespace XlsxCrt
         [return: MarshalAs(UnmanagedType.U1)]
         private unsafe bool IsValid()
         {
-            bool flag;
+            bool bResult;
             if ((this.m_pBookInfo == null) || (this.m_pBookInfo->hBook == 0))
             {
                 this.SetError(xlErrorNo.errDontOpen);
-                flag = false;
+                bResult = false;
             }
             else
             {
-                flag = true;
+                bResult = true;
             }
-            return flag;
+            return bResult;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         private bool IsValidString(string str)
         {
-            bool flag;
+            bool bResult;
             if ((str == null) || (str.Length == 0))
             {
                 this.SetError(xlErrorNo.errParam);
-                flag = false;
+                bResult = false;
             }
             else
             {
-                flag = true;
+                bResult = true;
             }
-            return flag;
+            return bResult;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         private bool MutexSet(uint dwMilliseconds)
         {
-            bool flag;
+            bool bResult;
             if (this.m_dwTimeout >= 0x7fffffff)
             {
-                flag = true;
+                bResult = true;
             }
             else
             {
@@ -3279,16 +3279,16 @@ namespace XlsxCrt
                     return false;
                 }
             }
-            return flag;
+            return bResult;
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
         private bool MutexReset()
         {
-            bool flag;
+            bool bResult;
             if (this.m_dwTimeout >= 0x7fffffff)
             {
-                flag = true;
+                bResult = true;
             }
             else
             {
@@ -3306,7 +3306,7 @@ namespace XlsxCrt
                 }
                 return true;
             }
-            return flag;
+            return bResult;
         }
 
         private int GetThemeSchemeColorFromThemeNo(int themeNo)
@@ -3316,70 +3316,70 @@ namespace XlsxCrt
 
         private int GetSchemeColor(int nSchemeColor, int lumMod, int lumOff, int nShade)
         {
-            byte num;
-            byte num2;
-            byte num3;
-            int num4;
+            byte red;
+            byte green;
+            byte blue;
+            int nColor;
             if (nSchemeColor == 0xe1ecee)
             {
                 switch (lumMod / 0x3e8)
                 {
                     case 10:
-                        num4 = 0x111b1d;
+                        nColor = 0x111b1d;
                         break;
 
                     case 25:
-                        num4 = 0x2a454a;
+                        nColor = 0x2a454a;
                         break;
 
                     case 50:
-                        num4 = 0x548b94;
+                        nColor = 0x548b94;
                         break;
 
                     case 75:
-                        num4 = 0x97bec5;
+                        nColor = 0x97bec5;
                         break;
 
                     case 90:
-                        num4 = 0xc3d9dd;
+                        nColor = 0xc3d9dd;
                         break;
 
                     default:
-                        num4 = 0xe1ecee;
+                        nColor = 0xe1ecee;
                         break;
                 }
             }
             else if ((nSchemeColor == 0xffffff) && (nShade == 0xc350))
             {
-                num4 = 0xbcbcbc;
+                nColor = 0xbcbcbc;
             }
             else if (lumMod != 0)
             {
                 lumMod /= 0x3e8;
                 lumOff = (lumOff != 0) ? (lumOff / 0x3e8) : 0;
-                num = (byte) (nSchemeColor & 0xff);
-                num2 = (byte) ((nSchemeColor >> 8) & 0xff);
-                num3 = (byte) ((nSchemeColor >> 0x10) & 0xff);
+                red = (byte) (nSchemeColor & 0xff);
+                green = (byte) ((nSchemeColor >> 8) & 0xff);
+                blue = (byte) ((nSchemeColor >> 0x10) & 0xff);
                 if (lumOff != 0)
                 {
-                    num = (byte) (((byte) ((int) ((((255 - num) * lumOff) / 100.0) + ((((255 - num) * lumOff) < 0) ? -0.9 : 0.9)))) + num);
-                    num2 = (byte) (((byte) ((int) ((((255 - num2) * lumOff) / 100.0) + ((((255 - num2) * lumOff) < 0) ? -0.9 : 0.9)))) + num2);
-                    num3 = (byte) (((byte) ((int) ((((255 - num3) * lumOff) / 100.0) + ((((255 - num3) * lumOff) < 0) ? -0.9 : 0.9)))) + num3);
-                    num4 = (num | (num2 << 8)) | (num3 << 0x10);
+                    red = (byte) (((byte) ((int) ((((255 - red) * lumOff) / 100.0) + ((((255 - red) * lumOff) < 0) ? -0.9 : 0.9)))) + red);
+                    green = (byte) (((byte) ((int) ((((255 - green) * lumOff) / 100.0) + ((((255 - green) * lumOff) < 0) ? -0.9 : 0.9)))) + green);
+                    blue = (byte) (((byte) ((int) ((((255 - blue) * lumOff) / 100.0) + ((((255 - blue) * lumOff) < 0) ? -0.9 : 0.9)))) + blue);
+                    nColor = (red | (green << 8)) | (blue << 0x10);
                 }
                 else
                 {
-                    num = (byte) (num - ((num * (100 - lumMod)) / 100));
-                    num2 = (byte) (num2 - ((num2 * (100 - lumMod)) / 100));
-                    num3 = (byte) (num3 - ((num3 * (100 - lumMod)) / 100));
-                    num4 = (num | (num2 << 8)) | (num3 << 0x10);
+                    red = (byte) (red - ((red * (100 - lumMod)) / 100));
+                    green = (byte) (green - ((green * (100 - lumMod)) / 100));
+                    blue = (byte) (blue - ((blue * (100 - lumMod)) / 100));
+                    nColor = (red | (green << 8)) | (blue << 0x10);
                 }
             }
             else
             {
-                num4 = nSchemeColor;
+                nColor = nSchemeColor;
             }
-            return num4;
+            return nColor;
         }
 
         private int GetSchemeColor(int nSchemeColor, int lumMod, int lumOff)
@@ -3389,7 +3389,7 @@ namespace XlsxCrt
 
         private unsafe uint GetPal(int index)
         {
-            uint num;
+            uint clr;
             if (index == 0x41)
             {
                 return 0xffffff;
@@ -3400,13 +3400,13 @@ namespace XlsxCrt
             }
             if (this.m_pPalettes != null)
             {
-                num = ((this.m_pPalettes[index] >> 0x10) & 0xff) | (((this.m_pPalettes[index] >> 8) & 0xff) << 8) | ((this.m_pPalettes[index] & 0xff) << 0x10);
+                clr = ((this.m_pPalettes[index] >> 0x10) & 0xff) | (((this.m_pPalettes[index] >> 8) & 0xff) << 8) | ((this.m_pPalettes[index] & 0xff) << 0x10);
             }
             else
             {
-                num = Module1.GetPal(index);
+                clr = Module1.GetPal(index);
             }
-            return num;
+            return clr;
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
