@@ -130,7 +130,6 @@ namespace XlsxCrt
 			byte[] encryptHmacValue = null;
 			byte[] saltValueKD = null;
 			byte[] saltValueKE = null;
-			byte[] saltImmitation = null;
 			byte[] encryptedVerifierHashInput = null;
 			byte[] encryptedVerifierHashValue = null;
 			byte[] encryptedKeyValue = null;
@@ -197,24 +196,23 @@ namespace XlsxCrt
 			encryptedVerifierHashValue = Convert.FromBase64String(keyEncryptor.Attributes["encryptedVerifierHashValue"].Value);
 			encryptedKeyValue = Convert.FromBase64String(keyEncryptor.Attributes["encryptedKeyValue"].Value);
 
-			saltImmitation = new byte[]{ 0xfe, 0xa7, 0xd2, 0x76, 0x3b, 0x4b, 0x9e, 0x79 };
-			byte[] blockKeyForVerifierHashInput = saltImmitation;
-			byte[] intermediateKey1 = EncryptionKeyGenaration(password, saltValueKE, keyBitsKE, spinCount, blockKeyForVerifierHashInput);
-			byte[] verifierHashInput = Decript(encryptedVerifierHashInput, intermediateKey1, saltValueKE, keyBitsKE, saltSizeKE);
+			byte[] blockKeyForVerifierHashInput = new byte[]{ 0xfe, 0xa7, 0xd2, 0x76, 0x3b, 0x4b, 0x9e, 0x79 };
+			byte[] intermediateKey1 = EncryptionKeyGeneration(password, saltValueKE, keyBitsKE, spinCount, blockKeyForVerifierHashInput);
+			byte[] verifierHashInput = DecryptValue(encryptedVerifierHashInput, intermediateKey1, saltValueKE, keyBitsKE, saltSizeKE);
 
 			byte[] verifierHashInputHash = SHA1Hash(verifierHashInput);
 
 			byte[] blockKeyForVerifierHashValue = new byte[] { 0xd7, 0xaa, 0x0f, 0x6d, 0x30, 0x61, 0x34, 0x4e };
-			byte[] intermediateKey2 = EncryptionKeyGenaration(password, saltValueKE, keyBitsKE, spinCount, blockKeyForVerifierHashValue);
-			byte[] verifierHashValue = Decript(encryptedVerifierHashValue, intermediateKey2, saltValueKE, keyBitsKE, (uint)verifierHashInputHash.Length);
+			byte[] intermediateKey2 = EncryptionKeyGeneration(password, saltValueKE, keyBitsKE, spinCount, blockKeyForVerifierHashValue);
+			byte[] verifierHashValue = DecryptValue(encryptedVerifierHashValue, intermediateKey2, saltValueKE, keyBitsKE, (uint)verifierHashInputHash.Length);
 
 			if( !ArrayEqual(verifierHashInputHash, verifierHashValue ) )
 			{
 				return null;
 			}
 
-			byte[] intermediateKey3 = EncryptionKeyGenaration(password, saltValueKE, keyBitsKE, spinCount, blockKey);
-			byte[] encryptionKeyValue = Decript(encryptedKeyValue, intermediateKey3, saltValueKE, keyBitsKE, keyBitsKE / 8);
+			byte[] intermediateKey3 = EncryptionKeyGeneration(password, saltValueKE, keyBitsKE, spinCount, blockKey);
+			byte[] encryptionKeyValue = DecryptValue(encryptedKeyValue, intermediateKey3, saltValueKE, keyBitsKE, keyBitsKE / 8);
 
 			// Decrypt Package
 			if( encryptedPackage == null || encryptedPackage.Length < 8 )
@@ -265,7 +263,7 @@ namespace XlsxCrt
 			return decryptedPackage;
 		}
 
-		private static byte[] EncryptionKeyGenaration(string password, byte[] salt, uint keyBits, uint spinCount, byte[] block_key)
+		private static byte[] EncryptionKeyGeneration(string password, byte[] salt, uint keyBits, uint spinCount, byte[] block_key)
 		{
 			byte[] buffer = null;
 			byte[] ret = null;
@@ -288,17 +286,13 @@ namespace XlsxCrt
 			return ret;
 		}
 
-		private static byte[] Decript(byte[] encryptedBytes, byte[] encryptionKey, byte[] saltValue, uint keySize, uint decryptedByteCount)
+		private static byte[] DecryptValue(byte[] encryptedBytes, byte[] encryptionKey, byte[] saltValue, uint keySize, uint decryptedByteCount)
 		{
 			RijndaelManaged aesCrypto = null;
 			byte[] decryptedBytes = null;
 			CryptoStream cStream = null;
 			MemoryStream mStream = null;
 			ICryptoTransform cipher = null;
-
-			decryptedBytes = null;
-			cStream = null;
-			mStream = null;
 
 			aesCrypto = new RijndaelManaged();
 			aesCrypto.Mode = CipherMode.CBC;
@@ -317,7 +311,6 @@ namespace XlsxCrt
 		[return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 		private static bool ArrayEqual(byte[] array1, byte[] array2)
 		{
-			bool result = false;
 			if( array1.Length != array2.Length )
 			{
 				return false;
@@ -331,9 +324,7 @@ namespace XlsxCrt
 				}
 			}
 
-			result = true;
-
-			return result;
+			return true;
 		}
 
 		private static byte[] SHA1Hash(byte[] inputBuffer)
@@ -386,8 +377,6 @@ namespace XlsxCrt
 		private static byte[] SHA1Hash(byte[] salt, string password)
 		{
 			byte[] buffer = null;
-
-			buffer = null;
 
 			UnicodeEncoding encoding = new UnicodeEncoding();
 			byte[] passwordBytes = encoding.GetBytes(password);
