@@ -30,7 +30,7 @@ namespace XlsxCrt
             this.m_pszKeyWord = (char*)Module1.MemAlloc(0x82);
             this.m_strPassword = "";
             this.m_strTempPath = Path.GetTempPath();
-            this.m_dwTimeout = 0xFFFFFFFF;
+            this.m_dwTimeout = uint.MaxValue;
             this.InitBookInfo(this.m_pWorkBook, false);
             this.Initialize(1);
         }

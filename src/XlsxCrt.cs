@@ -3260,7 +3260,7 @@ namespace XlsxCrt
         private bool MutexSet(uint dwMilliseconds)
         {
             bool bResult;
-            if (this.m_dwTimeout >= 0x7fffffff)
+            if (this.m_dwTimeout >= int.MaxValue)
             {
                 bResult = true;
             }
@@ -3286,7 +3286,7 @@ namespace XlsxCrt
         private bool MutexReset()
         {
             bool bResult;
-            if (this.m_dwTimeout >= 0x7fffffff)
+            if (this.m_dwTimeout >= int.MaxValue)
             {
                 bResult = true;
             }

@@ -305,7 +305,7 @@ namespace XlsxCrt
 					ChangeItem(sheet, sx, sy, ex, ey, "fonts", "fontId", "applyFont", font => GetChild(font, "color", FONT_ORDER, true).ReplaceWith(StyleColor(n)));
 					break;
 				case xlAttr.xAttrFontStyle:
-					ChangeItem(sheet, sx, sy, ex, ey, "fonts", "fontId", "applyFont", font => { SetFontFlag(font, "b", (n & 2) != 0); SetFontFlag(font, "i", (n & 1) != 0); SetFontFlag(font, "strike", (n & 4) != 0); });
+					ChangeItem(sheet, sx, sy, ex, ey, "fonts", "fontId", "applyFont", font => { SetFontFlag(font, "b", (n & (int)xlFontStyle.xFontStyleBold) != 0); SetFontFlag(font, "i", (n & (int)xlFontStyle.xFontStyleItalic) != 0); SetFontFlag(font, "strike", (n & (int)xlFontStyle.xFontStyleStrike) != 0); });
 					break;
 				case xlAttr.xAttrFontULine:
 					if (n < 0 || n >= ULINES.Length)
@@ -360,7 +360,7 @@ namespace XlsxCrt
 					{
 						return 0;
 					}
-					ChangeXf(sheet, sx, sy, ex, ey, xf => SetXfChild(xf, "alignment", "vertical", (n == 2) ? null : VERT[n], "applyAlignment"));
+					ChangeXf(sheet, sx, sy, ex, ey, xf => SetXfChild(xf, "alignment", "vertical", (n == (int)xlPosVert.xPosVertBottom) ? null : VERT[n], "applyAlignment"));
 					break;
 				case xlAttr.xAttrAlignRot:
 					if ((n < 0 || n > 180) && n != 255)
