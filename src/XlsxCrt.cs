@@ -1349,7 +1349,7 @@ namespace XlsxCrt
         public unsafe CellPositions[] GetVarNames(int nSheetNo)
         {
             int index;
-            CellPositions[] positionsArray = null;
+            CellPositions[] positionsArray;
             if (!this.IsValid())
             {
                 positionsArray = null;
@@ -1523,7 +1523,7 @@ namespace XlsxCrt
 
         public unsafe string[] GetImageNames()
         {
-            string[] strArray = null;
+            string[] strArray;
             char** ppszImageNames = null;
             int nCount;
             int i;
@@ -2527,7 +2527,7 @@ namespace XlsxCrt
         public unsafe Color[] GetPalette()
         {
             int i;
-            Color[] colorArray = null;
+            Color[] colorArray;
             if (!this.IsValid())
             {
                 colorArray = null;
